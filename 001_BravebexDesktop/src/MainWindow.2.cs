@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(ui.Button("IncludeAllNewFiles", () => { selected = batch.Entries.Select(e => e.RelativePath).ToArray(); dialog.Close(); return Task.CompletedTask; }));
             panel.Children.Add(ui.Button("ChooseNewFiles", () =>
             {
-                var selection = new ProjectSelectionWindow(ui, batch.ProjectName, [.. batch.Entries.Select(e => new ShareEntryRequest(e.RelativePath, e.IsDirectory, e.Size))], "AddSelected") { Owner = dialog };
+                var selection = new ProjectSelectionWindow([.. batch.Entries.Select(e => new ShareEntryRequest(e.RelativePath, e.IsDirectory, e.Size))]) { Owner = dialog };
                 // The outer dialog closes only when the selection window returns true. Cancelling
                 // the selection keeps the outer dialog open.
                 if (selection.ShowDialog() == true) { selected = selection.SelectedPaths; dialog.Close(); }

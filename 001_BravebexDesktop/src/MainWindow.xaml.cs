@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
         windowMenu.Items.Add(nearby);
         MenuItem preferencesItem = new();
         ui.Text("TransferPreferences", v => preferencesItem.Header = v);
-        preferencesItem.Click += (_, _) => new TransferPreferencesWindow(engine, ui).Show();
+        preferencesItem.Click += (_, _) => new TransferPreferencesWindow(this, engine).Show();
         // Updates are initialized here so their menu items appear in this position within the
         // menu.
         windowMenu.Items.Add(preferencesItem); InitializeUpdates(top, windowMenu, smokeTest);
