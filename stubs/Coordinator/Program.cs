@@ -92,6 +92,24 @@ public static class CoordinatorApp
         // == end issue 6
 
         // == issue 8: release feed
+        // The website's feed for one platform and architecture: the folder named by --Releases holds
+        // release.json ({"version","revision"}) and one file per build, "<platform>-<architecture>.exe".
+        var releases = app.Configuration["Releases"];
+        if (releases is not null)
+        {
+            app.MapGet("/releases/{platform}/{architecture}", (string platform, string architecture) =>
+            {
+                var file = new FileInfo(Path.Combine(releases, $"{platform}-{architecture}.exe"));
+                if (!file.Exists) return Results.NotFound();
+                var release = System.Text.Json.JsonSerializer.Deserialize<ClientRelease>(File.ReadAllText(Path.Combine(releases, "release.json")),
+                    System.Text.Json.JsonSerializerOptions.Web)!;
+                using var stream = file.OpenRead();
+                return Results.Ok(new ClientRelease(platform, release.Version, release.Revision,
+                    [new(file.Name, "/releases/files/" + file.Name, file.Length, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)))]));
+            });
+            app.MapGet("/releases/files/{name}", (string name) => Path.Combine(releases, Path.GetFileName(name)) is var path && File.Exists(path)
+                ? Results.File(path, "application/octet-stream") : Results.NotFound());
+        }
         // == end issue 8
         return app;
     }
