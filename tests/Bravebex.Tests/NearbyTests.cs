@@ -39,19 +39,21 @@ public class NearbyTests : IDisposable
         await a.RemovePeerAsync(toB.Id); Assert.Empty(a.Settings.Peers);
         await Refused("NearbyNotTrusted", () => b.SendClipboardAsync(toA.Id, "gone", default));
         await Refused("NearbyNotTrusted", () => b.SendFileAsync(toA.Id, file, default));
-        await a.StopAsync(); await b.StopAsync();
+        await a.StopAsync(); await Refused("NearbyPeerUnavailable", () => b.SendClipboardAsync(toA.Id, "off", default)); await b.StopAsync();
     }
 
     [Fact]
-    public async Task PairingRefusesWrongUsedOrMalformedCodes()
+    public async Task PairingRefusesWrongUsedOrMalformedCodesAndIsSavedWithTheState()
     {
-        var a = Service("a"); var b = Service("b"); var c = Service("c"); var invitation = a.CreateInvitation("127.0.0.1");
+        var engine = StandIn.Engine(dir); var a = await engine.StartNearbyAsync(); Assert.Same(a, await engine.StartNearbyAsync());
+        var b = Service("b"); var c = Service("c"); var invitation = a.CreateInvitation("127.0.0.1");
         await Refused("NearbyPairingRefused", () => b.PairAsync((invitation with { Secret = "WRONG" }).ToUri(), default));
         await Refused("NearbyInvalidCode", () => b.PairAsync("not a code", default));
         await b.PairAsync(invitation.ToUri(), default);
         await Refused("NearbyPairingRefused", () => c.PairAsync(invitation.ToUri(), default));
         Assert.Single(a.Settings.Peers);
-        await a.StopAsync(); await b.StopAsync(); await c.StopAsync();
+        await engine.StopNearbyAsync(); await b.StopAsync(); await c.StopAsync(); Assert.Null(engine.Nearby);
+        var saved = StandIn.Engine(dir).State.Nearby; Assert.Equal(("b", a.Settings.Port), (Assert.Single(saved.Peers).Name, saved.Port)); Assert.NotEqual(0, saved.Port);
     }
 
     [Fact]

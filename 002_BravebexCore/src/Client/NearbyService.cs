@@ -92,7 +92,7 @@ public sealed class NearbyService
     public async Task PairAsync(string code, CancellationToken ct)
     {
         var invitation = NearbyInvitation.Parse(code); var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-        using var client = new TcpClient(); await client.ConnectAsync(invitation.Host, invitation.Port, ct); var stream = client.GetStream();
+        using var client = await ConnectAsync(invitation.Host, invitation.Port, ct); var stream = client.GetStream();
         await WriteAsync(stream, new("pair", Settings.Id, key, name, invitation.Secret, Port: Port), ct);
         var answer = await ReplyAsync(stream, ct);
         Trust(new() { Id = answer.From, Name = answer.Name ?? "", Host = invitation.Host, Port = invitation.Port, Key = key });
@@ -106,7 +106,7 @@ public sealed class NearbyService
     public async Task SendClipboardAsync(Guid peer, string text, CancellationToken ct)
     {
         var target = Peer(peer);
-        using var client = new TcpClient(); await client.ConnectAsync(target.Host, target.Port, ct); var stream = client.GetStream();
+        using var client = await ConnectAsync(target.Host, target.Port, ct); var stream = client.GetStream();
         await WriteAsync(stream, new("clipboard", Settings.Id, target.Key, Text: text), ct);
         await ReplyAsync(stream, ct);
     }
@@ -116,7 +116,7 @@ public sealed class NearbyService
         var target = Peer(peer); var file = new FileInfo(path); var transfer = Track(target.Name, file.Name, file.Length);
         try
         {
-            using var client = new TcpClient(); await client.ConnectAsync(target.Host, target.Port, ct); var stream = client.GetStream();
+            using var client = await ConnectAsync(target.Host, target.Port, ct); var stream = client.GetStream();
             await WriteAsync(stream, new("file", Settings.Id, target.Key, file.Name, Size: file.Length), ct);
             await ReplyAsync(stream, ct);
             await using (var source = file.OpenRead()) await CopyAsync(source, stream, file.Length, transfer, ct);
@@ -189,6 +189,14 @@ public sealed class NearbyService
             if (read == 0) throw new EndOfStreamException();
             await to.WriteAsync(buffer.AsMemory(0, read), ct); transfer.Progress += read;
         }
+    }
+
+    // A peer that can't be reached is reported as such, not as a coordinator failure.
+    static async Task<TcpClient> ConnectAsync(string host, int port, CancellationToken ct)
+    {
+        var client = new TcpClient();
+        try { await client.ConnectAsync(host, port, ct); return client; }
+        catch (SocketException) { client.Dispose(); throw new ClientException("NearbyPeerUnavailable"); }
     }
 
     static async Task WriteAsync(Stream stream, NearbyMessage message, CancellationToken ct)
