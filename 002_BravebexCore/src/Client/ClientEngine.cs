@@ -232,6 +232,5 @@ public sealed partial class ClientEngine : IAsyncDisposable
         return (await response.Content.ReadFromJsonAsync<T>(JsonSerializerOptions.Web, ct))!;
     }
 
-    public async ValueTask DisposeAsync() { NetworkStatus = null; await DisconnectAsync(); OnDispose(); http.Dispose(); }
-    partial void OnDispose();
+    public async ValueTask DisposeAsync() { NetworkStatus = null; await DisconnectAsync(); await StopNearbyAsync(); http.Dispose(); }
 }

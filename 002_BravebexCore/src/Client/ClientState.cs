@@ -41,6 +41,6 @@ public sealed class StateStore(string directory, IStateProtector protector)
 /// <summary>A failure whose <see cref="Exception.Message"/> is a text key.</summary>
 public sealed class ClientException(string code, int status = 0) : Exception(code)
 {
-    public string Code => code;
+    public string Code => Message;
     public int Status => status;
 }
