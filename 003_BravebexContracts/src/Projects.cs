@@ -36,13 +36,21 @@ public record ProjectSettings(
     /// not equal. Deconstruct leaves it out.
     /// </summary>
     public ReplicaStamp Stamp { get; init; }
+    /// <summary>The project's browser download link, or null while it has none.</summary>
+    public Guid? BrowserLinkId { get; init; }
+    public List<GroupPermissionRequest> Groups { get; init; } = [];
 }
 
 /// <summary>
 /// A single user's permissions on a Project, with the email address the grant
 /// was made for.
 /// </summary>
-public record ProjectGrant(string UserId, string Email, SharePermission Permissions);
+public record ProjectGrant(string UserId, string Email, SharePermission Permissions)
+{
+    public string UserName { get; init; } = "";
+    /// <summary>Granted through one of the owner's access groups rather than directly.</summary>
+    public bool FromGroup { get; init; }
+}
 
 /// <summary>
 /// Everything which can need changing in a Project's settings at once. `Version`

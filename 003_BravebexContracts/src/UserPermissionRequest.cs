@@ -9,4 +9,8 @@ namespace Bravebex.Contracts;
 /// <param name="Permissions">The permissions granted to <paramref name="UserId"/> on the share.</param>
 public record UserPermissionRequest(
     string UserId,
-    SharePermission Permissions);
+    SharePermission Permissions)
+{
+    /// <summary>Echoes a group-derived grant; the coordinator keeps only direct ones.</summary>
+    public bool FromGroup { get; init; }
+}

@@ -83,6 +83,100 @@ public static class CoordinatorApp
         // == end issue 3
 
         // == issue 4: own projects, publishing, browser and access links, groups
+        api.MapPost("/projects/{id:guid}", (HttpContext c, Guid id, PublishShareRequest r) =>
+        {
+            var me = store.Me(c);
+            if (string.IsNullOrWhiteSpace(r.Name)) throw new ApiFailure("ProjectNameRequired");
+            var grants = store.Grants(r.UserPermissions);
+            lock (store.Gate)
+            {
+                if (!store.Projects.TryGetValue(id, out var p)) store.Projects[id] = p = new() { OwnerId = me.Id, Settings = new(id, r.DeviceId, "", default, default, false, false, 0, [], []) };
+                p = store.Owned(me, id, r.ExpectedVersion);
+                if (r.Password is { Length: > 0 } || !r.PreservePassword) store.SetPassword(p, r.Password);
+                var excluded = r.ExcludedPaths ?? [];
+                p.Entries = [.. (r.Entries ?? []).Where(e => !Store.Excluded(e.RelativePath, excluded))];
+                var s = store.Changed(p, s => s with { DeviceId = r.DeviceId, Name = r.Name.Trim(), Audience = r.Audience, PublicPermissions = r.PublicPermissions, IsEnabled = true, Grants = grants, ExcludedPaths = excluded });
+                return new PublishResult(id, Guid.NewGuid(), s.Version) { Stamp = s.Stamp };
+            }
+        });
+        api.MapPost("/projects/{id:guid}/unpublish", (HttpContext c, Guid id) => store.Changed(store.Owned(store.Me(c), id), s => s with { IsEnabled = false }));
+        api.MapDelete("/projects/{id:guid}", (HttpContext c, Guid id) =>
+        {
+            lock (store.Gate) store.Projects.Remove(store.Owned(store.Me(c), id).Id);
+            store.ProjectChanged(id);
+        });
+        api.MapPost("/projects/{id:guid}/entries", (HttpContext c, Guid id, AccessRequest r) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+            {
+                if (!store.Projects.TryGetValue(id, out var p) || !store.Visible(p, me)) throw new ApiFailure("ProjectNotFound", 404);
+                if (!store.PasswordOk(p, me, r.Password)) throw new ApiFailure(r.Password is { Length: > 0 } ? "WrongProjectPassword" : "ProjectPasswordRequired", 403);
+                return p.Entries;
+            }
+        });
+        api.MapGet("/projects/mine", (HttpContext c) => { var me = store.Me(c); lock (store.Gate) return store.Projects.Values.Where(p => p.OwnerId == me.Id).Select(store.View).ToList(); });
+        api.MapPost("/projects/{id:guid}/settings", (HttpContext c, Guid id, UpdateProjectSettings r) =>
+        {
+            var p = store.Owned(store.Me(c), id, r.Version);
+            if (string.IsNullOrWhiteSpace(r.Name)) throw new ApiFailure("ProjectNameRequired");
+            var grants = store.Grants(r.Grants);
+            if (r.PasswordAction == "set" && r.Password is not { Length: > 0 }) throw new ApiFailure("PasswordRequired");
+            if (r.PasswordAction is "set" or "clear") store.SetPassword(p, r.PasswordAction == "set" ? r.Password : null);
+            lock (store.Gate) p.Entries = [.. p.Entries.Where(e => !Store.Excluded(e.RelativePath, r.ExcludedPaths))];
+            return store.Changed(p, s => s with { Name = r.Name.Trim(), Audience = r.Audience, PublicPermissions = r.PublicPermissions, IsEnabled = r.IsEnabled, Grants = grants, ExcludedPaths = r.ExcludedPaths });
+        });
+        api.MapPost("/projects/{id:guid}/browser-link", (HttpContext c, Guid id, BrowserLinkRequest r) =>
+            store.Changed(store.Owned(store.Me(c), id, r.Version), s => s with { BrowserLinkId = r.Enabled ? s.BrowserLinkId ?? Guid.NewGuid() : null }));
+        api.MapPost("/projects/{id:guid}/groups", (HttpContext c, Guid id, ProjectGroupsRequest r) =>
+        {
+            var me = store.Me(c);
+            foreach (var g in r.Groups) store.OwnedGroup(me, g.GroupId);
+            return store.Changed(store.Owned(me, id, r.Version), s => s with { Groups = [.. r.Groups.Where(g => g.Permissions != SharePermission.None)] });
+        });
+        api.MapGet("/projects/{id:guid}/links", (HttpContext c, Guid id) => { var p = store.Owned(store.Me(c), id); lock (store.Gate) return p.Links.Select(Store.Live).ToList(); });
+        api.MapPost("/projects/{id:guid}/links", (HttpContext c, Guid id, AccessLinkRequest r) =>
+        {
+            var p = store.Owned(store.Me(c), id);
+            if (string.IsNullOrWhiteSpace(r.Name)) throw new ApiFailure("LinkNameRequired");
+            if (r.Permissions == SharePermission.None || (r.Permissions & ~(SharePermission.Download | SharePermission.Upload)) != 0) throw new ApiFailure("ChooseLinkPermission");
+            if (r.Days <= 0) throw new ApiFailure("InvalidLinkDays");
+            if (r.DownloadLimit <= 0) throw new ApiFailure("InvalidDownloadLimit");
+            var link = new AccessLinkInfo(Guid.NewGuid(), r.Name.Trim(), r.Permissions, true, r.Days is { } d ? DateTime.UtcNow.AddDays(d) : null, 0, r.DownloadLimit) { UploadFolder = r.UploadFolder };
+            lock (store.Gate) p.Links.Add(link);
+            return link;
+        });
+        api.MapDelete("/projects/{id:guid}/links/{link:guid}", (HttpContext c, Guid id, Guid link) =>
+        {
+            var p = store.Owned(store.Me(c), id);
+            lock (store.Gate) if (p.Links.RemoveAll(l => l.Id == link) == 0) throw new ApiFailure("LinkNotFound", 404);
+        });
+        api.MapGet("/groups", (HttpContext c) => { var me = store.Me(c); lock (store.Gate) return store.Groups.Values.Where(g => g.OwnerId == me.Id).OrderBy(g => g.Name).Select(store.Info).ToList(); });
+        api.MapPost("/groups", (HttpContext c, AccessGroupRequest r) =>
+        {
+            var me = store.Me(c);
+            if (string.IsNullOrWhiteSpace(r.Name)) throw new ApiFailure("GroupNameRequired");
+            var group = new AccessGroup { OwnerId = me.Id, Name = r.Name.Trim() };
+            lock (store.Gate)
+            {
+                if (store.Groups.Values.Any(g => g.OwnerId == me.Id && g.Name.Equals(group.Name, StringComparison.OrdinalIgnoreCase))) throw new ApiFailure("GroupNameTaken", 409);
+                store.Groups[group.Id] = group;
+            }
+            return store.Info(group);
+        });
+        api.MapPost("/groups/{id:guid}/members", (HttpContext c, Guid id, AccessGroupRequest r) =>
+        {
+            var group = store.OwnedGroup(store.Me(c), id);
+            var user = store.ByName(r.Name) ?? throw new ApiFailure("UserNotFound", 404);
+            lock (store.Gate) group.Members.Add(user.Id);
+            return store.Info(group);
+        });
+        api.MapDelete("/groups/{id:guid}/members/{name}", (HttpContext c, Guid id, string name) =>
+        {
+            var group = store.OwnedGroup(store.Me(c), id);
+            lock (store.Gate) group.Members.Remove(store.ByName(name)?.Id ?? "");
+        });
+        api.MapDelete("/groups/{id:guid}", (HttpContext c, Guid id) => { lock (store.Gate) store.Groups.Remove(store.OwnedGroup(store.Me(c), id).Id); });
         // == end issue 4
 
         // == issue 5: others' projects, transfers through the relay
