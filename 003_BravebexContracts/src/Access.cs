@@ -9,11 +9,8 @@ public record AccessLinkInfo(Guid Id, string Name, SharePermission Permissions, 
 {
     public string? UploadFolder { get; init; }
 }
-/// <summary>One of the owner's access groups with its members' user names.</summary>
-public record AccessGroupInfo(Guid Id, string Name)
-{
-    public List<string> Members { get; init; } = [];
-}
+/// <summary>One of the owner's access groups with its members.</summary>
+public record AccessGroupInfo(Guid Id, string Name, List<ResolvedUser> Members);
 /// <summary>A group's name when creating one, a user's name when adding or removing a member.</summary>
 public record AccessGroupRequest(string Name);
 public record GroupPermissionRequest(Guid GroupId, SharePermission Permissions);

@@ -171,11 +171,7 @@ public static class CoordinatorApp
             lock (store.Gate) group.Members.Add(user.Id);
             return store.Info(group);
         });
-        api.MapDelete("/groups/{id:guid}/members/{name}", (HttpContext c, Guid id, string name) =>
-        {
-            var group = store.OwnedGroup(store.Me(c), id);
-            lock (store.Gate) group.Members.Remove(store.ByName(name)?.Id ?? "");
-        });
+        api.MapDelete("/groups/{id:guid}/members/{user}", (HttpContext c, Guid id, string user) => { var group = store.OwnedGroup(store.Me(c), id); lock (store.Gate) group.Members.Remove(user); });
         api.MapDelete("/groups/{id:guid}", (HttpContext c, Guid id) => { lock (store.Gate) store.Groups.Remove(store.OwnedGroup(store.Me(c), id).Id); });
         // == end issue 4
 

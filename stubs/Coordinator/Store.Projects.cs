@@ -92,5 +92,5 @@ public sealed partial class Store
     public static AccessLinkInfo Live(AccessLinkInfo l) => l with { IsEnabled = (l.ExpiresAtUtc is null || l.ExpiresAtUtc > DateTime.UtcNow) && (l.DownloadLimit is null || l.DownloadsStarted < l.DownloadLimit) };
 
     public AccessGroup OwnedGroup(User me, Guid id) { lock (Gate) return Groups.TryGetValue(id, out var g) && g.OwnerId == me.Id ? g : throw new ApiFailure("GroupNotFound", 404); }
-    public AccessGroupInfo Info(AccessGroup g) { lock (Gate) return new(g.Id, g.Name) { Members = [.. g.Members.Select(m => ById(m)?.Name ?? "").Order()] }; }
+    public AccessGroupInfo Info(AccessGroup g) { lock (Gate) return new(g.Id, g.Name, [.. g.Members.Select(m => new ResolvedUser(m, ById(m)?.Name)).OrderBy(u => u.UserName)]); }
 }

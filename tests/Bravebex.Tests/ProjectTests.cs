@@ -16,7 +16,7 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         File.WriteAllText(Path.Combine(folder, "docs", "secret", "s.txt"), "hidden");
         File.WriteAllText(Path.Combine(folder, "note.txt"), "note");
         var roots = new List<LocalRoot>(); roots.Add(LocalFiles.Root(Path.Combine(folder, "docs"), roots)); roots.Add(LocalFiles.Root(Path.Combine(folder, "note.txt"), roots));
-        var project = await owner.SaveProjectAsync(new LocalProject { Name = "Work", Roots = roots, Audience = audience, ExcludedPaths = ["docs/secret"] });
+        var project = await owner.SaveProjectAsync(new(Guid.NewGuid(), " Work ", roots, audience, SharePermission.Download, "keep", null, [], ["docs/secret"]));
         var stages = new List<string>();
         await owner.PublishAsync(project, new Progress(p => stages.Add(p.StageKey)), default);
         Assert.Equal(["ProjectPreparing", "ProjectPublishing"], stages.Distinct());
@@ -59,7 +59,7 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         await using var owner = await coordinator.UserAsync();
         await using var other = await coordinator.UserAsync();
         var (project, _) = await PublishedAsync(owner);
-        await owner.SaveProjectAsync(project, "set", "pass-word");
+        await owner.SaveProjectAsync(new(project.Id, project.Name, project.Roots, project.Audience, project.PublicPermissions, "set", "pass-word", project.Grants, project.ExcludedPaths));
         Assert.Equal("ProjectPasswordRequired", await Code(() => other.EntriesAsync(project.Id)));
         Assert.Equal("WrongProjectPassword", await Code(() => other.EntriesAsync(project.Id, "nope")));
         Assert.NotEmpty(await other.EntriesAsync(project.Id, "pass-word"));
@@ -99,12 +99,12 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         var group = await owner.CreateAccessGroupAsync("Friends");
         Assert.Equal("GroupNameTaken", await Code(() => owner.CreateAccessGroupAsync("friends")));
         Assert.Equal("UserNotFound", await Code(() => owner.AddAccessGroupMemberAsync(group.Id, "nobody0000")));
-        Assert.Equal([other.State.UserName], (await owner.AddAccessGroupMemberAsync(group.Id, other.State.UserName)).Members);
+        Assert.Equal([new(other.State.Token!.UserId, other.State.UserName)], (await owner.AddAccessGroupMemberAsync(group.Id, other.State.UserName)).Members);
         var settings = await owner.SetProjectGroupsAsync(project.Id, new(project.Version, [new(group.Id, SharePermission.Download)]));
         Assert.Equal(SharePermission.Download, Assert.Single(settings.Groups).Permissions);
         Assert.True(Assert.Single(settings.Grants).FromGroup);
         Assert.NotEmpty(await other.EntriesAsync(project.Id));
-        await owner.RemoveAccessGroupMemberAsync(group.Id, other.State.UserName);
+        await owner.RemoveAccessGroupMemberAsync(group.Id, other.State.Token!.UserId);
         Assert.Equal("ProjectNotFound", await Code(() => other.EntriesAsync(project.Id)));
         await owner.DeleteAccessGroupAsync(group.Id);
         Assert.Empty(await owner.GetAccessGroupsAsync());

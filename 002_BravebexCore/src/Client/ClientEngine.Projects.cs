@@ -26,21 +26,25 @@ public sealed partial class ClientEngine
     partial void SnapshotSubscriptions(ClientSnapshot snapshot);
 
     /// <summary>
-    /// Creates or saves a local project with the password action of <see cref="ProjectPasswordOption"/>;
+    /// Creates a local project, or saves one with the password action of <see cref="ProjectPasswordOption"/>;
     /// a published project is published again.
     /// </summary>
-    public async Task<LocalProject> SaveProjectAsync(LocalProject project, string passwordAction = "keep", string? password = null, IProgress<ProjectPublicationProgress>? progress = null, CancellationToken ct = default)
+    public async Task<LocalProject> SaveProjectAsync(LocalProjectSettings settings, IProgress<ProjectPublicationProgress>? progress = null, CancellationToken ct = default)
     {
-        var next = project with { Name = project.Name.Trim() };
+        var next = (LocalCopies().FirstOrDefault(p => p.Id == settings.Id) ?? new() { Id = settings.Id }) with
+        {
+            Name = settings.Name.Trim(), Roots = settings.Roots, Audience = settings.Audience, PublicPermissions = settings.PublicPermissions,
+            Grants = [.. settings.Grants.Where(g => !g.FromGroup)], ExcludedPaths = settings.ExcludedPaths,
+        };
         if (next.Name.Length == 0) throw new ClientException("ProjectNameRequired");
         if (next.Roots.Count == 0) throw new ClientException("ChooseFiles");
         foreach (var root in next.Roots) { LocalFiles.RejectLinks(root.Path); if (!LocalFiles.SafeWirePath(root.Alias) || root.Alias.Contains('/')) throw new ClientException("InvalidPath"); }
         if (next.Roots.DistinctBy(r => r.Alias, PathCase).Count() < next.Roots.Count) throw new ClientException("DuplicateRootName");
         if (!next.ExcludedPaths.All(LocalFiles.SafeWirePath)) throw new ClientException("InvalidPath");
-        switch (passwordAction)
+        switch (settings.PasswordAction)
         {
-            case "set" when string.IsNullOrEmpty(password): throw new ClientException("PasswordRequired");
-            case "set": next.RequiresPassword = true; next.Password = password; break;
+            case "set" when string.IsNullOrEmpty(settings.Password): throw new ClientException("PasswordRequired");
+            case "set": next.RequiresPassword = true; next.Password = settings.Password; break;
             case "clear": next.RequiresPassword = false; next.Password = null; break;
         }
         lock (projectGate) State.Projects = State.Projects.Any(p => p.Id == next.Id) ? [.. State.Projects.Select(p => p.Id == next.Id ? next : p)] : [.. State.Projects, next];
@@ -139,7 +143,7 @@ public sealed partial class ClientEngine
             {
                 p.Name = s.Name; p.Audience = s.Audience; p.PublicPermissions = s.PublicPermissions; p.RequiresPassword = s.RequiresPassword; p.Published = s.IsEnabled;
                 p.Version = s.Version; p.BrowserLinkId = s.BrowserLinkId; p.ExcludedPaths = s.ExcludedPaths;
-                p.Grants = [.. s.Grants.Where(g => !g.FromGroup).Select(g => new LocalGrant { UserId = g.UserId, UserName = g.UserName, Download = g.Permissions.HasFlag(SharePermission.Download), Upload = g.Permissions.HasFlag(SharePermission.Upload), Delete = g.Permissions.HasFlag(SharePermission.Delete) })];
+                p.Grants = [.. s.Grants.Where(g => !g.FromGroup)];
             }
         ProjectsSaved();
         return s;

@@ -18,6 +18,6 @@ public sealed partial class ClientEngine
     public Task<List<AccessGroupInfo>> GetAccessGroupsAsync() => GetAsync<List<AccessGroupInfo>>("/api/groups");
     public Task<AccessGroupInfo> CreateAccessGroupAsync(string name) => PostAsync<AccessGroupInfo>("/api/groups", new AccessGroupRequest(name.Trim()));
     public Task<AccessGroupInfo> AddAccessGroupMemberAsync(Guid groupId, string userName) => PostAsync<AccessGroupInfo>($"/api/groups/{groupId}/members", new AccessGroupRequest(userName.Trim()));
-    public Task RemoveAccessGroupMemberAsync(Guid groupId, string userName) => DeleteAsync($"/api/groups/{groupId}/members/{Uri.EscapeDataString(userName)}");
+    public Task RemoveAccessGroupMemberAsync(Guid groupId, string userId) => DeleteAsync($"/api/groups/{groupId}/members/{Uri.EscapeDataString(userId)}");
     public Task DeleteAccessGroupAsync(Guid groupId) => DeleteAsync($"/api/groups/{groupId}");
 }

@@ -18,7 +18,8 @@ public sealed record LocalProject
     public bool RequiresPassword { get; set; }
     /// <summary>A new password not yet sent to the coordinator; the next publish sends and forgets it.</summary>
     public string? Password { get; set; }
-    public List<LocalGrant> Grants { get; set; } = [];
+    /// <summary>Direct grants with the user's name (never <see cref="ProjectGrant.FromGroup"/>).</summary>
+    public List<ProjectGrant> Grants { get; set; } = [];
     /// <summary>Wire paths (alias/relative, '/'-separated) that are never published nor served.</summary>
     public List<string> ExcludedPaths { get; set; } = [];
     public bool Published { get; set; }
@@ -32,7 +33,11 @@ public sealed record LocalProject
 /// <summary>A file or folder of a project; <see cref="Alias"/> is its single-segment name on the wire.</summary>
 public sealed record LocalRoot(string Path, string Alias, bool IsDirectory);
 
-/// <summary>A user's permissions on a local project.</summary>
+/// <summary>What a project's editor saves; a new <see cref="Id"/> creates the project.</summary>
+public sealed record LocalProjectSettings(Guid Id, string Name, List<LocalRoot> Roots, ShareAudience Audience, SharePermission PublicPermissions,
+    string PasswordAction, string? Password, List<ProjectGrant> Grants, List<string> ExcludedPaths);
+
+/// <summary>A user's permissions as a grants grid edits them.</summary>
 public sealed class LocalGrant
 {
     public string UserId { get; set; } = "";
