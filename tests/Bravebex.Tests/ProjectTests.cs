@@ -17,6 +17,10 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         File.WriteAllText(Path.Combine(folder, "note.txt"), "note");
         var roots = new List<LocalRoot>(); roots.Add(LocalFiles.Root(Path.Combine(folder, "docs"), roots)); roots.Add(LocalFiles.Root(Path.Combine(folder, "note.txt"), roots));
         var project = await owner.SaveProjectAsync(new(Guid.NewGuid(), " Work ", roots, audience, SharePermission.Download, "keep", null, [], ["docs/secret"]));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => owner.PublishAsync(project, null, new CancellationToken(true)));
+        Assert.False(owner.Snapshot().Projects.Single().Published);
+        await owner.AddProjectPathsAsync(project.Id, [Path.Combine(folder, "docs", "a.txt"), Path.Combine(folder, "note.txt")]);
+        Assert.Equal(2, owner.Snapshot().Projects.Single().Roots.Count);
         var stages = new List<string>();
         await owner.PublishAsync(project, new Progress(p => stages.Add(p.StageKey)), default);
         Assert.Equal(["ProjectPreparing", "ProjectPublishing"], stages.Distinct());

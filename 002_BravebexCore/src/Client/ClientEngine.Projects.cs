@@ -54,13 +54,13 @@ public sealed partial class ClientEngine
         return next with { };
     }
 
-    /// <summary>Adds files or folders as roots of a project; a published project is published again.</summary>
+    /// <summary>Adds files or folders (not already in it) as roots of a project; a published project is published again.</summary>
     public async Task AddProjectPathsAsync(Guid id, IEnumerable<string> paths, IProgress<ProjectPublicationProgress>? progress = null, CancellationToken ct = default)
     {
         var project = Local(id);
         var roots = project.Roots;
         foreach (var path in paths)
-            if (!roots.Any(r => PathCase.Equals(r.Path, Path.TrimEndingDirectorySeparator(Path.GetFullPath(path))))) roots = [.. roots, LocalFiles.Root(path, roots)];
+            if (!roots.Any(r => PathCase.Equals(r.Path, Path.TrimEndingDirectorySeparator(Path.GetFullPath(path))) || r.IsDirectory && LocalFiles.Within(path, r.Path))) roots = [.. roots, LocalFiles.Root(path, roots)];
         project.Roots = roots; ProjectsSaved();
         if (project.Published) await PublishAsync(project, null, progress, ct);
     }
@@ -68,7 +68,7 @@ public sealed partial class ClientEngine
     /// <summary>Catalogues the project's roots (cancellable until the publishing stage) and publishes it.</summary>
     public Task PublishAsync(LocalProject project, IProgress<ProjectPublicationProgress>? progress = null, CancellationToken ct = default) => PublishAsync(Local(project.Id), null, progress, ct);
 
-    public async Task PublishAllAsync() { foreach (var project in LocalCopies()) await PublishAsync(project); }
+    public Task PublishAllAsync() => Task.Run(async () => { foreach (var project in LocalCopies()) await PublishAsync(project); });
 
     async Task PublishAsync(LocalProject project, Func<string, bool>? keep, IProgress<ProjectPublicationProgress>? progress, CancellationToken ct)
     {
