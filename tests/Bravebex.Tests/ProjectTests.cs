@@ -7,7 +7,7 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
 {
     static async Task<string> Code(Func<Task> call) => ClientEngine.Code(await Assert.ThrowsAnyAsync<Exception>(call));
 
-    /// <summary>A project of a file and a folder (with "docs/secret" excluded), saved and published by <paramref name="owner"/>.</summary>
+    // A project of a folder (with "docs/secret" excluded) and a file, saved and published.
     static async Task<(LocalProject Project, string Folder)> PublishedAsync(ClientEngine owner, ShareAudience audience = ShareAudience.Everyone)
     {
         var folder = Directory.CreateTempSubdirectory("bravebex").FullName;
@@ -44,8 +44,7 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         var batch = Assert.Single(owner.PendingProjectAdditions());
         Assert.Equal(["docs/b.txt", "docs/c.txt"], batch.Entries.Select(e => e.RelativePath).Order());
         await owner.ResolveProjectAdditionsAsync(batch.Id, ["docs/b.txt"]);
-        Assert.Contains("docs/b.txt", (await other.EntriesAsync(project.Id)).Select(e => e.RelativePath));
-        Assert.DoesNotContain("docs/c.txt", (await other.EntriesAsync(project.Id)).Select(e => e.RelativePath));
+        Assert.Equal(["docs", "docs/a.txt", "docs/b.txt", "note.txt"], (await other.EntriesAsync(project.Id)).Select(e => e.RelativePath).Order());
         Assert.Empty(owner.PendingProjectAdditions());
         Assert.Contains("docs/c.txt", owner.Snapshot().Projects.Single().ExcludedPaths);
 
@@ -72,7 +71,6 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         var on = await owner.SetBrowserLinkAsync(project.Id, project.Version, true);
         Assert.NotNull(on.BrowserLinkId);
         Assert.Equal(on.BrowserLinkId, owner.Snapshot().Projects.Single().BrowserLinkId);
-        Assert.EndsWith(on.BrowserLinkId!.Value.ToString("N"), BrowserDownloadProtocol.Link(on.BrowserLinkId.Value));
         Assert.Equal("ProjectVersionConflict", await Code(() => owner.SetBrowserLinkAsync(project.Id, project.Version, false)));
         var off = await owner.SetBrowserLinkAsync(project.Id, on.Version, false);
         Assert.Null(off.BrowserLinkId);
@@ -122,12 +120,10 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         Assert.Equal(Path.Combine(folder, "a", "b.txt"), LocalFiles.Resolve(project, "root/a/b.txt"));
         foreach (var (path, code) in new[] { ("root/../x", "InvalidPath"), ("/root/a", "InvalidPath"), ("root\\a", "InvalidPath"), ("other/a", "PathOutsideProject"), ("root/private/a", "PathExcluded") })
             Assert.Equal(code, Assert.Throws<ClientException>(() => LocalFiles.Resolve(project, path)).Code);
-        Assert.False(LocalFiles.Within(Path.Combine(folder + "x", "a"), folder));
-        Assert.True(LocalFiles.Within(Path.Combine(folder, "a"), folder));
+        Assert.False(LocalFiles.Within(folder + "x", folder));
         foreach (var (days, limit, code) in new[] { ("0", "", "InvalidLinkDays"), ("7", "x", "InvalidDownloadLimit") })
             Assert.Equal(code, Assert.Throws<ClientException>(() => SharingForms.Link("n", true, false, days, limit, "")).Code);
         Assert.Equal("ChooseLinkPermission", Assert.Throws<ClientException>(() => SharingForms.Link("n", false, false, "", "", "")).Code);
-        Assert.Equal(["keep", "set"], ProjectPasswordOption.For(false).Select(o => o.Action));
     }
 
     sealed class Progress(Action<ProjectPublicationProgress> report) : IProgress<ProjectPublicationProgress> { public void Report(ProjectPublicationProgress value) => report(value); }

@@ -48,9 +48,8 @@ public sealed partial class ClientEngine
             case "clear": next.RequiresPassword = false; next.Password = null; break;
         }
         lock (projectGate) State.Projects = State.Projects.Any(p => p.Id == next.Id) ? [.. State.Projects.Select(p => p.Id == next.Id ? next : p)] : [.. State.Projects, next];
-        progress?.Report(new("ProjectSaving"));
         ProjectsSaved();
-        if (next.Published) await PublishAsync(next, null, progress, ct);
+        if (next.Published) await PublishAsync(next, null, progress, ct); else progress?.Report(new("ProjectSaving"));
         return next with { };
     }
 
