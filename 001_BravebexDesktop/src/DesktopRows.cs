@@ -31,18 +31,6 @@ internal sealed record ActivityRow(TransferActivity Value)
     public string TransferRoute => T(Value.Transport.ToString());
 }
 
-/// <summary>A grant row of a project editor; the check boxes bind to Download, Upload and Delete.</summary>
-internal sealed class LocalGrant
-{
-    public string UserId { get; set; } = "";
-    public string UserName { get; set; } = "";
-    public bool Download { get; set; }
-    public bool Upload { get; set; }
-    public bool Delete { get; set; }
-    /// <summary>Delete implies Download, as in every other permission choice.</summary>
-    public SharePermission Permissions => (Download ? SharePermission.Download : 0) | (Upload ? SharePermission.Upload : 0) | (Delete ? SharePermission.Download | SharePermission.Delete : 0);
-}
-
 /// <summary>A column whose cells are built for their row by the given function.</summary>
 internal sealed class UserActionColumn(Func<object, FrameworkElement> build) : DataGridColumn
 {

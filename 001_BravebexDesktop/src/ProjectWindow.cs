@@ -26,20 +26,12 @@ internal sealed class ProjectWindow : Window
         body.Children.Add(ui.Field("ProjectName", name));
         var roots = new ObservableCollection<LocalRoot>(project.Roots);
         var rootList = new ListBox { ItemsSource = roots, DisplayMemberPath = nameof(LocalRoot.Path), Height = 120 };
-        void AddRoots(IEnumerable<string> paths, bool folder)
-        {
-            foreach (var path in paths.Select(Path.TrimEndingDirectorySeparator).Where(p => roots.All(r => !r.Path.Equals(p, StringComparison.OrdinalIgnoreCase))))
-            {
-                // Each root is named by its file or folder name; a name already taken gets " (2)", " (3)", ...
-                var alias = Path.GetFileName(path);
-                for (var n = 2; roots.Any(r => r.Alias.Equals(alias, StringComparison.OrdinalIgnoreCase)); n++) alias = $"{Path.GetFileName(path)} ({n})";
-                roots.Add(new LocalRoot(path, alias, folder));
-            }
-        }
+        // Each new root is named by its file or folder name, unique among the roots.
+        void AddRoots(IEnumerable<string> paths) { foreach (var path in paths.Where(p => roots.All(r => !r.Path.Equals(Path.TrimEndingDirectorySeparator(p), StringComparison.OrdinalIgnoreCase)))) roots.Add(LocalFiles.Root(path, roots)); }
         body.Children.Add(ui.Label("ProjectRoots")); body.Children.Add(rootList);
         body.Children.Add(Ui.Flow(
-            ui.Button("AddFiles", () => { var dialog = new OpenFileDialog { Multiselect = true }; if (dialog.ShowDialog(this) == true) AddRoots(dialog.FileNames, false); return Task.CompletedTask; }),
-            ui.Button("AddFolder", () => { var dialog = new OpenFolderDialog { Multiselect = true }; if (dialog.ShowDialog(this) == true) AddRoots(dialog.FolderNames, true); return Task.CompletedTask; }),
+            ui.Button("AddFiles", () => { var dialog = new OpenFileDialog { Multiselect = true }; if (dialog.ShowDialog(this) == true) AddRoots(dialog.FileNames); return Task.CompletedTask; }),
+            ui.Button("AddFolder", () => { var dialog = new OpenFolderDialog { Multiselect = true }; if (dialog.ShowDialog(this) == true) AddRoots(dialog.FolderNames); return Task.CompletedTask; }),
             ui.Button("Remove", () => { if (rootList.SelectedItem is LocalRoot root) roots.Remove(root); return Task.CompletedTask; })));
         var audience = new ComboBox { ItemsSource = new[] { ui.T("Everyone"), ui.T("SelectedUsers") }, SelectedIndex = (int)project.Audience };
         body.Children.Add(ui.Field("Audience", audience));
@@ -57,7 +49,7 @@ internal sealed class ProjectWindow : Window
         var password = new PasswordBox { MaxLength = 256, IsEnabled = false };
         passwordAction.SelectionChanged += (_, _) => { password.Clear(); password.IsEnabled = passwordOptions[passwordAction.SelectedIndex].Action == "set"; };
         body.Children.Add(ui.Field("Password", passwordAction)); body.Children.Add(password); body.Children.Add(ui.Label("ProjectPasswordHint"));
-        var grants = new ObservableCollection<LocalGrant>(project.Grants.Where(g => !g.FromGroup).Select(g => new LocalGrant { UserId = g.UserId, UserName = g.UserName, Download = g.Permissions.HasFlag(SharePermission.Download), Upload = g.Permissions.HasFlag(SharePermission.Upload), Delete = g.Permissions.HasFlag(SharePermission.Delete) }));
+        var grants = new ObservableCollection<LocalGrant>(project.Grants.Select(g => new LocalGrant { UserId = g.UserId, UserName = g.UserName, Download = g.Permissions.HasFlag(SharePermission.Download), Upload = g.Permissions.HasFlag(SharePermission.Upload), Delete = g.Permissions.HasFlag(SharePermission.Delete) }));
         var grid = new DataGrid { ItemsSource = grants, Height = 175, SelectionMode = DataGridSelectionMode.Single };
         ui.Column(grid, "UserName", "UserName", 3); grid.Columns[0].IsReadOnly = true;
         foreach (var permission in new[] { "Download", "Upload", "Delete" }) grid.Columns.Add(new DataGridCheckBoxColumn { Header = ui.T(permission), Binding = new System.Windows.Data.Binding(permission) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = new DataGridLength(1, DataGridLengthUnitType.Star), MinWidth = 100 });
@@ -80,8 +72,9 @@ internal sealed class ProjectWindow : Window
         body.Children.Add(Ui.Flow(
             ui.Button("ChooseFiles", async () =>
             {
-                var list = roots.ToList(); var entries = await Task.Run(() => Entries(list)); var excluded = Lines(exclusions.Text);
-                var selection = new ProjectSelectionWindow(entries, entries.Select(e => e.RelativePath).Where(p => !excluded.Any(x => p.Equals(x, StringComparison.OrdinalIgnoreCase) || p.StartsWith(x + "/", StringComparison.OrdinalIgnoreCase))).ToList()) { Owner = this };
+                // Everything under the roots is offered, with what is not excluded now checked.
+                var list = new LocalProject { Roots = roots.ToList() }; var entries = await Task.Run(() => LocalFiles.List(list)); var excluded = Lines(exclusions.Text);
+                var selection = new ProjectSelectionWindow(entries, entries.Select(e => e.RelativePath).Where(p => !LocalFiles.Excluded(p, excluded)).ToList()) { Owner = this };
                 if (selection.ShowDialog() != true) return;
                 // A path is kept when it or anything under it was chosen; of the rest only the outermost are written.
                 var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -102,14 +95,4 @@ internal sealed class ProjectWindow : Window
         }), ui.Button("Cancel", () => { Close(); return Task.CompletedTask; })));
         Closed += (_, _) => password.Clear();
     }
-
-    /// <summary>
-    /// Every file and folder under the roots as project paths: a root is its alias and what lies
-    /// inside a folder root is the alias plus the '/'-separated relative path. Links are not followed.
-    /// </summary>
-    static List<ShareEntryRequest> Entries(List<LocalRoot> roots) => roots.SelectMany(root => root.IsDirectory
-        ? new DirectoryInfo(root.Path).EnumerateFileSystemInfos("*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint })
-            .Select(f => new ShareEntryRequest(root.Alias + "/" + Path.GetRelativePath(root.Path, f.FullName).Replace(Path.DirectorySeparatorChar, '/').Normalize(System.Text.NormalizationForm.FormC), f is DirectoryInfo, f is FileInfo file ? file.Length : 0))
-            .Prepend(new ShareEntryRequest(root.Alias, true, 0))
-        : [new ShareEntryRequest(root.Alias, false, new FileInfo(root.Path).Length)]).ToList();
 }
