@@ -89,6 +89,56 @@ public static class CoordinatorApp
         // == end issue 5
 
         // == issue 6: search, subscriptions, chat, account workspace
+        api.MapGet("/users/by-name", (HttpContext c, string? name) => { store.Me(c); return store.ByName(name) is { } u ? new ResolvedUser(u.Id, u.Name) : throw new ApiFailure("UserNotFound", 404); });
+        api.MapGet("/blacklist", (HttpContext c) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate) return store.Blocks.Where(b => b.Key.Blocker == me.Id && store.ById(b.Key.Blocked) is not null).Select(b => new BlockedUser(b.Key.Blocked, store.ById(b.Key.Blocked)!.Name, b.Value)).ToList();
+        });
+        api.MapPost("/blacklist/{id}", (HttpContext c, string id) => { var me = store.Me(c); if (store.ById(id) is null) throw new ApiFailure("UserNotFound", 404); lock (store.Gate) store.Blocks.TryAdd((me.Id, id), DateTime.UtcNow); });
+        api.MapDelete("/blacklist/{id}", (HttpContext c, string id) => { var me = store.Me(c); lock (store.Gate) store.Blocks.Remove((me.Id, id)); });
+        api.MapGet("/chat", (HttpContext c) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+                return store.Messages.Where(m => m.SenderId == me.Id || m.RecipientId == me.Id).GroupBy(m => m.SenderId == me.Id ? m.RecipientId : m.SenderId)
+                    .Where(g => store.ById(g.Key) is not null).Select(g => new ChatConversation(store.ChatUser(store.ById(g.Key)!), g.Last())).OrderByDescending(v => v.LastMessage.SentAtUtc).ToList();
+        });
+        api.MapGet("/chat/users", (HttpContext c, string? name, int page) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+            {
+                var found = store.Users.Values.Where(u => u != me && u.Name.Contains(name ?? "", StringComparison.OrdinalIgnoreCase)).OrderBy(u => u.Name).ToList();
+                return new ChatUserPage(found.Skip((page - 1) * ChatProtocol.PageSize).Take(ChatProtocol.PageSize).Select(store.ChatUser).ToList(), found.Count, page);
+            }
+        });
+        api.MapGet("/chat/{id}", (HttpContext c, string id, Guid? before) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+            {
+                for (var i = 0; i < store.Messages.Count; i++)
+                    if (store.Messages[i] is { Delivery: ChatDeliveryState.Pending } m && m.SenderId == id && m.RecipientId == me.Id) store.Messages[i] = m with { Delivery = ChatDeliveryState.Delivered };
+                var all = store.Messages.Where(m => m.SenderId == me.Id && m.RecipientId == id || m.SenderId == id && m.RecipientId == me.Id).ToList();
+                var end = before is { } b && all.FindIndex(m => m.Id == b) is >= 0 and var at ? at : all.Count;
+                var start = Math.Max(0, end - ChatProtocol.PageSize);
+                return new ChatHistory(all.GetRange(start, end - start), start > 0);
+            }
+        });
+        api.MapPost("/chat", async (HttpContext c, SendChatMessage r) =>
+        {
+            var me = store.Me(c);
+            if (store.ById(r.RecipientId) is not { } to) throw new ApiFailure("UserNotFound", 404);
+            ChatMessageInfo message;
+            lock (store.Gate)
+            {
+                if (store.Blocks.ContainsKey((to.Id, me.Id))) throw new ApiFailure("ChatBlocked", 403);
+                store.Messages.Add(message = new(r.Id, me.Id, to.Id, r.Text, DateTime.UtcNow) { Delivery = store.IsOnline(to.Id) ? ChatDeliveryState.Delivered : ChatDeliveryState.Pending });
+            }
+            await store.ToUser(to.Id).SendCoreAsync(ChatProtocol.Receive, [message]);
+            return message;
+        });
         // == end issue 6
 
         // == issue 8: release feed
