@@ -113,18 +113,18 @@ public static class CoordinatorApp
                 return new ChatUserPage(found.Skip((page - 1) * ChatProtocol.PageSize).Take(ChatProtocol.PageSize).Select(store.ChatUser).ToList(), found.Count, page);
             }
         });
-        api.MapGet("/chat/{id}", (HttpContext c, string id, Guid? before) =>
+        api.MapGet("/chat/{id}", async (HttpContext c, string id, DateTimeOffset? before) =>
         {
             var me = store.Me(c);
+            List<ChatMessageInfo> all, delivered = [];
             lock (store.Gate)
             {
                 for (var i = 0; i < store.Messages.Count; i++)
-                    if (store.Messages[i] is { Delivery: ChatDeliveryState.Pending } m && m.SenderId == id && m.RecipientId == me.Id) store.Messages[i] = m with { Delivery = ChatDeliveryState.Delivered };
-                var all = store.Messages.Where(m => m.SenderId == me.Id && m.RecipientId == id || m.SenderId == id && m.RecipientId == me.Id).ToList();
-                var end = before is { } b && all.FindIndex(m => m.Id == b) is >= 0 and var at ? at : all.Count;
-                var start = Math.Max(0, end - ChatProtocol.PageSize);
-                return new ChatHistory(all.GetRange(start, end - start), start > 0);
+                    if (store.Messages[i] is { Delivery: ChatDeliveryState.Pending } m && m.SenderId == id && m.RecipientId == me.Id) delivered.Add(store.Messages[i] = m with { Delivery = ChatDeliveryState.Delivered });
+                all = store.Messages.Where(m => (m.SenderId == me.Id && m.RecipientId == id || m.SenderId == id && m.RecipientId == me.Id) && m.SentAtUtc < (before?.UtcDateTime ?? DateTime.MaxValue)).ToList();
             }
+            foreach (var m in delivered) await store.ToUser(id).SendCoreAsync(ChatProtocol.Receive, [m]);
+            return new ChatHistory(all.TakeLast(ChatProtocol.PageSize).ToList(), all.Count > ChatProtocol.PageSize);
         });
         api.MapPost("/chat", async (HttpContext c, SendChatMessage r) =>
         {
