@@ -14,6 +14,8 @@ public enum SharePermission
     Download = 1,
     Upload = 2,
     Delete = 4,
+    /// <summary>May see the project's files; given with Download or Delete.</summary>
+    List = 8,
 }
 
 public enum ShareAudience

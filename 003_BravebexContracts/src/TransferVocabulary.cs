@@ -5,6 +5,8 @@ public enum TransferOperation
     Download,
     Upload,
     Delete,
+    /// <summary>Named by the activity summary, which leaves it out of the counts; the relay sends no such transfer.</summary>
+    Header,
 }
 
 public enum TransferState
@@ -16,6 +18,8 @@ public enum TransferState
     Succeeded,
     Failed,
     Paused,
+    /// <summary>Bytes are moving; Started waits for the owner's device.</summary>
+    Running,
 }
 
 public enum TransferTransport

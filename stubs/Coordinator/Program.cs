@@ -86,6 +86,72 @@ public static class CoordinatorApp
         // == end issue 4
 
         // == issue 5: others' projects, transfers through the relay
+        api.MapPost("/transfers", (HttpContext c, TransferRequest r) =>
+        {
+            var me = store.Me(c);
+            var need = r.Operation switch { TransferOperation.Download => SharePermission.Download, TransferOperation.Upload => SharePermission.Upload, TransferOperation.Delete => SharePermission.Delete, _ => throw new ApiFailure("InvalidOperation") };
+            var share = store.Access(me, r.ShareId, r.Password, need);
+            var t = new Transfer { ShareId = r.ShareId, OwnerId = share.OwnerId, DeviceId = share.DeviceId, RequesterId = me.Id, Operation = r.Operation, RelativePath = r.RelativePath, Size = r.Size ?? 0, Sha256 = r.Operation == TransferOperation.Upload ? r.Sha256 : null };
+            lock (store.Gate) store.Transfers[t.Id] = t;
+            store.Deliver(t);
+            return t.Response();
+        });
+        api.MapGet("/transfers/{id:guid}", (HttpContext c, Guid id) => { var t = store.Transfer(store.Me(c), id); lock (store.Gate) return t.Response(); });
+        api.MapPost("/transfers/{id:guid}/resume", (HttpContext c, Guid id, ResumeRequest r) =>
+        {
+            var me = store.Me(c); var t = store.Transfer(me, id);
+            lock (store.Gate)
+            {
+                if (t.RequesterId != me.Id || t.State == TransferState.Succeeded) throw new ApiFailure("TransferFinished", 409);
+                // A download starts a new attempt at the requester's offset; an upload keeps the bytes already here.
+                if (t.Operation == TransferOperation.Download) { t.Data.SetLength(0); t.Offset = Math.Clamp(r.Offset ?? 0, 0, t.Size); t.AttemptId = Guid.NewGuid(); t.AttemptNumber++; t.Delivered = false; }
+                t.State = TransferState.Started; t.ErrorCode = null;
+            }
+            store.Deliver(t);
+            lock (store.Gate) return t.Response();
+        });
+        api.MapPost("/transfers/{id:guid}/pause", (HttpContext c, Guid id) => { var t = store.Transfer(store.Me(c), id); lock (store.Gate) if (!t.Finished) t.State = TransferState.Paused; });
+        api.MapDelete("/transfers/{id:guid}", (HttpContext c, Guid id) =>
+        {
+            var t = store.Transfer(store.Me(c), id);
+            lock (store.Gate) { if (t.Finished) return; t.State = TransferState.Failed; t.ErrorCode = "Cancelled"; }
+            store.Notify(t);
+        });
+        // The sender's bytes: the owner's for a download, the requester's for an upload, each for the current attempt.
+        api.MapPost("/transfers/{id:guid}/content", (HttpContext c, Guid id, Guid attempt, [FromBody] byte[] data) =>
+        {
+            var me = store.Me(c); var t = store.Transfer(me, id);
+            lock (store.Gate)
+            {
+                if (me.Id != (t.Operation == TransferOperation.Download ? t.OwnerId : t.RequesterId) || attempt != t.AttemptId) throw new ApiFailure("TransferAttemptEnded", 409);
+                if (t.State is not (TransferState.Started or TransferState.Running)) throw new ApiFailure(t.State == TransferState.Paused ? "TransferPaused" : "TransferEnded", 409);
+                if (t.Operation == TransferOperation.Upload && t.Data.Length + data.Length > t.Size) throw new ApiFailure("FileSizeMismatch");
+                t.Data.Write(data); t.State = TransferState.Running;
+            }
+            store.Deliver(t); store.Notify(t);
+        });
+        api.MapGet("/transfers/{id:guid}/content", (HttpContext c, Guid id, long offset) =>
+        {
+            var t = store.Transfer(store.Me(c), id);
+            lock (store.Gate)
+            {
+                var start = (int)Math.Clamp(offset - t.Offset, 0, t.Data.Length);
+                return t.Data.GetBuffer().AsSpan(start, (int)Math.Min(t.Data.Length - start, 1 << 18)).ToArray();
+            }
+        });
+        // The owner's word on the attempt: the whole file's hash, or the failure's code.
+        api.MapPost("/transfers/{id:guid}/receipt", (HttpContext c, Guid id, TransferReceipt r) =>
+        {
+            var me = store.Me(c); var t = store.Transfer(me, id);
+            lock (store.Gate)
+            {
+                if (me.Id != t.OwnerId || r.AttemptId != t.AttemptId || t.Finished || t.State == TransferState.Paused) return;
+                t.State = r.Success ? TransferState.Succeeded : TransferState.Failed; t.ErrorCode = r.ErrorCode;
+                if (r.Success && t.Operation == TransferOperation.Download) { t.Size = t.Offset + t.Data.Length; t.Sha256 = r.Sha256; }
+            }
+            if (r.Success) store.Applied(t);
+            store.Notify(t);
+        });
         // == end issue 5
 
         // == issue 6: search, subscriptions, chat, account workspace

@@ -1,0 +1,58 @@
+using Bravebex.Contracts;
+using Microsoft.AspNetCore.SignalR;
+
+namespace Bravebex.Coordinator;
+
+/// <summary>
+/// One transfer relayed between a requester and the owner of a project, with the bytes of its
+/// current attempt: a download's from <see cref="Offset"/> on, an upload's whole file.
+/// </summary>
+public sealed class Transfer
+{
+    public Guid Id = Guid.NewGuid(), ShareId, DeviceId, AttemptId = Guid.NewGuid();
+    public string OwnerId = "", RequesterId = "", RelativePath = "";
+    public string? ErrorCode, Sha256;
+    public TransferOperation Operation;
+    public TransferState State;
+    public long Size, Offset, AttemptNumber = 1;
+    public bool Delivered;
+    public DateTime StartedAtUtc = DateTime.UtcNow;
+    public readonly MemoryStream Data = new();
+    public bool Finished => State is TransferState.Succeeded or TransferState.Failed;
+    public TransferResponse Response() => new(Id, State, Size, Offset + Data.Length, ErrorCode, StartedAtUtc.AddDays(1))
+    { AttemptId = AttemptId, AttemptNumber = AttemptNumber, Offset = Offset, ConfirmedOffset = Offset + Data.Length, Sha256 = Sha256 };
+    public TransferCommand Command() => new(Id, ShareId, DeviceId, Operation, RelativePath, Size, RequesterId, StartedAtUtc.AddDays(1))
+    { AttemptId = AttemptId, AttemptNumber = AttemptNumber, Offset = Offset, Sha256 = Sha256 };
+}
+
+public sealed partial class Store
+{
+    public readonly Dictionary<Guid, Transfer> Transfers = [];
+
+    /// <summary>A transfer that this user takes part in, as requester or owner.</summary>
+    public Transfer Transfer(User me, Guid id) { lock (Gate) return Transfers.GetValueOrDefault(id) is { } t && (t.RequesterId == me.Id || t.OwnerId == me.Id) ? t : throw new ApiFailure("TransferNotFound", 404); }
+
+    /// <summary>
+    /// Hands the owner's device the command, when it is connected and the bytes it needs are
+    /// here (an upload waits for the whole file); otherwise it waits for <see cref="OnDeviceConnected"/>.
+    /// </summary>
+    public void Deliver(Transfer t)
+    {
+        lock (Gate)
+        {
+            if (t.Delivered || t.Finished || t.State == TransferState.Paused || !IsOnline(t.DeviceId) || t.Operation == TransferOperation.Upload && t.Data.Length < t.Size) return;
+            t.Delivered = true;
+        }
+        _ = ToDevice(t.DeviceId).SendAsync(Protocol.TransferRequested, t.Command());
+    }
+
+    /// <summary>Tells the requester how the transfer stands.</summary>
+    public void Notify(Transfer t) => _ = ToUser(t.RequesterId).SendAsync(t.Finished ? Protocol.TransferFinished : Protocol.TransferChanged, t.Response());
+
+    partial void OnDeviceConnected(User user, Guid deviceId)
+    {
+        List<Transfer> waiting;
+        lock (Gate) waiting = Transfers.Values.Where(t => t.DeviceId == deviceId && !t.Delivered).ToList();
+        foreach (var t in waiting) Deliver(t);
+    }
+}
