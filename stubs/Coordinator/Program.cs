@@ -176,12 +176,22 @@ public static class CoordinatorApp
         // == end issue 4
 
         // == issue 5: others' projects, transfers through the relay
+        api.MapGet("/shares", (HttpContext c) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate) return store.Projects.Values.Where(p => p.OwnerId != me.Id && p.Settings.IsEnabled && store.Visible(p, me)).Select(p => store.Summary(p, me)).ToList();
+        });
+        api.MapPost("/shares/{id:guid}/folders", (HttpContext c, Guid id, AccessRequest r) =>
+        {
+            var p = store.Access(store.Me(c), id, r.Password, SharePermission.Upload);
+            lock (store.Gate) return p.Entries.Where(e => e.IsDirectory).Select(e => e.RelativePath).ToList();
+        });
         api.MapPost("/transfers", (HttpContext c, TransferRequest r) =>
         {
             var me = store.Me(c);
             var need = r.Operation switch { TransferOperation.Download => SharePermission.Download, TransferOperation.Upload => SharePermission.Upload, TransferOperation.Delete => SharePermission.Delete, _ => throw new ApiFailure("InvalidOperation") };
             var share = store.Access(me, r.ShareId, r.Password, need);
-            var t = new Transfer { ShareId = r.ShareId, OwnerId = share.OwnerId, DeviceId = share.DeviceId, RequesterId = me.Id, Operation = r.Operation, RelativePath = r.RelativePath, Size = r.Size ?? 0, Sha256 = r.Operation == TransferOperation.Upload ? r.Sha256 : null };
+            var t = new Transfer { ShareId = r.ShareId, OwnerId = share.OwnerId, DeviceId = share.Settings.DeviceId, RequesterId = me.Id, Operation = r.Operation, RelativePath = r.RelativePath, Size = r.Size ?? 0, Sha256 = r.Operation == TransferOperation.Upload ? r.Sha256 : null };
             lock (store.Gate) store.Transfers[t.Id] = t;
             store.Deliver(t);
             return t.Response();
@@ -238,8 +248,10 @@ public static class CoordinatorApp
                 if (me.Id != t.OwnerId || r.AttemptId != t.AttemptId || t.Finished || t.State == TransferState.Paused) return;
                 t.State = r.Success ? TransferState.Succeeded : TransferState.Failed; t.ErrorCode = r.ErrorCode;
                 if (r.Success && t.Operation == TransferOperation.Download) { t.Size = t.Offset + t.Data.Length; t.Sha256 = r.Sha256; }
+                // A deleted path leaves the catalogue; an uploaded file joins it when the owner publishes it.
+                if (r.Success && t.Operation == TransferOperation.Delete && store.Projects.TryGetValue(t.ShareId, out var p)) p.Entries = [.. p.Entries.Where(e => !Store.Excluded(e.RelativePath, [t.RelativePath]))];
             }
-            if (r.Success) store.Applied(t);
+            if (r.Success && t.Operation == TransferOperation.Delete) store.ProjectChanged(t.ShareId);
             store.Notify(t);
         });
         // == end issue 5

@@ -29,6 +29,29 @@ public sealed partial class Store
 {
     public readonly Dictionary<Guid, Transfer> Transfers = [];
 
+    /// <summary>A published project as another user sees it: List comes with Download or Delete.</summary>
+    public ShareSummary Summary(Project p, User me)
+    {
+        lock (Gate)
+        {
+            var allowed = Allowed(p, me); var owner = ById(p.OwnerId);
+            return new(p.Id, p.Settings.Name, true, p.OwnerId, p.Settings.DeviceId, IsOnline(p.Settings.DeviceId), p.PasswordHash is not null,
+                allowed | ((allowed & (SharePermission.Download | SharePermission.Delete)) != 0 ? SharePermission.List : 0))
+            { OwnerName = owner?.Name ?? "", Presence = owner is null ? UserPresence.Offline : PresenceOf(owner) };
+        }
+    }
+
+    /// <summary>The project, when this user sees it, gave its password and may do <paramref name="need"/>; refused otherwise.</summary>
+    public Project Access(User me, Guid id, string? password, SharePermission need)
+    {
+        lock (Gate)
+        {
+            if (!Projects.TryGetValue(id, out var p) || !Visible(p, me)) throw new ApiFailure("ProjectNotFound", 404);
+            if (!PasswordOk(p, me, password)) throw new ApiFailure(password is { Length: > 0 } ? "WrongProjectPassword" : "ProjectPasswordRequired", 403);
+            return (Allowed(p, me) & need) == need ? p : throw new ApiFailure("PermissionDenied", 403);
+        }
+    }
+
     /// <summary>A transfer that this user takes part in, as requester or owner.</summary>
     public Transfer Transfer(User me, Guid id) { lock (Gate) return Transfers.GetValueOrDefault(id) is { } t && (t.RequesterId == me.Id || t.OwnerId == me.Id) ? t : throw new ApiFailure("TransferNotFound", 404); }
 

@@ -50,6 +50,11 @@ public sealed record TransferActivity(Guid Id, string OwnerId, string RequesterI
 public sealed record FileNameConflict(string RelativePath, bool IsDirectory);
 public enum FileNameConflictAction { ReplaceExisting, Skip, KeepBoth }
 
+public sealed partial class ClientSnapshot
+{
+    public IReadOnlyList<TransferJob> Jobs { get; internal set; } = [];
+}
+
 public sealed partial class ClientState
 {
     public List<TransferJob> Jobs { get; set; } = [];
@@ -94,7 +99,7 @@ public sealed partial class ClientEngine
         var name = relativePath is null ? string.Join("_", project.Name.Split(Path.GetInvalidFileNameChars())) : relativePath.Split('/')[^1];
         var target = Path.Combine(directory ?? TransferPreferences.DownloadDirectory, name);
         var isDirectory = files.Count > 1 || files[0].RelativePath != relativePath;
-        if (File.Exists(target) || System.IO.Directory.Exists(target))
+        if (File.Exists(target) || Directory.Exists(target))
             switch (await AskAsync(new(name, isDirectory), ct))
             {
                 case FileNameConflictAction.Skip: return [];
@@ -144,7 +149,8 @@ public sealed partial class ClientEngine
         return Task.CompletedTask;
     }
 
-    internal TransferJob[] Jobs() { lock (store) return [.. State.Jobs.Where(j => j.AccountId == State.Token?.UserId)]; }
+    TransferJob[] Jobs() { lock (store) return [.. State.Jobs.Where(j => j.AccountId == State.Token?.UserId)]; }
+    partial void SnapshotTransfers(ClientSnapshot snapshot) => snapshot.Jobs = Jobs();
 
     /// <summary>Each unfinished transfer of this account: its own jobs, and what this device serves to others.</summary>
     public TransferActivity[] ActivitySnapshot()
@@ -225,7 +231,7 @@ public sealed partial class ClientEngine
     async Task DownloadAsync(TransferJob job, CancellationToken ct)
     {
         var part = job.LocalPath + ".part";
-        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(part)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(part)!);
         var offset = job.TransferId is null || !File.Exists(part) ? 0 : Math.Min(new FileInfo(part).Length, job.Checkpoint?.Offset ?? 0);
         var answer = await RequestAsync(job, offset, ct);
         await using (var file = new FileStream(part, FileMode.OpenOrCreate))
@@ -311,8 +317,7 @@ public sealed partial class ClientEngine
         var receipt = new TransferReceipt(true) { AttemptId = c.AttemptId };
         try
         {
-            LocalProject project;
-            lock (store) project = State.Projects.FirstOrDefault(p => p.Id == c.ShareId && p.Published) ?? throw new ClientException("ProjectNotFound");
+            var project = Local(c.ShareId);
             // A root itself is served but never replaced nor deleted, and a deleted folder holds no excluded path.
             if (c.Operation != TransferOperation.Download && (!c.RelativePath.Contains('/') || project.ExcludedPaths.Any(x => x.StartsWith(c.RelativePath + "/", StringComparison.OrdinalIgnoreCase))))
                 throw new ClientException(c.RelativePath.Contains('/') ? "PathExcluded" : "PathOutsideProject");
@@ -331,13 +336,13 @@ public sealed partial class ClientEngine
             }
             else if (c.Operation == TransferOperation.Upload)
             {
-                if (File.Exists(path) || System.IO.Directory.Exists(path))
-                    switch (await AskAsync(new(c.RelativePath, System.IO.Directory.Exists(path)), default))
+                if (File.Exists(path) || Directory.Exists(path))
+                    switch (await AskAsync(new(c.RelativePath, Directory.Exists(path)), default))
                     {
                         case FileNameConflictAction.Skip: throw new ClientException("FileSkipped");
                         case FileNameConflictAction.KeepBoth: path = Unique(path); break;
                     }
-                System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 var part = path + ".part";
                 await using (var file = File.Create(part))
                     while (file.Length < c.Size)
@@ -351,9 +356,14 @@ public sealed partial class ClientEngine
                 File.Move(part, path, true);
                 receipt = receipt with { Sha256 = c.Sha256 };
             }
-            else if (System.IO.Directory.Exists(path)) System.IO.Directory.Delete(path, true);
-            else if (File.Exists(path)) File.Delete(path);
-            else throw new ClientException("FileNotFound");
+            else
+            {
+                if (Directory.Exists(path)) Directory.Delete(path, true);
+                else if (File.Exists(path)) File.Delete(path);
+                else throw new ClientException("FileNotFound");
+                lock (projectGate) project.Entries = [.. project.Entries.Where(e => !LocalFiles.Excluded(e.RelativePath, [c.RelativePath]))];
+                ProjectsSaved();
+            }
         }
         catch (Exception e) { receipt = new TransferReceipt(false, Code(e)) { AttemptId = c.AttemptId }; }
         lock (store) served.Remove(c.TransferId);
@@ -370,7 +380,7 @@ public sealed partial class ClientEngine
         for (var i = 2; ; i++)
         {
             var next = Path.Combine(Path.GetDirectoryName(path)!, $"{Path.GetFileNameWithoutExtension(path)} ({i}){Path.GetExtension(path)}");
-            if (!File.Exists(next) && !System.IO.Directory.Exists(next)) return next;
+            if (!File.Exists(next) && !Directory.Exists(next)) return next;
         }
     }
 
