@@ -202,9 +202,10 @@ public static class CoordinatorApp
             var me = store.Me(c); var t = store.Transfer(me, id);
             lock (store.Gate)
             {
-                if (t.RequesterId != me.Id || t.State == TransferState.Succeeded) throw new ApiFailure("TransferFinished", 409);
-                // A download starts a new attempt at the requester's offset; an upload keeps the bytes already here.
-                if (t.Operation == TransferOperation.Download) { t.Data.SetLength(0); t.Offset = Math.Clamp(r.Offset ?? 0, 0, t.Size); t.AttemptId = Guid.NewGuid(); t.AttemptNumber++; t.Delivered = false; }
+                if (t.RequesterId != me.Id) throw new ApiFailure("TransferNotFound", 404);
+                // A download starts a new attempt at the requester's offset, unless all its bytes are here already; an upload keeps the bytes here.
+                if (t.State == TransferState.Succeeded) return t.Response();
+                if (t.Operation == TransferOperation.Download) { t.Data.SetLength(0); t.Fetched = t.Offset = Math.Clamp(r.Offset ?? 0, 0, t.Size); t.AttemptId = Guid.NewGuid(); t.AttemptNumber++; t.Delivered = false; }
                 t.State = TransferState.Started; t.ErrorCode = null;
             }
             store.Deliver(t);
@@ -226,6 +227,7 @@ public static class CoordinatorApp
                 if (me.Id != (t.Operation == TransferOperation.Download ? t.OwnerId : t.RequesterId) || attempt != t.AttemptId) throw new ApiFailure("TransferAttemptEnded", 409);
                 if (t.State is not (TransferState.Started or TransferState.Running)) throw new ApiFailure(t.State == TransferState.Paused ? "TransferPaused" : "TransferEnded", 409);
                 if (t.Operation == TransferOperation.Upload && t.Data.Length + data.Length > t.Size) throw new ApiFailure("FileSizeMismatch");
+                if (t.Operation == TransferOperation.Download && t.Offset + t.Data.Length - t.Fetched >= 1 << 19) throw new ApiFailure("RelayFull", 409);
                 t.Data.Write(data); t.State = TransferState.Running;
             }
             store.Deliver(t); store.Notify(t);
@@ -236,7 +238,9 @@ public static class CoordinatorApp
             lock (store.Gate)
             {
                 var start = (int)Math.Clamp(offset - t.Offset, 0, t.Data.Length);
-                return t.Data.GetBuffer().AsSpan(start, (int)Math.Min(t.Data.Length - start, 1 << 18)).ToArray();
+                var data = t.Data.GetBuffer().AsSpan(start, (int)Math.Min(t.Data.Length - start, 1 << 18)).ToArray();
+                t.Fetched = Math.Max(t.Fetched, t.Offset + start + data.Length);
+                return data;
             }
         });
         // The owner's word on the attempt: the whole file's hash, or the failure's code.

@@ -14,7 +14,8 @@ public sealed class Transfer
     public string? ErrorCode, Sha256;
     public TransferOperation Operation;
     public TransferState State;
-    public long Size, Offset, AttemptNumber = 1;
+    /// <summary>Fetched: how far the receiver has read, which bounds what the relay holds ahead of it.</summary>
+    public long Size, Offset, Fetched, AttemptNumber = 1;
     public bool Delivered;
     public DateTime StartedAtUtc = DateTime.UtcNow;
     public readonly MemoryStream Data = new();

@@ -185,7 +185,7 @@ public sealed partial class ClientEngine
     {
         if (!IsConnected || TransferWaitingReason is not null) return;
         lock (store)
-            foreach (var job in State.Jobs.Where(j => j.Status == "Queued" && j.AccountId == State.Token?.UserId).Take(TransferPreferences.MaxParallelTransfers - runningJobs.Count).ToList())
+            foreach (var job in State.Jobs.Where(j => j.Status == "Queued" && j.AccountId == State.Token?.UserId && !runningJobs.ContainsKey(j.Id)).Take(TransferPreferences.MaxParallelTransfers - runningJobs.Count).ToList())
             {
                 var cts = new CancellationTokenSource();
                 runningJobs[job.Id] = cts; job.Status = "Connecting";
@@ -195,12 +195,13 @@ public sealed partial class ClientEngine
 
     async Task RunAsync(TransferJob job, CancellationTokenSource cts)
     {
-        try { await (job.Operation == TransferOperation.Download ? DownloadAsync(job, cts.Token) : UploadAsync(job, cts.Token)); job.Status = "Succeeded"; }
-        catch (Exception) when (cts.IsCancellationRequested) { }
+        string status; string? error = null;
+        try { await (job.Operation == TransferOperation.Download ? DownloadAsync(job, cts.Token) : UploadAsync(job, cts.Token)); status = "Succeeded"; }
         // A lost connection or network sends the job back to the queue.
-        catch (Exception) when (!IsConnected || TransferWaitingReason is not null) { job.Status = "Queued"; }
-        catch (Exception e) { job.Status = "Failed"; job.ErrorCode = Code(e); }
-        lock (store) runningJobs.Remove(job.Id);
+        catch (Exception) when (!IsConnected || TransferWaitingReason is not null) { status = "Queued"; }
+        catch (Exception e) { status = "Failed"; error = Code(e); }
+        // A pause or cancel has set the status already, unless the job got done first.
+        lock (store) { runningJobs.Remove(job.Id); if (status == "Succeeded" || !cts.IsCancellationRequested) { job.Status = status; job.ErrorCode = error; } }
         cts.Dispose();
         if (job.Status == "Cancelled") Discard(job);
         SaveState(); OnChanged();
@@ -222,6 +223,9 @@ public sealed partial class ClientEngine
         if (!running && status == "Cancelled") { Discard(job); OnTransferFinished(job); }
     }
 
+    /// <summary>Moves a running job on, unless a pause or cancel came first.</summary>
+    void Step(TransferJob job, string status, CancellationToken ct) { lock (store) if (!ct.IsCancellationRequested) job.Status = status; OnChanged(); }
+
     static void Discard(TransferJob job) { try { if (job.Operation == TransferOperation.Download) File.Delete(job.LocalPath + ".part"); } catch (IOException) { } }
 
     /// <summary>
@@ -236,18 +240,19 @@ public sealed partial class ClientEngine
         var answer = await RequestAsync(job, offset, ct);
         await using (var file = new FileStream(part, FileMode.OpenOrCreate))
         {
-            file.SetLength(job.Progress = answer.Offset); file.Position = answer.Offset;
+            // The relay answers with the new attempt at this offset, or with all the bytes when they came before the pause.
+            file.SetLength(job.Progress = offset); file.Position = offset;
             while (true)
             {
                 answer = await FollowAsync(answer.Id, r => r.BytesTransferred > job.Progress, ct);
                 if (answer.BytesTransferred <= job.Progress) break;
                 var data = await GetAsync<byte[]>($"/api/transfers/{answer.Id}/content?offset={job.Progress}", ct);
                 await file.WriteAsync(data, ct);
-                job.Progress += data.Length; job.Checkpoint = new(answer.AttemptId, job.Progress); job.Status = "Running";
-                OnChanged();
+                job.Progress += data.Length; job.Checkpoint = new(answer.AttemptId, job.Progress);
+                Step(job, "Running", ct);
             }
         }
-        job.Status = "VerifyingFile"; OnChanged();
+        Step(job, "VerifyingFile", ct);
         if (new FileInfo(part).Length != answer.Size || !string.Equals(await HashAsync(part, ct), answer.Sha256, StringComparison.OrdinalIgnoreCase))
         { File.Delete(part); job.TransferId = null; throw new ClientException("FileVerificationFailed"); }
         File.Move(part, job.LocalPath, true);
@@ -256,7 +261,7 @@ public sealed partial class ClientEngine
     /// <summary>Sends the file's bytes to the relay from where it stands; the owner's device takes them when all are there.</summary>
     async Task UploadAsync(TransferJob job, CancellationToken ct)
     {
-        job.Status = "VerifyingFile"; OnChanged();
+        Step(job, "VerifyingFile", ct);
         job.Sha256 = await HashAsync(job.LocalPath, ct); job.Size = new FileInfo(job.LocalPath).Length;
         var answer = await RequestAsync(job, null, ct);
         await using (var file = File.OpenRead(job.LocalPath))
@@ -266,7 +271,7 @@ public sealed partial class ClientEngine
             for (int n; (n = await file.ReadAsync(buffer, ct)) > 0;)
             {
                 await PostAsync($"/api/transfers/{answer.Id}/content?attempt={answer.AttemptId}", buffer[..n], ct);
-                job.Progress += n; job.Status = "Running"; OnChanged();
+                job.Progress += n; Step(job, "Running", ct);
             }
         }
         await FollowAsync(answer.Id, _ => false, ct);
@@ -275,7 +280,7 @@ public sealed partial class ClientEngine
     /// <summary>A new request for the job, or the resumption of its transfer at <paramref name="offset"/>.</summary>
     async Task<TransferResponse> RequestAsync(TransferJob job, long? offset, CancellationToken ct)
     {
-        job.Status = "Connecting"; OnChanged();
+        Step(job, "Connecting", ct);
         var answer = job.TransferId is { } id
             ? await PostAsync<TransferResponse>($"/api/transfers/{id}/resume", new ResumeRequest(offset, job.Password) { RequesterDeviceId = State.DeviceId }, ct)
             : await PostAsync<TransferResponse>("/api/transfers", new TransferRequest(job.ProjectId, job.Operation, job.RelativePath, job.Size, job.Password)
@@ -330,7 +335,10 @@ public sealed partial class ClientEngine
                 var buffer = new byte[Chunk];
                 for (int n; (n = await file.ReadAsync(buffer)) > 0;)
                 {
-                    await PostAsync($"/api/transfers/{c.TransferId}/content?attempt={c.AttemptId}", buffer[..n]);
+                    // The relay holds only so much ahead of the requester; a full one is tried again shortly.
+                    while (true)
+                        try { await PostAsync($"/api/transfers/{c.TransferId}/content?attempt={c.AttemptId}", buffer[..n]); break; }
+                        catch (ClientException e) when (e.Code == "RelayFull") { await Task.Delay(50); }
                     Track(TransferState.Running, file.Position);
                 }
             }
