@@ -48,11 +48,11 @@ public static class CoordinatorApp
             lock (store.Gate)
             {
                 var devices = me.Devices.Values.Select(d => new AccountDevice(d.Id, d.Name, d.LastSeenAtUtc, store.IsOnline(d.Id))).ToList();
-                return new AccountProfileResponse(me.Id, me.Name, me.CreatedAtUtc, !UserNameRules.IsValid(me.Name), devices)
+                return store.Counted(me, new AccountProfileResponse(me.Id, me.Name, me.CreatedAtUtc, !UserNameRules.IsValid(me.Name), devices)
                 {
                     DeviceCount = devices.Count, OnlineDeviceCount = devices.Count(d => d.IsOnline),
                     ActiveSessionCount = store.Sessions.Values.Count(id => id == me.Id),
-                };
+                });
             }
         });
         api.MapPost("/account/username", (HttpContext c, ChooseUserNameRequest r) =>
@@ -310,6 +310,47 @@ public static class CoordinatorApp
             }
             await store.ToUser(to.Id).SendCoreAsync(ChatProtocol.Receive, [message]);
             return message;
+        });
+        api.MapGet("/search", (HttpContext c, string? owner, string? pattern, int page) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+            {
+                var hits = store.Projects.Values.Where(p => p.OwnerId != me.Id && p.Settings.IsEnabled && p.PasswordHash is null && store.Visible(p, me)
+                        && (store.ById(p.OwnerId)?.Name ?? "").Contains(owner ?? "", StringComparison.OrdinalIgnoreCase))
+                    .SelectMany(p => { var project = store.Summary(p, me); return p.Entries.Where(e => Store.Matches(e.RelativePath.Split('/')[^1], pattern)).Select(e => new FileSearchHit(project, e)); })
+                    .OrderBy(h => h.Project.OwnerName).ThenBy(h => h.Project.Name).ThenBy(h => h.Entry.RelativePath).ToList();
+                page = Math.Clamp(page, 1, Math.Max(1, (hits.Count + 49) / 50));
+                return new FileSearchPage(page, 50, hits.Count, hits.Skip((page - 1) * 50).Take(50).ToList());
+            }
+        });
+        api.MapGet("/account/workspace", (HttpContext c, int page) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+            {
+                var mine = store.Transfers.Values.Where(t => t.RequesterId == me.Id || t.OwnerId == me.Id).OrderByDescending(t => t.StartedAtUtc).ToList();
+                var projects = store.Projects.Values.Where(p => p.OwnerId == me.Id).OrderBy(p => p.Settings.Name).Select(p => new AccountProject(store.View(p), me.Devices.GetValueOrDefault(p.Settings.DeviceId)?.Name ?? "",
+                    store.IsOnline(p.Settings.DeviceId), p.Entries.Count(e => !e.IsDirectory), p.Entries.Sum(e => e.Size), mine.Count(t => t.ShareId == p.Id && !t.Finished))).ToList();
+                var active = mine.Where(t => !t.Finished).Select(Store.Row).ToList();
+                var history = mine.Where(t => t.Finished && t.StartedAtUtc > DateTime.UtcNow.AddMonths(-6)).Select(Store.Row).ToList();
+                // Commands: what waits at the coordinator for one of this account's devices to connect.
+                var commands = mine.Where(t => t.OwnerId == me.Id && !t.Delivered && !t.Finished && !store.IsOnline(t.DeviceId)).Select(t => new AccountCommand(t.Id, t.Operation.ToString(), t.RelativePath, t.State.ToString(), t.ErrorCode!)).ToList();
+                var pages = Math.Max(1, new[] { projects.Count, active.Count, history.Count, commands.Count }.Max(n => (n + Store.WorkspacePage - 1) / Store.WorkspacePage));
+                page = Math.Clamp(page, 1, pages);
+                List<T> Slice<T>(List<T> all) => all.Skip((page - 1) * Store.WorkspacePage).Take(Store.WorkspacePage).ToList();
+                return new AccountWorkspace(Slice(projects), Slice(active), Slice(history), Slice(commands), page, pages);
+            }
+        });
+        api.MapGet("/account/projects/{id:guid}/files", (HttpContext c, Guid id, int page) =>
+        {
+            var p = store.Owned(store.Me(c), id);
+            lock (store.Gate)
+            {
+                var pages = Math.Max(1, (p.Entries.Count + 99) / 100);
+                page = Math.Clamp(page, 1, pages);
+                return new AccountFiles(p.Entries.Skip((page - 1) * 100).Take(100).ToList(), page, pages);
+            }
         });
         // == end issue 6
 
