@@ -134,7 +134,7 @@ public sealed partial class ClientEngine
     /// </summary>
     public async Task DeleteAsync(ShareSummary project, string relativePath, string? password)
     {
-        var answer = await PostAsync<TransferResponse>("/api/transfers", new TransferRequest(project.Id, TransferOperation.Delete, relativePath, null, password) { RequesterDeviceId = State.DeviceId });
+        var answer = await PostAsync<TransferResponse>("/api/transfers", new TransferRequest(project.Id, TransferOperation.Delete, relativePath, null, password));
         if (project.IsOnline) await FollowAsync(answer.Id, _ => false, default);
     }
 
@@ -282,9 +282,8 @@ public sealed partial class ClientEngine
     {
         Step(job, "Connecting", ct);
         var answer = job.TransferId is { } id
-            ? await PostAsync<TransferResponse>($"/api/transfers/{id}/resume", new ResumeRequest(offset, job.Password) { RequesterDeviceId = State.DeviceId }, ct)
-            : await PostAsync<TransferResponse>("/api/transfers", new TransferRequest(job.ProjectId, job.Operation, job.RelativePath, job.Size, job.Password)
-                { ClientRequestId = job.Id, RequesterDeviceId = State.DeviceId, Sha256 = job.Sha256 }, ct);
+            ? await PostAsync<TransferResponse>($"/api/transfers/{id}/resume", new ResumeRequest(offset, job.Password), ct)
+            : await PostAsync<TransferResponse>("/api/transfers", new TransferRequest(job.ProjectId, job.Operation, job.RelativePath, job.Size, job.Password) { Sha256 = job.Sha256 }, ct);
         job.TransferId = answer.Id; job.Transport = answer.Transport; job.Checkpoint = new(answer.AttemptId, answer.Offset);
         SaveState();
         return answer;
