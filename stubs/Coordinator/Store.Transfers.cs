@@ -57,17 +57,19 @@ public sealed partial class Store
     public Transfer Transfer(User me, Guid id) { lock (Gate) return Transfers.GetValueOrDefault(id) is { } t && (t.RequesterId == me.Id || t.OwnerId == me.Id) ? t : throw new ApiFailure("TransferNotFound", 404); }
 
     /// <summary>
-    /// Hands the owner's device the command, when it is connected and the bytes it needs are
-    /// here (an upload waits for the whole file); otherwise it waits for <see cref="OnDeviceConnected"/>.
+    /// Hands the command to the owner's device while the owner is signed in there and the bytes it
+    /// needs are here (an upload waits for the whole file); otherwise it waits for <see cref="OnDeviceConnected"/>.
     /// </summary>
     public void Deliver(Transfer t)
     {
+        List<string> to;
         lock (Gate)
         {
-            if (t.Delivered || t.Finished || t.State == TransferState.Paused || !IsOnline(t.DeviceId) || t.Operation == TransferOperation.Upload && t.Data.Length < t.Size) return;
+            to = [.. Connections.Where(c => c.Value == (t.OwnerId, t.DeviceId)).Select(c => c.Key)];
+            if (to.Count == 0 || t.Delivered || t.Finished || t.State == TransferState.Paused || t.Operation == TransferOperation.Upload && t.Data.Length < t.Size) return;
             t.Delivered = true;
         }
-        _ = ToDevice(t.DeviceId).SendAsync(Protocol.TransferRequested, t.Command());
+        _ = Hub.Clients.Clients(to).SendAsync(Protocol.TransferRequested, t.Command());
     }
 
     /// <summary>Tells the requester how the transfer stands.</summary>
