@@ -48,11 +48,11 @@ public static class CoordinatorApp
             lock (store.Gate)
             {
                 var devices = me.Devices.Values.Select(d => new AccountDevice(d.Id, d.Name, d.LastSeenAtUtc, store.IsOnline(d.Id))).ToList();
-                return new AccountProfileResponse(me.Id, me.Name, me.CreatedAtUtc, !UserNameRules.IsValid(me.Name), devices)
+                return store.Counted(me, new AccountProfileResponse(me.Id, me.Name, me.CreatedAtUtc, !UserNameRules.IsValid(me.Name), devices)
                 {
                     DeviceCount = devices.Count, OnlineDeviceCount = devices.Count(d => d.IsOnline),
                     ActiveSessionCount = store.Sessions.Values.Count(id => id == me.Id),
-                };
+                });
             }
         });
         api.MapPost("/account/username", (HttpContext c, ChooseUserNameRequest r) =>
@@ -176,9 +176,182 @@ public static class CoordinatorApp
         // == end issue 4
 
         // == issue 5: others' projects, transfers through the relay
+        api.MapGet("/shares", (HttpContext c) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate) return store.Projects.Values.Where(p => p.OwnerId != me.Id && p.Settings.IsEnabled && store.Visible(p, me)).Select(p => store.Summary(p, me)).ToList();
+        });
+        api.MapPost("/shares/{id:guid}/folders", (HttpContext c, Guid id, AccessRequest r) =>
+        {
+            var p = store.Access(store.Me(c), id, r.Password, SharePermission.Upload);
+            lock (store.Gate) return p.Entries.Where(e => e.IsDirectory).Select(e => e.RelativePath).ToList();
+        });
+        api.MapPost("/transfers", (HttpContext c, TransferRequest r) =>
+        {
+            var me = store.Me(c);
+            var need = r.Operation switch { TransferOperation.Download => SharePermission.Download, TransferOperation.Upload => SharePermission.Upload, TransferOperation.Delete => SharePermission.Delete, _ => throw new ApiFailure("InvalidOperation") };
+            var share = store.Access(me, r.ShareId, r.Password, need);
+            var t = new Transfer { ShareId = r.ShareId, OwnerId = share.OwnerId, DeviceId = share.Settings.DeviceId, RequesterId = me.Id, Operation = r.Operation, RelativePath = r.RelativePath, Size = r.Size ?? 0, Sha256 = r.Operation == TransferOperation.Upload ? r.Sha256 : null };
+            lock (store.Gate) store.Transfers[t.Id] = t;
+            store.Deliver(t);
+            return t.Response();
+        });
+        api.MapGet("/transfers/{id:guid}", (HttpContext c, Guid id) => { var t = store.Transfer(store.Me(c), id); lock (store.Gate) return t.Response(); });
+        api.MapPost("/transfers/{id:guid}/resume", (HttpContext c, Guid id, ResumeRequest r) =>
+        {
+            var me = store.Me(c); var t = store.Transfer(me, id);
+            lock (store.Gate)
+            {
+                if (t.RequesterId != me.Id) throw new ApiFailure("TransferNotFound", 404);
+                // A download starts a new attempt at the requester's offset, unless all its bytes are here already; an upload keeps the bytes here.
+                if (t.State == TransferState.Succeeded) return t.Response();
+                if (t.Operation == TransferOperation.Download) { t.Data.SetLength(0); t.Fetched = t.Offset = Math.Clamp(r.Offset ?? 0, 0, t.Size); t.AttemptId = Guid.NewGuid(); t.AttemptNumber++; t.Delivered = false; }
+                t.State = TransferState.Started; t.ErrorCode = null;
+            }
+            store.Deliver(t);
+            lock (store.Gate) return t.Response();
+        });
+        api.MapPost("/transfers/{id:guid}/pause", (HttpContext c, Guid id) => { var t = store.Transfer(store.Me(c), id); lock (store.Gate) if (!t.Finished) t.State = TransferState.Paused; });
+        api.MapDelete("/transfers/{id:guid}", (HttpContext c, Guid id) =>
+        {
+            var t = store.Transfer(store.Me(c), id);
+            lock (store.Gate) { if (t.Finished) return; t.State = TransferState.Failed; t.ErrorCode = "Cancelled"; }
+            store.Notify(t);
+        });
+        // The sender's bytes: the owner's for a download, the requester's for an upload, each for the current attempt.
+        api.MapPost("/transfers/{id:guid}/content", (HttpContext c, Guid id, Guid attempt, [FromBody] byte[] data) =>
+        {
+            var me = store.Me(c); var t = store.Transfer(me, id);
+            lock (store.Gate)
+            {
+                if (me.Id != (t.Operation == TransferOperation.Download ? t.OwnerId : t.RequesterId) || attempt != t.AttemptId) throw new ApiFailure("TransferAttemptEnded", 409);
+                if (t.State is not (TransferState.Started or TransferState.Running)) throw new ApiFailure(t.State == TransferState.Paused ? "TransferPaused" : "TransferEnded", 409);
+                if (t.Operation == TransferOperation.Upload && t.Data.Length + data.Length > t.Size) throw new ApiFailure("FileSizeMismatch");
+                if (t.Operation == TransferOperation.Download && t.Offset + t.Data.Length - t.Fetched >= 1 << 19) throw new ApiFailure("RelayFull", 409);
+                t.Data.Write(data); t.State = TransferState.Running;
+            }
+            store.Deliver(t); store.Notify(t);
+        });
+        api.MapGet("/transfers/{id:guid}/content", (HttpContext c, Guid id, long offset) =>
+        {
+            var t = store.Transfer(store.Me(c), id);
+            lock (store.Gate)
+            {
+                var start = (int)Math.Clamp(offset - t.Offset, 0, t.Data.Length);
+                var data = t.Data.GetBuffer().AsSpan(start, (int)Math.Min(t.Data.Length - start, 1 << 18)).ToArray();
+                t.Fetched = Math.Max(t.Fetched, t.Offset + start + data.Length);
+                return data;
+            }
+        });
+        // The owner's word on the attempt: the whole file's hash, or the failure's code.
+        api.MapPost("/transfers/{id:guid}/receipt", (HttpContext c, Guid id, TransferReceipt r) =>
+        {
+            var me = store.Me(c); var t = store.Transfer(me, id);
+            lock (store.Gate)
+            {
+                if (me.Id != t.OwnerId || r.AttemptId != t.AttemptId || t.Finished || t.State == TransferState.Paused) return;
+                t.State = r.Success ? TransferState.Succeeded : TransferState.Failed; t.ErrorCode = r.ErrorCode;
+                if (r.Success && t.Operation == TransferOperation.Download) { t.Size = t.Offset + t.Data.Length; t.Sha256 = r.Sha256; }
+                // A deleted path leaves the catalogue; an uploaded file joins it when the owner publishes it.
+                if (r.Success && t.Operation == TransferOperation.Delete && store.Projects.TryGetValue(t.ShareId, out var p)) p.Entries = [.. p.Entries.Where(e => !Store.Excluded(e.RelativePath, [t.RelativePath]))];
+            }
+            if (r.Success && t.Operation == TransferOperation.Delete) store.ProjectChanged(t.ShareId);
+            store.Notify(t);
+        });
         // == end issue 5
 
         // == issue 6: search, subscriptions, chat, account workspace
+        api.MapGet("/users/by-name", (HttpContext c, string? name) => { store.Me(c); return store.ByName(name) is { } u ? new ResolvedUser(u.Id, u.Name) : throw new ApiFailure("UserNotFound", 404); });
+        api.MapGet("/blacklist", (HttpContext c) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate) return store.Blocks.Where(b => b.Key.Blocker == me.Id && store.ById(b.Key.Blocked) is not null).Select(b => new BlockedUser(b.Key.Blocked, store.ById(b.Key.Blocked)!.Name, b.Value)).ToList();
+        });
+        api.MapPost("/blacklist/{id}", (HttpContext c, string id) => { var me = store.Me(c); if (store.ById(id) is null) throw new ApiFailure("UserNotFound", 404); lock (store.Gate) store.Blocks.TryAdd((me.Id, id), DateTime.UtcNow); });
+        api.MapDelete("/blacklist/{id}", (HttpContext c, string id) => { var me = store.Me(c); lock (store.Gate) store.Blocks.Remove((me.Id, id)); });
+        api.MapGet("/chat", (HttpContext c) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+                return store.Messages.Where(m => m.SenderId == me.Id || m.RecipientId == me.Id).GroupBy(m => m.SenderId == me.Id ? m.RecipientId : m.SenderId)
+                    .Where(g => store.ById(g.Key) is not null).Select(g => new ChatConversation(store.ChatUser(store.ById(g.Key)!), g.Last())).OrderByDescending(v => v.LastMessage.SentAtUtc).ToList();
+        });
+        api.MapGet("/chat/users", (HttpContext c, string? name, int page) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+            {
+                var found = store.Users.Values.Where(u => u != me && u.Name.Contains(name ?? "", StringComparison.OrdinalIgnoreCase)).OrderBy(u => u.Name).ToList();
+                return new ChatUserPage(found.Skip((page - 1) * ChatProtocol.PageSize).Take(ChatProtocol.PageSize).Select(store.ChatUser).ToList(), found.Count, page);
+            }
+        });
+        api.MapGet("/chat/{id}", async (HttpContext c, string id, DateTimeOffset? before) =>
+        {
+            var me = store.Me(c);
+            List<ChatMessageInfo> all, delivered = [];
+            lock (store.Gate)
+            {
+                for (var i = 0; i < store.Messages.Count; i++)
+                    if (store.Messages[i] is { Delivery: ChatDeliveryState.Pending } m && m.SenderId == id && m.RecipientId == me.Id) delivered.Add(store.Messages[i] = m with { Delivery = ChatDeliveryState.Delivered });
+                all = store.Messages.Where(m => (m.SenderId == me.Id && m.RecipientId == id || m.SenderId == id && m.RecipientId == me.Id) && m.SentAtUtc < (before?.UtcDateTime ?? DateTime.MaxValue)).ToList();
+            }
+            foreach (var m in delivered) await store.ToUser(id).SendCoreAsync(ChatProtocol.Receive, [m]);
+            return new ChatHistory(all.TakeLast(ChatProtocol.PageSize).ToList(), all.Count > ChatProtocol.PageSize);
+        });
+        api.MapPost("/chat", async (HttpContext c, SendChatMessage r) =>
+        {
+            var me = store.Me(c);
+            if (store.ById(r.RecipientId) is not { } to) throw new ApiFailure("UserNotFound", 404);
+            ChatMessageInfo message;
+            lock (store.Gate)
+            {
+                if (store.Blocks.ContainsKey((to.Id, me.Id))) throw new ApiFailure("ChatBlocked", 403);
+                store.Messages.Add(message = new(r.Id, me.Id, to.Id, r.Text, DateTime.UtcNow) { Delivery = store.IsOnline(to.Id) ? ChatDeliveryState.Delivered : ChatDeliveryState.Pending });
+            }
+            await store.ToUser(to.Id).SendCoreAsync(ChatProtocol.Receive, [message]);
+            return message;
+        });
+        api.MapGet("/search", (HttpContext c, string? owner, string? pattern, int page) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+            {
+                var hits = store.Projects.Values.Where(p => p.OwnerId != me.Id && p.Settings.IsEnabled && p.PasswordHash is null && store.Visible(p, me)
+                        && (store.ById(p.OwnerId)?.Name ?? "").Contains(owner ?? "", StringComparison.OrdinalIgnoreCase))
+                    .SelectMany(p => { var project = store.Summary(p, me); return p.Entries.Where(e => Store.Matches(e.RelativePath.Split('/')[^1], pattern)).Select(e => new FileSearchHit(project, e)); })
+                    .OrderBy(h => h.Project.OwnerName).ThenBy(h => h.Project.Name).ThenBy(h => h.Entry.RelativePath).ToList();
+                page = Math.Clamp(page, 1, Math.Max(1, (hits.Count + 49) / 50));
+                return new FileSearchPage(page, 50, hits.Count, hits.Skip((page - 1) * 50).Take(50).ToList());
+            }
+        });
+        api.MapGet("/account/workspace", (HttpContext c, int page) =>
+        {
+            var me = store.Me(c);
+            lock (store.Gate)
+            {
+                var mine = store.Transfers.Values.Where(t => t.RequesterId == me.Id || t.OwnerId == me.Id).OrderByDescending(t => t.StartedAtUtc).ToList();
+                var projects = store.Projects.Values.Where(p => p.OwnerId == me.Id).OrderBy(p => p.Settings.Name).Select(p => new AccountProject(store.View(p), me.Devices.GetValueOrDefault(p.Settings.DeviceId)?.Name ?? "",
+                    store.IsOnline(p.Settings.DeviceId), p.Entries.Count(e => !e.IsDirectory), p.Entries.Sum(e => e.Size), mine.Count(t => t.ShareId == p.Id && !t.Finished))).ToList();
+                var active = mine.Where(t => !t.Finished).Select(Store.Row).ToList();
+                var history = mine.Where(t => t.Finished && t.StartedAtUtc > DateTime.UtcNow.AddMonths(-6)).Select(Store.Row).ToList();
+                // Commands: what waits at the coordinator for one of this account's devices to connect.
+                var commands = mine.Where(t => t.OwnerId == me.Id && !t.Delivered && !t.Finished && !store.IsOnline(t.DeviceId)).Select(t => new AccountCommand(t.Id, t.Operation.ToString(), t.RelativePath, t.State.ToString(), t.ErrorCode!)).ToList();
+                var pages = Math.Max(1, new[] { projects.Count, active.Count, history.Count, commands.Count }.Max(n => (n + Store.WorkspacePage - 1) / Store.WorkspacePage));
+                page = Math.Clamp(page, 1, pages);
+                List<T> Slice<T>(List<T> all) => all.Skip((page - 1) * Store.WorkspacePage).Take(Store.WorkspacePage).ToList();
+                return new AccountWorkspace(Slice(projects), Slice(active), Slice(history), Slice(commands), page, pages);
+            }
+        });
+        api.MapGet("/account/projects/{id:guid}/files", (HttpContext c, Guid id, int page) =>
+        {
+            var p = store.Owned(store.Me(c), id);
+            lock (store.Gate)
+            {
+                var pages = Math.Max(1, (p.Entries.Count + 99) / 100);
+                page = Math.Clamp(page, 1, pages);
+                return new AccountFiles(p.Entries.Skip((page - 1) * 100).Take(100).ToList(), page, pages);
+            }
+        });
         // == end issue 6
 
         // == issue 8: release feed
