@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window
     /// The other party is the requester when the current user owns the item, otherwise the owner.
     /// The name is always the row's User.
     /// </summary>
-    private (string Id, string Name)? OtherParty(object? item) => item is not ActivityRow { Value.OwnerId: var ownerId, Value.RequesterId: var requesterId, User: var name } ? null : (ownerId == engine.State.Token?.UserId ? requesterId : ownerId, name);
+    private (string Id, string Name)? ActivityUser(object? item) => item is not ActivityRow { Value.OwnerId: var ownerId, Value.RequesterId: var requesterId, User: var name } ? null : (ownerId == engine.State.Token?.UserId ? requesterId : ownerId, name);
     private sealed record RemoteRow(ShareSummary Value, string Name, string Permissions, string Status, string Password) { public Brush StatusBrush => Brush(Value.IsOnline ? "#098753" : "#C94350"); }
     private sealed record FileRow(ShareEntryRequest Value, string RelativePath, string Type, string Size);
     private sealed class ProjectRow(LocalProject value, string status) : INotifyPropertyChanged
@@ -145,6 +145,6 @@ public sealed partial class MainWindow : Window
     /// A zero-size job shows 100 only once it has succeeded, which avoids dividing by zero.
     /// Otherwise the ratio is clamped to 0–100, so 150 of 100 bytes shows 100.
     /// </summary>
-    private sealed record JobRow(TransferJob Value, string ProjectName, string RelativePath, string Operation, string Progress, string Status, string Details) { public string Transport { get; init; } = ""; public double Percent => Value.Size == 0 ? Value.Status == "Succeeded" ? 100 : 0 : Math.Clamp(100.0 * Value.Progress / Value.Size, 0, 100); public bool IsPreparing => Value.Status is "VerifyingFile" or "Connecting"; }
+    private sealed partial record JobRow(TransferJob Value, string ProjectName, string RelativePath, string Operation, string Progress, string Status, string Details) { public string Transport { get; init; } = ""; public double Percent => Value.Size == 0 ? Value.Status == "Succeeded" ? 100 : 0 : Math.Clamp(100.0 * Value.Progress / Value.Size, 0, 100); public bool IsPreparing => Value.Status is "VerifyingFile" or "Connecting"; }
     private sealed partial record SearchRow(FileSearchHit Value, string OwnerName, string ProjectName, string Path, string Size, string Modified, byte[]? Preview, string Origin);
 }

@@ -3,6 +3,7 @@ using Bravebex.Contracts;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Windows;
 using System.Windows.Input;
 
 namespace Bravebex.Desktop;
@@ -121,7 +122,7 @@ public sealed partial class MainWindow
         projectPassword.Clear();
         // The remote list is replaced by a single row for the result's project before entries
         // load; the last column is always "No".
-        var row = new RemoteRow(project, project.Name, Permissions(project.Permissions), ui.T(project.IsOnline ? "Online" : "Offline"), ui.T("No"));
+        var row = new RemoteRow(project, project.Name, PermissionsText(project.Permissions), ui.T(project.IsOnline ? "Online" : "Offline"), ui.T("No"));
         remote.ItemsSource = new[] { row };
         remote.SelectedItem = row;
         // Each open takes a new generation so only the latest open applies its manifest.
@@ -220,7 +221,7 @@ public sealed partial class MainWindow
 
     private async void ExitClick(object sender, System.Windows.RoutedEventArgs args) => await ExitAsync();
 
-    private Task ShellSignOutAsync() => SignOutAsync(false);
+    private Task SignOutAsync() => SignOutAsync(false);
 
     private Task ShellNearbyAsync()
     {
@@ -228,7 +229,7 @@ public sealed partial class MainWindow
         return Task.CompletedTask;
     }
 
-    private Task ShellReloginAsync() => SignOutAsync(true);
+    private Task SwitchUserAsync() => SignOutAsync(true);
 
     private void PresenceRefresh()
     {

@@ -44,11 +44,11 @@ public sealed partial class MainWindow:Window
         // account actions and pending UI actions at that moment. Switching user and signing out
         // also need an authenticated session.
         windowMenu.Opened+=(_,_)=>{coordinatorMenu.IsEnabled=!accountActionPending&&Ui.PendingActions==0;switchUser.IsEnabled=signOut.IsEnabled=engine.IsAuthenticated&&!accountActionPending&&Ui.PendingActions==0;};
-        nearbyMenu=new MenuItem();nearbyMenu.Click+=(_,_)=>StartNearby();windowMenu.Items.Add(nearbyMenu);
-        transferPreferences=new MenuItem();transferPreferences.Click+=(_,_)=>PreferencesDialog();windowMenu.Items.Add(transferPreferences);windowMenu.Items.Add(new Separator());
-        coordinatorMenu=new MenuItem();coordinatorMenu.Click+=(_,_)=>CoordinatorDialog();windowMenu.Items.Add(coordinatorMenu);windowMenu.Items.Add(new Separator());
+        nearbyMenu=new MenuItem();nearbyMenu.Click+=NearbyOpen;windowMenu.Items.Add(nearbyMenu);
+        transferPreferences=new MenuItem();transferPreferences.Click+=PreferencesOpen;windowMenu.Items.Add(transferPreferences);windowMenu.Items.Add(new Separator());
+        coordinatorMenu=new MenuItem();coordinatorMenu.Click+=ChangeCoordinator;windowMenu.Items.Add(coordinatorMenu);windowMenu.Items.Add(new Separator());
         help=new MenuItem();languageMenu=new MenuItem();themes=new MenuItem();guide=new MenuItem();
-        switchUser=new MenuItem();switchUser.Click+=(_,_)=>SwitchAccount();windowMenu.Items.Add(switchUser);signOut=new MenuItem();signOut.Click+=(_,_)=>SignOut();windowMenu.Items.Add(signOut);
+        switchUser=new MenuItem();switchUser.Click+=ReloginClick;windowMenu.Items.Add(switchUser);signOut=new MenuItem();signOut.Click+=SignOutClick;windowMenu.Items.Add(signOut);
         mode=new MenuItem();mode.Click+=(_,_)=>ToggleWindowMode();windowMenu.Items.Add(mode);
         hide=new MenuItem();hide.Click+=(_,_)=>WindowState=System.Windows.WindowState.Minimized;windowMenu.Items.Add(hide);
         exit=new MenuItem();exit.Click+=(_,_)=>Close();windowMenu.Items.Add(exit);

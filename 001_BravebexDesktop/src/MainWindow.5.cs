@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
         review.SetResourceReference(ToolTipProperty, "ReviewNewFiles");
         review.Click += AfterSocket(() => ReviewNewFilesAsync(true));
         // Keeps the page tall enough for the toolbar plus the content's minimum height.
-        page.SizeChanged += (_, _) => page.MinHeight = toolbar.ActualHeight + content.MinHeight;
+        projectPage.SizeChanged += (_, _) => projectPage.MinHeight = toolbar.ActualHeight + content.MinHeight;
 
         // Order here sets the column order of the buttons left to right.
         var cells = new[] { unpublish, enableLink, disableLink, copyLink, remove, settings, publishAll, addFiles, addFolder, review };

@@ -100,7 +100,7 @@ public sealed partial class MainWindow
 
     private void InitializeUpdates(StackPanel top, ContextMenu menu, bool smokeTest)
     {
-        var setting = (string name) => Setting(typeof(MainWindow).Assembly, name);
+        var setting = (string name) => AssemblyMetadata(name)!;
         // Update checks run only in the real App and never in smoke tests; otherwise updates stays
         // null, the menu item stays disabled and the button stays hidden.
         if (!smokeTest && System.Windows.Application.Current is App)

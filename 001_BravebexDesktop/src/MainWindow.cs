@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
         void BuildSearch()
         {
             var user=new TextBox{Width=240};var file=new TextBox{Width=280};
-            var results=new DataGrid{IsReadOnly=true,SelectionMode=DataGridSelectionMode.Single};
+            results=new DataGrid{IsReadOnly=true,SelectionMode=DataGridSelectionMode.Single};
             var emptyResults=ui.Label("UxSearchEmpty");emptyResults.Visibility=Visibility.Collapsed;emptyResults.Foreground=ThemeManager.Get("MutedBrush");
             ChatMenu(results,item=>item is SearchRow row?(row.Value.Project.OwnerId,row.Value.Project.OwnerName):null);
             ui.Column(results,"ProjectName","ProjectName",2);
@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
                     if(result==null||current!=engine) return;
                     hits=result;page=1;Apply(result);
                 })),ui.Label("PublicSearchHint"),ui.Label("SearchFieldsHint"),emptyResults,
-                Ui.Flow(ui.Button("Previous",async()=>{if(hits is { Count:>0 } && page>1){page--;Apply(hits);}}),pageLabel,ui.Button("Next",async()=>{if(hits is { Count:>0 } && (page*100)<total){page++;Apply(hits);}}),ui.Button("OpenProject",async()=>{if(results.SelectedItem is SearchRow row)await OpenProjectFileAsync(row.Value);}))
+                Ui.Flow(ui.Button("Previous",async()=>{if(hits is { Count:>0 } && page>1){page--;Apply(hits);}}),pageLabel,ui.Button("Next",async()=>{if(hits is { Count:>0 } && (page*100)<total){page++;Apply(hits);}}),ui.Button("OpenProject",async()=>{if(results.SelectedItem is SearchRow row)await OpenSearchResultAsync();}))
             }};
             engine.Changed += ResetSearch; engine.ProjectsChanged += ResetSearch;
             void Apply(IReadOnlyList<FileSearchHit> found)

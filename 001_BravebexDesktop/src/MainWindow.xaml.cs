@@ -13,11 +13,18 @@ public sealed partial class MainWindow : Window
     public MainWindow(ClientEngine engine, bool smokeTest = false)
     {
         this.engine = engine;
+        server = new() { MinWidth = 260 }; email = new(); password = new(); projectPassword = new() { Width = 200 }; uploadPath = new(); connection = new() { TextWrapping = TextWrapping.Wrap, Margin = new(0, 8, 0, 0) };
+        operationProgress = new() { IsIndeterminate = true, Height = 4, Visibility = Visibility.Collapsed }; tabs = new(); overview = new() { Margin = new(0, 8, 0, 0) };
+        projectRows = []; local = Table(DataGridSelectionMode.Extended); remote = Table(); files = Table(); jobs = Table(); activityGrid = Table(); subscriptions = Table();
+        loginPanel = new(); restorePanel = new(); restoreStatus = new() { TextWrapping = TextWrapping.Wrap }; accountPanel = new(); presenceSelector = new() { Name = "PresenceSelector", Width = 180 };
+        coordinatorLamp = Lamp(); presenceLamp = Lamp(); coordinatorStatus = new(); sharingStatus = new(); activitySummary = new(); activityEmpty = new();
+        coordinatorMonitor = new(engine); connectionTimer = new() { Interval = TimeSpan.FromSeconds(15) }; connectionCancellation = new();
+        if (engine.NetworkStatus is { } network) network.Changed += (sender, e) => Dispatcher.BeginInvoke(() => NetworkChanged(sender, e));
         // The selector is passed as a lambda, so the culture is read when needed rather than
         // captured once here.
         ui = new(() => LanguageSelector.Selected());
         // The engine calls back into this window when a file name collides.
-        engine.ResolveFileNameConflict = ResolveFileNameConflictAsync;
+        engine.ResolveFileNameConflict = ResolveConflictAsync;
         ThemeManager.Initialize(engine);
         Style = (Style)Application.Current.FindResource(typeof(Window)); Title = "QuickShare";
         // Clamp each size to the work area so the window and its minimum never exceed a small
@@ -46,7 +53,7 @@ public sealed partial class MainWindow : Window
             Height = 38,
             Margin = new(0, 0, 10, 8)
         };
-        var languages = new ComboBox
+        languages = new ComboBox
         {
             Name = "LanguageSelector",
             Width = 160,
@@ -109,11 +116,11 @@ public sealed partial class MainWindow : Window
         windowMenu.Items.Add(themes);
         MenuItem openGuide = new() { Name = "UserGuideMenuItem" };
         ui.Text("UserGuide", value => openGuide.Header = value);
-        openGuide.Click += GuideMenu_Click;
+        openGuide.Click += GuideOpen;
         windowMenu.Items.Add(openGuide);
         MenuItem nearby = new();
         ui.Text("Nearby", v => nearby.Header = v);
-        nearby.Click += (_, _) => new NearbyWindow(engine, ui).Show();
+        nearby.Click += NearbyOpen;
         windowMenu.Items.Add(nearby);
         MenuItem preferencesItem = new();
         ui.Text("TransferPreferences", v => preferencesItem.Header = v);
@@ -123,7 +130,7 @@ public sealed partial class MainWindow : Window
         windowMenu.Items.Add(preferencesItem); InitializeUpdates(top, windowMenu, smokeTest);
         var coordinatorMenu = new MenuItem { Name = "CoordinatorMenuItem" };
         ui.Text("ChangeCoordinator", v => coordinatorMenu.Header = v);
-        coordinatorMenu.Click += (_, _) => new CoordinatorWindow(engine, ui).Show();
+        coordinatorMenu.Click += ChangeCoordinator;
         windowMenu.Items.Add(coordinatorMenu);
         // Enabled state is read each time the menu opens, so it follows the sign-in state without
         // any change subscription.
@@ -144,8 +151,9 @@ public sealed partial class MainWindow : Window
         };
         windowMenu.Items.Add(new Separator());
         var mode = new MenuItem { Name = "WindowModeMenuItem" };
-        // The menu item only flips the flag. Its header is not set here.
-        mode.Click += (_, _) => engine.State.CompactWindow = !engine.State.CompactWindow;
+        // The item maximizes or restores the window; its header names the mode it goes to.
+        mode.Click += ToggleWindowModeClick;
+        windowMenu.Opened += (_, _) => mode.Header = ui.T(WindowState == WindowState.Maximized ? "WindowedMode" : "MaximizedMode");
         windowMenu.Items.Add(mode);
         var hide = new MenuItem();
         ui.Text("HideToTray", v => hide.Header = v);
@@ -183,25 +191,25 @@ public sealed partial class MainWindow : Window
         loginButton = ui.Button("Login", async () => {
             // The password is cleared only after LoginAsync completes. If the call throws, the
             // typed password stays so the user can retry.
-            await engine.LoginAsync(server.Text, email.Text, password.Password);
+            await LoginAsync();
             password.Clear();
         });
         var logoutButton = ui.Button("Logout", () => { engine.Logout(); return Task.CompletedTask; });
         var registerButton = ui.Button("Register", async () =>
         {
             // As with login, the password stays in the box if registration throws.
-            await engine.RegisterAsync(server.Text, email.Text, password.Password);
+            await RegisterAsync();
             password.Clear();
         });
         loginPanel.Children.Add(Ui.Flow(serverField, Field("UserName", email), Field("Password", password), loginButton, registerButton));
         loginPanel.Children.Add(ui.Label("ClientAccountHint"));
-        loginPanel.Children.Add(ui.Button("Nearby", async () => new NearbyWindow(engine, ui).Show()));
+        loginPanel.Children.Add(ui.Button("Nearby", ShellNearbyAsync));
         languages.Margin = new(0, 4, 8, 4);
         accountPanel.Children.Add(Ui.Flow(Field("UserPresence", presenceSelector), Field("Language", languages),
             ui.Button("ChangeCoordinator", ChangeCoordinatorAsync),
             ui.Button("SwitchUser", async () => await SwitchUserAsync()), logoutButton));
         ui.OnRefresh(() => { LoadProfile(); Refresh(); });
-        presenceSelector.SelectionChanged += PresenceSelector_Changed;
+        presenceSelector.SelectionChanged += ProfileChanged;
         for (int i = 0; i < 3; i++) overview.ColumnDefinitions.Add(new());
         overview.Children.Add(StatusCard("CoordinatorConnection", coordinatorStatus,
             coordinatorLamp));

@@ -25,6 +25,9 @@ public sealed class TextCatalog {
     public string this[string key] => Get(key, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
     /// <summary>Retrieves a translation with culture and final English fallback.</summary>
     public string Get(string key, string culture) => texts.GetValueOrDefault(culture,texts["en"]).GetValueOrDefault(key,texts["en"].GetValueOrDefault(key,key));
+    static TextCatalog? shared;
+    /// <summary>Text from one catalog that the whole process shares.</summary>
+    public static string Translate(string key, string culture) => (shared ??= new()).Get(key, culture);
     /// <summary>The canonical English key set.</summary>
     public IReadOnlyCollection<string> Keys => texts["en"].Keys;
 }
