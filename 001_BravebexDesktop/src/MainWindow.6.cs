@@ -241,7 +241,7 @@ public sealed partial class MainWindow
     {
         var scale = new ScaleTransform();
         var button = new Button { Name = name, Content = new TextBlock { Text = glyph, FontFamily = new("Segoe MDL2 Assets"), FontSize = 18 }, Margin = St(0, 0, Gap, Gap), Padding = St(12, 8, 12, 8), RenderTransform = scale, RenderTransformOrigin = new(0.5, 0.5) };
-        if (primary) { button.Background = ThemeManager.Get("AccentTextBrush"); button.Foreground = Brushes.White; }
+        if (primary) { button.SetResourceReference(BackgroundProperty, "AccentTextBrush"); button.SetResourceReference(ForegroundProperty, "SurfaceBrush"); }
         button.Click += (_, _) =>
         {
             var spring = new DoubleAnimation(0.85, 1, TimeSpan.FromMilliseconds(400)) { EasingFunction = jelly ?? ActionJelly.Press };
