@@ -266,9 +266,9 @@ public sealed partial class MainWindow
     private sealed partial record SearchRow
     {
         public SearchRow(FileSearchHit hit, Ui ui) : this(hit, hit.Project.Name, hit.Project.OwnerName, hit.Entry.RelativePath, hit.Entry.IsDirectory ? ui.T("Folder") : Bytes(hit.Entry.Size), ui.T(hit.Project.IsOnline ? "Online" : "Offline")) { }
-        public SearchRow(FileSearchHit value, string projectName, string ownerName, string path, string size, string status) : this(value, ownerName, projectName, path, size, "", null, status) { }
+        public SearchRow(FileSearchHit value, string projectName, string ownerName, string path, string size, string status) : this(value, ownerName, projectName, path, size, "", null, "") => Status = status;
         public string RelativePath => Path;
-        public string Status => Origin;
+        public string Status { get; init; } = "";
         public Brush StatusBrush => Brush(Value.Project.IsOnline ? "#098753" : "#C94350");
     }
 
