@@ -156,15 +156,15 @@ public sealed partial class MainWindow
     /// <summary>The project whose files are listed, while it is still the selected one.</summary>
     ShareSummary? SelectedProject() => remote.SelectedItem is RemoteRow row && row.Value.Id == manifestProject ? row.Value : null;
 
-    /// <summary>Queues the selected files (or folders) to the download folder, or to a folder the user picks.</summary>
+    /// <summary>Queues the selected files (or folders), or with none selected the whole project, to the download folder or to a folder the user picks.</summary>
     async Task Download(bool choose)
     {
         var rows = files.SelectedItems.OfType<FileRow>().ToArray();
-        if (SelectedProject() is not { } project || rows.Length == 0) throw new ClientException("ChooseFiles");
+        if ((rows.Length == 0 ? (remote.SelectedItem as RemoteRow)?.Value : SelectedProject()) is not { } project) throw new ClientException("ChooseFiles");
         string? directory = null;
         if (choose) { var dialog = new OpenFolderDialog(); if (dialog.ShowDialog(this) != true) return; directory = dialog.FolderName; }
         var secret = Secret;
-        foreach (var row in rows) await engine.QueueDownloadAsync(project, row.RelativePath, directory, secret);
+        foreach (var path in rows.Length == 0 ? [null] : rows.Select(r => (string?)r.RelativePath)) await engine.QueueDownloadAsync(project, path, directory, secret);
         tabs.SelectedIndex = (int)MainTab.Transfers;
     }
 
