@@ -20,8 +20,8 @@ internal sealed partial class BrowserLinksPanel : UserControl
         // All panel state lives in locals captured by the handlers below, so each panel instance
         // keeps its own.
         DataGrid grid = new() { Name = "BrowserLinkProjects", IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single };
-        ui.Column(grid, "ProjectName", "Name", 2);
-        ui.Column(grid, "BrowserFullLink", "Link", 4);
+        ui.Column(grid, "Name", "ProjectName", 2);
+        ui.Column(grid, "Link", "BrowserFullLink", 4);
         ui.Column(grid, "Status", "Status", 1);
         TextBlock error = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8), Foreground = (Brush)ThemeManager.Get("ErrorBrush") };
         TextBlock empty = ui.Label("BrowserLinksEmpty");
