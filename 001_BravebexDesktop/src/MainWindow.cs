@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
                 })),ui.Label("PublicSearchHint"),ui.Label("SearchFieldsHint"),emptyResults,
                 Ui.Flow(ui.Button("Previous",async()=>{if(hits is { Count:>0 } && page>1){page--;Apply(hits);}}),pageLabel,ui.Button("Next",async()=>{if(hits is { Count:>0 } && (page*100)<total){page++;Apply(hits);}}),ui.Button("OpenProject",async()=>{if(results.SelectedItem is SearchRow row)await OpenSearchResultAsync();}))
             }};
-            engine.Changed += ResetSearch; engine.ProjectsChanged += ResetSearch;
+            engine.Changed += () => Dispatcher.BeginInvoke(() => { if (!engine.IsAuthenticated) ResetSearch(); }); engine.ProjectsChanged += () => Dispatcher.BeginInvoke(ResetSearch);
             void Apply(IReadOnlyList<FileSearchHit> found)
             {
                 total=found.Count;
@@ -195,8 +195,8 @@ public sealed partial class MainWindow : Window
                 // holds the same rows; page 3 of 250 hits shows items 200 to 249.
                 results.ItemsSource=null;results.ItemsSource=found.Skip((page-1)*100).Take(100).Select(hit=>new SearchRow(hit,ui)).ToArray();
             }
-            // Any engine or project change drops cached hits, so Previous and Next find no hits
-            // and do nothing until the next search.
+            // A sign-out or a project change drops cached hits, so Previous and Next find no hits
+            // and do nothing until the next search. Both events come from other threads.
             void ResetSearch() { generation++; hits=null; page=1; total=0; results.ItemsSource=null; }
             // Enter runs the same click handler as the Search button; errors there are shown in
             // the status line because an async void handler has nowhere else to send them.
