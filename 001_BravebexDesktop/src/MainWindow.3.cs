@@ -209,7 +209,10 @@ public sealed partial class MainWindow
         new TransferPreferencesWindow(this, engine).ShowDialog();
     }
 
-    private async void ChangeCoordinator(object sender, System.Windows.RoutedEventArgs args) => await ChangeCoordinatorAsync();
+    private async void ChangeCoordinator(object sender, System.Windows.RoutedEventArgs args)
+    {
+        try { await ChangeCoordinatorAsync(); } catch (Exception ex) { connection.Text = ui.T(ClientEngine.Code(ex)); }
+    }
 
     private async void ReloginClick(object sender, System.Windows.RoutedEventArgs args) => await SignOutAsync(true);
 
