@@ -224,9 +224,8 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Lists every flag contained in the value, localized and comma separated; a zero-valued member
-    /// would always be included.
+    /// Lists every flag contained in the value, localized and comma separated.
     /// </summary>
     string PermissionsText(SharePermission value) =>
-        string.Join(", ", Enum.GetValues<SharePermission>().Where(p => value.HasFlag(p)).Select(p => ui.T(p.ToString())));
+        string.Join(", ", Enum.GetValues<SharePermission>().Where(p => p != SharePermission.None && value.HasFlag(p)).Select(p => ui.T(p.ToString())));
 }

@@ -124,9 +124,10 @@ public sealed partial class MainWindow
             if (updates is not null)
             {
                 // true marks this as a user-requested check; the "no update" message is shown only
-                // when the check finds nothing.
-                await updates.CheckAsync(true);
-                if (updates.Available is null)
+                // when the check finds nothing, and a failed check says so.
+                if (!await updates.CheckAsync(true))
+                    System.Windows.MessageBox.Show(this, ui.T("UpdateCheckFailed"), "QuickShare", MessageBoxButton.OK, MessageBoxImage.Information);
+                else if (updates.Available is null)
                     System.Windows.MessageBox.Show(this, ui.T("NoUpdateAvailable"), "QuickShare", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         };
