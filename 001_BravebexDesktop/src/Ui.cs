@@ -65,7 +65,7 @@ internal sealed class Ui(Func<string> culture)
     {
         var bar = new FrameworkElementFactory(typeof(ProgressBar));
         bar.SetValue(ProgressBar.MaximumProperty, 100.0); bar.SetValue(FrameworkElement.HeightProperty, 14.0);
-        bar.SetBinding(ProgressBar.ValueProperty, new Binding("Percent")); bar.SetBinding(ProgressBar.IsIndeterminateProperty, new Binding("IsPreparing"));
+        bar.SetBinding(ProgressBar.ValueProperty, new Binding("Percent") { Mode = BindingMode.OneWay }); bar.SetBinding(ProgressBar.IsIndeterminateProperty, new Binding("IsPreparing"));
         var column = new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = bar }, Width = new DataGridLength(2, DataGridLengthUnitType.Star) };
         Text("Progress", v => column.Header = v); grid.Columns.Add(column);
     }
