@@ -146,7 +146,7 @@ public sealed partial class MainWindow:Window
         {
             // While the health check is still waiting it is restarted; once connected, each tick
             // re-browses, and any failure is shown as a translated error code.
-            connectionTimer.Tick+=async(_,_)=>{if(connection.Text==ui.T("HealthWaiting"))StartConnectionCheck();else if(engine.IsConnected)try{await Browse();}catch(Exception ex){connection.Text=ui.T(ClientEngine.Code(ex));}};connectionTimer.Start();
+            connectionTimer.Tick+=async(_,_)=>{if(!engine.IsAuthenticated)StartConnectionCheck();else if(engine.IsConnected)try{await Browse();}catch(Exception ex){connection.Text=ui.T(ClientEngine.Code(ex));}};connectionTimer.Start();
             StartConnectionCheck();Refresh();
         }
     }
