@@ -53,7 +53,7 @@ internal sealed class AccountProjectWindow : Window
         body.Children.Add(ui.Label("PasswordlessPrivateHelp"));
         // Group-derived grants are left out, so only direct grants are shown and sent on save.
         var grants = new ObservableCollection<LocalGrant>(project.Grants.Where(g => !g.FromGroup).Select(g => new LocalGrant { UserId = g.UserId, UserName = g.UserName, Download = g.Permissions.HasFlag(SharePermission.Download), Upload = g.Permissions.HasFlag(SharePermission.Upload), Delete = g.Permissions.HasFlag(SharePermission.Delete) }));
-        var grid = new DataGrid { ItemsSource = grants, Height = 175, SelectionMode = DataGridSelectionMode.Single };
+        var grid = new DataGrid { ItemsSource = grants, Height = 175, SelectionMode = DataGridSelectionMode.Single, CanUserAddRows = false };
         ui.Column(grid, "UserName", "UserName", 3); grid.Columns[0].IsReadOnly = true;
         foreach (var permission in new[] { "Download", "Upload", "Delete" }) grid.Columns.Add(new DataGridCheckBoxColumn { Header = ui.T(permission), Binding = new System.Windows.Data.Binding(permission) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = new DataGridLength(1, DataGridLengthUnitType.Star), MinWidth = 100 });
         body.Children.Add(ui.Label("IndividualPermissions")); body.Children.Add(grid);

@@ -50,7 +50,7 @@ internal sealed class ProjectWindow : Window
         passwordAction.SelectionChanged += (_, _) => { password.Clear(); password.IsEnabled = passwordOptions[passwordAction.SelectedIndex].Action == "set"; };
         body.Children.Add(ui.Field("Password", passwordAction)); body.Children.Add(password); body.Children.Add(ui.Label("ProjectPasswordHint"));
         var grants = new ObservableCollection<LocalGrant>(project.Grants.Select(g => new LocalGrant { UserId = g.UserId, UserName = g.UserName, Download = g.Permissions.HasFlag(SharePermission.Download), Upload = g.Permissions.HasFlag(SharePermission.Upload), Delete = g.Permissions.HasFlag(SharePermission.Delete) }));
-        var grid = new DataGrid { ItemsSource = grants, Height = 175, SelectionMode = DataGridSelectionMode.Single };
+        var grid = new DataGrid { ItemsSource = grants, Height = 175, SelectionMode = DataGridSelectionMode.Single, CanUserAddRows = false };
         ui.Column(grid, "UserName", "UserName", 3); grid.Columns[0].IsReadOnly = true;
         foreach (var permission in new[] { "Download", "Upload", "Delete" }) grid.Columns.Add(new DataGridCheckBoxColumn { Header = ui.T(permission), Binding = new System.Windows.Data.Binding(permission) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = new DataGridLength(1, DataGridLengthUnitType.Star), MinWidth = 100 });
         var user = new TextBox { Name = "ProjectGrantUserName", Width = 300, MaxLength = 256 };
