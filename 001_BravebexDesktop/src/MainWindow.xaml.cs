@@ -161,8 +161,8 @@ public sealed partial class MainWindow : Window
         windowMenu.Items.Add(hide);
         var exit = new MenuItem();
         ui.Text("Close", v => exit.Header = v);
-        // Save state before Shutdown, since the application stops processing once it shuts down.
-        exit.Click += (_, _) => { engine.SaveState(); Application.Current.Shutdown(); };
+        // Save state, then the tray's orderly exit, which also removes the tray icon.
+        exit.Click += async (_, _) => { engine.SaveState(); await ExitAsync(); };
         windowMenu.Items.Add(exit);
         var windowButton = new Button();
         ui.Text("Menu", v => windowButton.Content = v);
