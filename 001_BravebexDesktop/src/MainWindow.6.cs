@@ -184,7 +184,9 @@ public sealed partial class MainWindow
     /// <summary>Puts the saved profile choices, presence and language, into their selectors in the current language.</summary>
     void LoadProfile() { PresenceRefresh(); languages.SelectedIndex = Array.IndexOf(TextCatalog.Cultures, engine.State.Culture); }
 
-    void OnEngineChanged() => Dispatcher.BeginInvoke(async () => { if (closing || exiting) return; Refresh(); await ReviewNewFilesAsync(); });
+    /// <summary>A transfer reports each chunk, so changes that come while a refresh waits join it; input and rendering go first.</summary>
+    void OnEngineChanged() { if (Interlocked.Exchange(ref refreshQueued, 1) == 0) Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, async () => { Interlocked.Exchange(ref refreshQueued, 0); if (closing || exiting) return; Refresh(); await ReviewNewFilesAsync(); }); }
+    int refreshQueued;
 
     /// <summary>The coordinator's projects changed: the browse list is read again.</summary>
     void OnProjectsChanged() => Dispatcher.BeginInvoke(async () =>
