@@ -14,7 +14,7 @@ public sealed record SessionToken(string AccessToken, string UserId);
 public sealed partial class ClientState
 {
     public string Culture { get; set; } = "ru";
-    public string Theme { get; set; } = "automatic";
+    public string Theme { get; set; } = "System";
     public bool CompactWindow { get; set; }
     public string ServerUrl { get; set; } = "";
     public string UserName { get; set; } = "";
