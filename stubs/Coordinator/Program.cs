@@ -200,12 +200,14 @@ public static class CoordinatorApp
         api.MapPost("/transfers/{id:guid}/resume", (HttpContext c, Guid id, ResumeRequest r) =>
         {
             var me = store.Me(c); var t = store.Transfer(me, id);
+            store.Access(me, t.ShareId, r.Password, t.Operation == TransferOperation.Upload ? SharePermission.Upload : SharePermission.Download);
             lock (store.Gate)
             {
                 if (t.RequesterId != me.Id) throw new ApiFailure("TransferNotFound", 404);
-                // A download starts a new attempt at the requester's offset, unless all its bytes are here already; an upload keeps the bytes here.
+                // A download starts a new attempt at the requester's offset, unless all its bytes are here already; an upload keeps the bytes here (and goes to the owner again after a failure).
                 if (t.State == TransferState.Succeeded) return t.Response();
                 if (t.Operation == TransferOperation.Download) { t.Data.SetLength(0); t.Fetched = t.Offset = Math.Clamp(r.Offset ?? 0, 0, t.Size); t.AttemptId = Guid.NewGuid(); t.AttemptNumber++; t.Delivered = false; }
+                else if (t.State == TransferState.Failed) t.Delivered = false;
                 t.State = TransferState.Started; t.ErrorCode = null;
             }
             store.Deliver(t);
@@ -243,13 +245,13 @@ public static class CoordinatorApp
                 return data;
             }
         });
-        // The owner's word on the attempt: the whole file's hash, or the failure's code.
+        // The owner's word on the attempt: the whole file's hash, or the failure's code. An upload's owner takes the bytes here even while it is paused.
         api.MapPost("/transfers/{id:guid}/receipt", (HttpContext c, Guid id, TransferReceipt r) =>
         {
             var me = store.Me(c); var t = store.Transfer(me, id);
             lock (store.Gate)
             {
-                if (me.Id != t.OwnerId || r.AttemptId != t.AttemptId || t.Finished || t.State == TransferState.Paused) return;
+                if (me.Id != t.OwnerId || r.AttemptId != t.AttemptId || t.Finished || t.State == TransferState.Paused && t.Operation == TransferOperation.Download) return;
                 t.State = r.Success ? TransferState.Succeeded : TransferState.Failed; t.ErrorCode = r.ErrorCode;
                 if (r.Success && t.Operation == TransferOperation.Download) { t.Size = t.Offset + t.Data.Length; t.Sha256 = r.Sha256; }
                 // A deleted path leaves the catalogue; an uploaded file joins it when the owner publishes it.

@@ -91,7 +91,11 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
         Assert.Equal("Succeeded", (await DoneAsync(other, job.Id)).Status);
         Assert.Equal("uploaded", File.ReadAllText(Path.Combine(box, "sub", "up.txt")));
         Assert.Equal("box/sub/up.txt", Assert.Single(Assert.Single(owner.PendingProjectAdditions()).Entries).RelativePath);
-        Assert.Equal("PathOutsideProject", (await DoneAsync(other, (await other.QueueUploadAsync(share, source, "elsewhere/up.txt", null)).Id)).ErrorCode);
+        var refused = (await other.QueueUploadAsync(share, source, "elsewhere/up.txt", null)).Id;
+        Assert.Equal("PathOutsideProject", (await DoneAsync(other, refused)).ErrorCode);
+        // A resumed failed upload is carried to the owner again (and refused again).
+        await other.ResumeJobAsync(refused);
+        Assert.Equal("PathOutsideProject", (await DoneAsync(other, refused)).ErrorCode);
 
         var (closed, _) = await SharedAsync(owner, other, SharePermission.Download);
         Assert.Equal("PermissionDenied", (await DoneAsync(other, (await other.QueueUploadAsync(closed, source, "box/up.txt", null)).Id)).ErrorCode);
