@@ -112,7 +112,7 @@ public static class CoordinatorApp
             {
                 if (!store.Projects.TryGetValue(id, out var p) || !store.Visible(p, me)) throw new ApiFailure("ProjectNotFound", 404);
                 if (!store.PasswordOk(p, me, r.Password)) throw new ApiFailure(r.Password is { Length: > 0 } ? "WrongProjectPassword" : "ProjectPasswordRequired", 403);
-                return p.Entries;
+                return store.Summary(p, me).Permissions.HasFlag(SharePermission.List) ? p.Entries : throw new ApiFailure("PermissionDenied", 403);
             }
         });
         api.MapGet("/projects/mine", (HttpContext c) => { var me = store.Me(c); lock (store.Gate) return store.Projects.Values.Where(p => p.OwnerId == me.Id).Select(store.View).ToList(); });
@@ -318,7 +318,7 @@ public static class CoordinatorApp
             var me = store.Me(c);
             lock (store.Gate)
             {
-                var hits = store.Projects.Values.Where(p => p.OwnerId != me.Id && p.Settings.IsEnabled && p.PasswordHash is null && store.Visible(p, me)
+                var hits = store.Projects.Values.Where(p => p.OwnerId != me.Id && p.Settings.IsEnabled && p.PasswordHash is null && store.Summary(p, me).Permissions.HasFlag(SharePermission.List)
                         && (store.ById(p.OwnerId)?.Name ?? "").Contains(owner ?? "", StringComparison.OrdinalIgnoreCase))
                     .SelectMany(p => { var project = store.Summary(p, me); return p.Entries.Where(e => Store.Matches(e.RelativePath.Split('/')[^1], pattern)).Select(e => new FileSearchHit(project, e)); })
                     .OrderBy(h => h.Project.OwnerName).ThenBy(h => h.Project.Name).ThenBy(h => h.Entry.RelativePath).ToList();

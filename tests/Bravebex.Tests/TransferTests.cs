@@ -81,6 +81,8 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
         var (share, box) = await SharedAsync(owner, other, SharePermission.Upload);
         Assert.Equal(SharePermission.Upload, share.Permissions);
         Assert.Contains("box/sub", await other.UploadFoldersAsync(share.Id, null));
+        Assert.Equal("PermissionDenied", await Code(() => other.EntriesAsync(share.Id)));
+        Assert.Empty((await other.SearchAsync(owner.State.UserName, null, 1)).Items);
         var source = Path.Combine(Temp(), "up.txt");
         File.WriteAllText(source, "uploaded");
 
