@@ -76,7 +76,12 @@ public static class CoordinatorApp
             var me = store.Me(c);
             if (!r.Confirm) throw new ApiFailure("ConfirmationRequired");
             if (!me.Checks(r.Password)) throw new ApiFailure("WrongPassword", 403);
-            lock (store.Gate) { store.Users.Remove(me.Id); foreach (var t in store.Sessions.Where(s => s.Value == me.Id).Select(s => s.Key).ToList()) store.Sessions.Remove(t); }
+            lock (store.Gate)
+            {
+                store.Users.Remove(me.Id); foreach (var t in store.Sessions.Where(s => s.Value == me.Id).Select(s => s.Key).ToList()) store.Sessions.Remove(t);
+                // The account's projects go with it.
+                foreach (var p in store.Projects.Values.Where(p => p.OwnerId == me.Id).ToList()) { store.Projects.Remove(p.Id); store.ProjectChanged(p.Id); }
+            }
         });
         api.MapPut("/presence", (HttpContext c, PresenceRequest r) => { var me = store.Me(c); me.Presence = r.Presence; return new PresenceResponse(r.Presence) { Stamp = store.Stamp() }; });
         api.MapGet("/users/{id}", (HttpContext c, string id) => { store.Me(c); return store.ById(id) is { } u ? new ChatUser(u.Id, u.Name, store.PresenceOf(u)) : throw new ApiFailure("UserNotFound", 404); });

@@ -49,7 +49,13 @@ public class AccountTests(StandIn coordinator) : IClassFixture<StandIn>
         await user.ChangeAccountPasswordAsync(StandIn.Password, "new-secret", "new-secret");
         Assert.True(user.IsAuthenticated);
         await user.LoginAsync(coordinator.Url, name, "new-secret");
+        var box = Directory.CreateTempSubdirectory("bravebex").FullName;
+        await user.PublishAsync(await user.SaveProjectAsync(new(Guid.NewGuid(), "Box", [new(box, "box", true)], ShareAudience.Everyone, SharePermission.Download, "keep", null, [], [])));
+        await using var other = await coordinator.UserAsync();
+        var id = user.State.Token!.UserId;
+        Assert.Contains(await other.BrowseAsync(), s => s.OwnerId == id);
         await user.DeleteAccountAsync("new-secret", true);
+        Assert.DoesNotContain(await other.BrowseAsync(), s => s.OwnerId == id);
         Assert.False(user.HasSavedSession);
         Assert.Equal("InvalidCredentials", ClientEngine.Code(await Assert.ThrowsAsync<ClientException>(() => user.LoginAsync(coordinator.Url, name, "new-secret"))));
     }
