@@ -25,7 +25,8 @@ public class ClientUpdateTests : IAsyncLifetime
     [Fact]
     public async Task OnlyALaterRevisionIsOfferedAndDownloadedWhenItsHashMatches()
     {
-        var monitor = Monitor(4);
+        // A new installation's data folder does not exist yet.
+        var monitor = Monitor(4, data: Path.Combine(Folder(), "new"));
         var changed = 0;
         monitor.Changed += () => changed++;
         Assert.True(await monitor.CheckAsync(true));

@@ -35,6 +35,7 @@ public sealed class ClientUpdateMonitor(HttpClient http, Uri websiteUri, ClientI
             {
                 release = await http.GetFromJsonAsync<ClientRelease>(
                     new Uri(websiteUri, $"/releases/{installation.Platform}/{installation.Architecture}"), cts.Token);
+                Directory.CreateDirectory(dataDirectory);
                 File.WriteAllText(saved, JsonSerializer.Serialize(release));
             }
         }
