@@ -205,12 +205,12 @@ public static class CoordinatorApp
         api.MapPost("/transfers/{id:guid}/resume", (HttpContext c, Guid id, ResumeRequest r) =>
         {
             var me = store.Me(c); var t = store.Transfer(me, id);
-            store.Access(me, t.ShareId, r.Password, t.Operation == TransferOperation.Upload ? SharePermission.Upload : SharePermission.Download);
             lock (store.Gate)
             {
                 if (t.RequesterId != me.Id) throw new ApiFailure("TransferNotFound", 404);
                 // A download starts a new attempt at the requester's offset, unless all its bytes are here already; an upload keeps the bytes here (and goes to the owner again after a failure).
                 if (t.State == TransferState.Succeeded) return t.Response();
+                store.Access(me, t.ShareId, r.Password, t.Operation == TransferOperation.Upload ? SharePermission.Upload : SharePermission.Download);
                 if (t.Operation == TransferOperation.Download) { t.Data.SetLength(0); t.Fetched = t.Offset = Math.Clamp(r.Offset ?? 0, 0, t.Size); t.AttemptId = Guid.NewGuid(); t.AttemptNumber++; t.Delivered = false; }
                 else if (t.State == TransferState.Failed) t.Delivered = false;
                 t.State = TransferState.Started; t.ErrorCode = null;

@@ -151,6 +151,12 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
         relayed = await RelayedAsync(other, cancelled.TransferId);
         Assert.Equal((TransferState.Failed, "Cancelled"), (relayed!.State, relayed.ErrorCode));
         Assert.Empty(other.ActivitySnapshot());
+
+        // A resume asks again whether the project may be downloaded.
+        var late = await JobAsync(other, Assert.Single(await other.QueueDownloadAsync(share, "box/big.bin", Temp())).Id, "Paused");
+        await owner.UnpublishAsync(share.Id);
+        await other.ResumeJobAsync(late.Id);
+        Assert.Equal("ProjectNotFound", (await DoneAsync(other, late.Id)).ErrorCode);
     }
 
     [Fact]
