@@ -76,7 +76,12 @@ public static class CoordinatorApp
             var me = store.Me(c);
             if (!r.Confirm) throw new ApiFailure("ConfirmationRequired");
             if (!me.Checks(r.Password)) throw new ApiFailure("WrongPassword", 403);
-            lock (store.Gate) { store.Users.Remove(me.Id); foreach (var t in store.Sessions.Where(s => s.Value == me.Id).Select(s => s.Key).ToList()) store.Sessions.Remove(t); }
+            lock (store.Gate)
+            {
+                store.Users.Remove(me.Id); foreach (var t in store.Sessions.Where(s => s.Value == me.Id).Select(s => s.Key).ToList()) store.Sessions.Remove(t);
+                // The account's projects go with it.
+                foreach (var p in store.Projects.Values.Where(p => p.OwnerId == me.Id).ToList()) { store.Projects.Remove(p.Id); store.ProjectChanged(p.Id); }
+            }
         });
         api.MapPut("/presence", (HttpContext c, PresenceRequest r) => { var me = store.Me(c); me.Presence = r.Presence; return new PresenceResponse(r.Presence) { Stamp = store.Stamp() }; });
         api.MapGet("/users/{id}", (HttpContext c, string id) => { store.Me(c); return store.ById(id) is { } u ? new ChatUser(u.Id, u.Name, store.PresenceOf(u)) : throw new ApiFailure("UserNotFound", 404); });
@@ -112,7 +117,7 @@ public static class CoordinatorApp
             {
                 if (!store.Projects.TryGetValue(id, out var p) || !store.Visible(p, me)) throw new ApiFailure("ProjectNotFound", 404);
                 if (!store.PasswordOk(p, me, r.Password)) throw new ApiFailure(r.Password is { Length: > 0 } ? "WrongProjectPassword" : "ProjectPasswordRequired", 403);
-                return p.Entries;
+                return store.Summary(p, me).Permissions.HasFlag(SharePermission.List) ? p.Entries : throw new ApiFailure("PermissionDenied", 403);
             }
         });
         api.MapGet("/projects/mine", (HttpContext c) => { var me = store.Me(c); lock (store.Gate) return store.Projects.Values.Where(p => p.OwnerId == me.Id).Select(store.View).ToList(); });
@@ -203,9 +208,11 @@ public static class CoordinatorApp
             lock (store.Gate)
             {
                 if (t.RequesterId != me.Id) throw new ApiFailure("TransferNotFound", 404);
-                // A download starts a new attempt at the requester's offset, unless all its bytes are here already; an upload keeps the bytes here.
+                // A download starts a new attempt at the requester's offset, unless all its bytes are here already; an upload keeps the bytes here (and goes to the owner again after a failure).
                 if (t.State == TransferState.Succeeded) return t.Response();
+                store.Access(me, t.ShareId, r.Password, t.Operation == TransferOperation.Upload ? SharePermission.Upload : SharePermission.Download);
                 if (t.Operation == TransferOperation.Download) { t.Data.SetLength(0); t.Fetched = t.Offset = Math.Clamp(r.Offset ?? 0, 0, t.Size); t.AttemptId = Guid.NewGuid(); t.AttemptNumber++; t.Delivered = false; }
+                else if (t.State == TransferState.Failed) t.Delivered = false;
                 t.State = TransferState.Started; t.ErrorCode = null;
             }
             store.Deliver(t);
@@ -243,13 +250,13 @@ public static class CoordinatorApp
                 return data;
             }
         });
-        // The owner's word on the attempt: the whole file's hash, or the failure's code.
+        // The owner's word on the attempt: the whole file's hash, or the failure's code. An upload's owner takes the bytes here even while it is paused.
         api.MapPost("/transfers/{id:guid}/receipt", (HttpContext c, Guid id, TransferReceipt r) =>
         {
             var me = store.Me(c); var t = store.Transfer(me, id);
             lock (store.Gate)
             {
-                if (me.Id != t.OwnerId || r.AttemptId != t.AttemptId || t.Finished || t.State == TransferState.Paused) return;
+                if (me.Id != t.OwnerId || r.AttemptId != t.AttemptId || t.Finished || t.State == TransferState.Paused && t.Operation == TransferOperation.Download) return;
                 t.State = r.Success ? TransferState.Succeeded : TransferState.Failed; t.ErrorCode = r.ErrorCode;
                 if (r.Success && t.Operation == TransferOperation.Download) { t.Size = t.Offset + t.Data.Length; t.Sha256 = r.Sha256; }
                 // A deleted path leaves the catalogue; an uploaded file joins it when the owner publishes it.
@@ -316,7 +323,7 @@ public static class CoordinatorApp
             var me = store.Me(c);
             lock (store.Gate)
             {
-                var hits = store.Projects.Values.Where(p => p.OwnerId != me.Id && p.Settings.IsEnabled && p.PasswordHash is null && store.Visible(p, me)
+                var hits = store.Projects.Values.Where(p => p.OwnerId != me.Id && p.Settings.IsEnabled && p.PasswordHash is null && store.Summary(p, me).Permissions.HasFlag(SharePermission.List)
                         && (store.ById(p.OwnerId)?.Name ?? "").Contains(owner ?? "", StringComparison.OrdinalIgnoreCase))
                     .SelectMany(p => { var project = store.Summary(p, me); return p.Entries.Where(e => Store.Matches(e.RelativePath.Split('/')[^1], pattern)).Select(e => new FileSearchHit(project, e)); })
                     .OrderBy(h => h.Project.OwnerName).ThenBy(h => h.Project.Name).ThenBy(h => h.Entry.RelativePath).ToList();

@@ -81,6 +81,8 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
         var (share, box) = await SharedAsync(owner, other, SharePermission.Upload);
         Assert.Equal(SharePermission.Upload, share.Permissions);
         Assert.Contains("box/sub", await other.UploadFoldersAsync(share.Id, null));
+        Assert.Equal("PermissionDenied", await Code(() => other.EntriesAsync(share.Id)));
+        Assert.Empty((await other.SearchAsync(owner.State.UserName, null, 1)).Items);
         var source = Path.Combine(Temp(), "up.txt");
         File.WriteAllText(source, "uploaded");
 
@@ -91,7 +93,11 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
         Assert.Equal("Succeeded", (await DoneAsync(other, job.Id)).Status);
         Assert.Equal("uploaded", File.ReadAllText(Path.Combine(box, "sub", "up.txt")));
         Assert.Equal("box/sub/up.txt", Assert.Single(Assert.Single(owner.PendingProjectAdditions()).Entries).RelativePath);
-        Assert.Equal("PathOutsideProject", (await DoneAsync(other, (await other.QueueUploadAsync(share, source, "elsewhere/up.txt", null)).Id)).ErrorCode);
+        var refused = (await other.QueueUploadAsync(share, source, "elsewhere/up.txt", null)).Id;
+        Assert.Equal("PathOutsideProject", (await DoneAsync(other, refused)).ErrorCode);
+        // A resumed failed upload is carried to the owner again (and refused again).
+        await other.ResumeJobAsync(refused);
+        Assert.Equal("PathOutsideProject", (await DoneAsync(other, refused)).ErrorCode);
 
         var (closed, _) = await SharedAsync(owner, other, SharePermission.Download);
         Assert.Equal("PermissionDenied", (await DoneAsync(other, (await other.QueueUploadAsync(closed, source, "box/up.txt", null)).Id)).ErrorCode);
@@ -145,6 +151,12 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
         relayed = await RelayedAsync(other, cancelled.TransferId);
         Assert.Equal((TransferState.Failed, "Cancelled"), (relayed!.State, relayed.ErrorCode));
         Assert.Empty(other.ActivitySnapshot());
+
+        // A resume asks again whether the project may be downloaded.
+        var late = await JobAsync(other, Assert.Single(await other.QueueDownloadAsync(share, "box/big.bin", Temp())).Id, "Paused");
+        await owner.UnpublishAsync(share.Id);
+        await other.ResumeJobAsync(late.Id);
+        Assert.Equal("ProjectNotFound", (await DoneAsync(other, late.Id)).ErrorCode);
     }
 
     [Fact]
