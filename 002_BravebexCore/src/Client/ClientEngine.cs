@@ -50,6 +50,7 @@ public sealed partial class ClientEngine : IAsyncDisposable
     public static string Code(Exception exception) => exception switch
     {
         ClientException c => c.Code,
+        TaskCanceledException { InnerException: TimeoutException } => "CoordinatorUnavailable",
         OperationCanceledException => "Cancelled",
         HttpRequestException or IOException or System.Net.Sockets.SocketException => "CoordinatorUnavailable",
         _ => "UnexpectedError",
