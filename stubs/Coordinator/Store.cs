@@ -42,7 +42,6 @@ public sealed partial class Store(IHubContext<CoordinatorHub> hub)
     public UserPresence PresenceOf(User user) => IsOnline(user.Id) ? user.Presence : UserPresence.Offline;
     public string Issue(User user) { var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)); lock (Gate) Sessions[token] = user.Id; return token; }
     public IClientProxy ToUser(string userId) { lock (Gate) return hub.Clients.Clients(Connections.Where(c => c.Value.UserId == userId).Select(c => c.Key).ToList()); }
-    public IClientProxy ToDevice(Guid deviceId) { lock (Gate) return hub.Clients.Clients(Connections.Where(c => c.Value.DeviceId == deviceId).Select(c => c.Key).ToList()); }
 
     public void Connected(string connectionId, User user, Guid deviceId, string deviceName)
     {
