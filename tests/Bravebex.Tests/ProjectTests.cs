@@ -51,6 +51,11 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         await owner.UnpublishAsync(project.Id);
         Assert.False(owner.Snapshot().Projects.Single().Published);
         Assert.Equal("ProjectNotFound", await Code(() => other.EntriesAsync(project.Id)));
+        // An edit of the unpublished project holds through a later change on the coordinator.
+        var local = owner.Snapshot().Projects.Single();
+        await owner.SaveProjectAsync(new(project.Id, "Edited", local.Roots, local.Audience, local.PublicPermissions, "set", "pass-word", local.Grants, local.ExcludedPaths));
+        await owner.SetBrowserLinkAsync(project.Id, owner.Snapshot().Projects.Single().Version, true);
+        Assert.Equal(("Edited", true), (owner.Snapshot().Projects.Single().Name, owner.Snapshot().Projects.Single().RequiresPassword));
         await owner.DeleteProjectsAsync([project.Id]);
         Assert.Empty(owner.Snapshot().Projects);
         Assert.Empty(await owner.OwnedBrowserProjectsAsync());
@@ -59,7 +64,8 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
     [Fact]
     public async Task PasswordBrowserLinkAndStaleEditRefused()
     {
-        await using var owner = await coordinator.UserAsync();
+        var data = Directory.CreateTempSubdirectory("bravebex").FullName;
+        var owner = await coordinator.UserAsync(data);
         await using var other = await coordinator.UserAsync();
         var (project, _) = await PublishedAsync(owner);
         await owner.SaveProjectAsync(new(project.Id, project.Name, project.Roots, project.Audience, project.PublicPermissions, "set", "pass-word", project.Grants, project.ExcludedPaths));
@@ -82,6 +88,17 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         Assert.Equal("Renamed", owner.Snapshot().Projects.Single().Name);
         Assert.Equal("ProjectNotFound", await Code(() => other.EntriesAsync(project.Id)));
         Assert.Equal("NotProjectOwner", await Code(() => other.UnpublishAsync(project.Id)));
+
+        // An edit made from another device while this one is away holds when this one comes back and publishes.
+        await owner.DisposeAsync();
+        await using var second = StandIn.Engine();
+        await second.LoginAsync(coordinator.Url, owner.State.UserName, StandIn.Password);
+        await second.UpdateAccountProjectAsync(project.Id, new(saved.Version, "Private", ShareAudience.SelectedUsers, SharePermission.Download, true, "set", "pass-word", [], []));
+        await using var back = StandIn.Engine(data);
+        await back.RestoreSessionAsync();
+        await back.PublishAsync(back.Snapshot().Projects.Single());
+        var published = Assert.Single(await second.OwnedBrowserProjectsAsync());
+        Assert.Equal(("Private", ShareAudience.SelectedUsers, true), (published.Name, published.Audience, published.RequiresPassword));
     }
 
     [Fact]

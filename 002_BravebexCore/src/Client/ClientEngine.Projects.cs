@@ -47,6 +47,13 @@ public sealed partial class ClientEngine
             case "set": next.RequiresPassword = true; next.Password = settings.Password; break;
             case "clear": next.RequiresPassword = false; next.Password = null; break;
         }
+        // The coordinator's copy of an unpublished project takes the edit first, so it never holds an older one.
+        if (!next.Published && next.Version > 0)
+        {
+            next.Version = (await PostAsync<ProjectSettings>($"/api/projects/{next.Id}/settings", new UpdateProjectSettings(next.Version, next.Name, next.Audience, next.PublicPermissions, false,
+                settings.PasswordAction, settings.Password, Requests(next.Grants), next.ExcludedPaths), ct)).Version;
+            next.Password = null;
+        }
         lock (projectGate) State.Projects = State.Projects.Any(p => p.Id == next.Id) ? [.. State.Projects.Select(p => p.Id == next.Id ? next : p)] : [.. State.Projects, next];
         ProjectsSaved();
         if (next.Published) await PublishAsync(next, null, progress, ct); else progress?.Report(new("ProjectSaving"));
@@ -67,6 +74,8 @@ public sealed partial class ClientEngine
     /// <summary>Catalogues the project's roots (cancellable until the publishing stage) and publishes it.</summary>
     public Task PublishAsync(LocalProject project, IProgress<ProjectPublicationProgress>? progress = null, CancellationToken ct = default) => PublishAsync(Local(project.Id), null, progress, ct);
 
+    static List<UserPermissionRequest> Requests(List<ProjectGrant> grants) => [.. grants.Select(g => new UserPermissionRequest(g.UserId, g.Permissions))];
+
     public Task PublishAllAsync() => Task.Run(async () => { foreach (var project in LocalCopies()) await PublishAsync(project); });
 
     async Task PublishAsync(LocalProject project, Func<string, bool>? keep, IProgress<ProjectPublicationProgress>? progress, CancellationToken ct)
@@ -75,7 +84,7 @@ public sealed partial class ClientEngine
         ct.ThrowIfCancellationRequested();
         progress?.Report(new("ProjectPublishing"));
         var result = await PostAsync<PublishResult>($"/api/projects/{project.Id}", new PublishShareRequest(State.DeviceId, project.Name, true, project.Audience, project.PublicPermissions,
-            project.RequiresPassword ? project.Password : null, [.. project.Grants.Select(g => new UserPermissionRequest(g.UserId, g.Permissions))], entries)
+            project.RequiresPassword ? project.Password : null, Requests(project.Grants), entries)
             { PreservePassword = project.RequiresPassword, ExcludedPaths = project.ExcludedPaths });
         project.Version = result.Version; project.Published = true; project.Entries = entries; project.Password = null;
         ProjectsSaved();

@@ -186,15 +186,23 @@ public sealed partial class ClientEngine : IAsyncDisposable
             var connection = new HubConnectionBuilder()
                 .WithUrl($"{State.ServerUrl}{Protocol.HubPath}?device={State.DeviceId}&name={Uri.EscapeDataString(Environment.MachineName)}", o => o.AccessTokenProvider = () => Task.FromResult(State.Token?.AccessToken))
                 .WithAutomaticReconnect(new Retry()).Build();
-            connection.Reconnected += _ => { LastError = null; OnChanged(); return Task.CompletedTask; };
+            connection.Reconnected += connectionId => { LastError = null; OnChanged(); _ = CatchUpAsync(); return Task.CompletedTask; };
             connection.Reconnecting += _ => { OnChanged(); return Task.CompletedTask; };
             connection.Closed += _ => { if (hub == connection) hub = null; OnChanged(); return Task.CompletedTask; };
             connection.On(Protocol.ClusterChanged, async () => { try { cluster = await GetAsync<ClusterDirectory>("/api/cluster"); OnChanged(); } catch (HttpRequestException) { } });
             OnHubProjects(connection); OnHubTransfers(connection); OnHubChat(connection); OnHubSubscriptions(connection);
             try { await connection.StartAsync(); hub = connection; LastError = null; }
             catch (Exception e) { LastError = Code(e); await connection.DisposeAsync(); }
+            if (hub == connection) await CatchUpAsync();
         }
         finally { connecting.Release(); OnChanged(); }
+    }
+
+    /// <summary>What changed on the coordinator while this device was away: the settings of its own projects.</summary>
+    async Task CatchUpAsync()
+    {
+        try { foreach (var s in await OwnedBrowserProjectsAsync()) Absorb(s); }
+        catch (Exception e) when (e is HttpRequestException or ClientException) { }
     }
 
     async Task DisconnectAsync()
