@@ -20,7 +20,10 @@ public class AccountTests(StandIn coordinator) : IClassFixture<StandIn>
         await using var again = StandIn.Engine(folder);
         Assert.True(again.HasSavedSession);
         Assert.False(again.IsAuthenticated);
-        await again.RestoreSessionAsync();
+        // A coordinator that cannot be reached at start keeps the session; changing to another address restores it there.
+        var saved = again.State.ServerUrl; again.State.ServerUrl = "http://127.0.0.1:1";
+        Assert.Equal("CoordinatorUnavailable", ClientEngine.Code(await Assert.ThrowsAnyAsync<Exception>(() => again.RestoreSessionAsync())));
+        await again.ChangeCoordinatorAsync(saved);
         Assert.True(again.IsAuthenticated);
         Assert.Equal(name, (await again.GetAccountProfileAsync()).UserName);
     }

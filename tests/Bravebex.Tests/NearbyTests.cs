@@ -30,6 +30,10 @@ public class NearbyTests : IDisposable
         await Refused("NearbyRejected", () => b.SendFileAsync(toA.Id, Path.Combine(dir, "y.bin"), default));
         Assert.False(File.Exists(Path.Combine(dir, "a", "y.bin")));
         Assert.Equal("NearbyRejected", b.Transfers[1].ErrorCode);
+        // A receive folder that cannot be written is a file failure, not an unreachable coordinator.
+        var folder = a.Settings.ReceiveDirectory; await a.SetReceiveDirectoryAsync(file);
+        await Refused("FileAccessFailed", () => b.SendFileAsync(toA.Id, file, default));
+        await a.SetReceiveDirectoryAsync(folder);
 
         var received = new List<string>(); a.ReceiveClipboard = (text, _) => { received.Add(text); return Task.CompletedTask; };
         await Refused("NearbyClipboardOff", () => b.SendClipboardAsync(toA.Id, "off", default));

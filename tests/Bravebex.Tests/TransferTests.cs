@@ -86,12 +86,16 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
         var source = Path.Combine(Temp(), "up.txt");
         File.WriteAllText(source, "uploaded");
 
+        // While the owner's device takes the upload, its partial file is never a new file of the project.
+        var seen = new List<string>();
+        owner.Changed += () => { if (owner.ActivitySnapshot().Any(a => a.State == TransferState.Running)) lock (seen) seen.AddRange(owner.PendingProjectAdditions().SelectMany(b => b.Entries).Select(e => e.RelativePath).Append("running")); };
         var job = await other.QueueUploadAsync(share, source, "box/sub/up.txt", null);
         await Task.Delay(300);
         Assert.Equal(("Queued", "WaitingForUnmeteredNetwork"), (other.Snapshot().Jobs.Single().Status, other.TransferWaitingReason));
         network.IsMetered = false;
         Assert.Equal("Succeeded", (await DoneAsync(other, job.Id)).Status);
         Assert.Equal("uploaded", File.ReadAllText(Path.Combine(box, "sub", "up.txt")));
+        Assert.Equal(["running"], seen.Distinct());
         Assert.Equal("box/sub/up.txt", Assert.Single(Assert.Single(owner.PendingProjectAdditions()).Entries).RelativePath);
         var refused = (await other.QueueUploadAsync(share, source, "elsewhere/up.txt", null)).Id;
         Assert.Equal("PathOutsideProject", (await DoneAsync(other, refused)).ErrorCode);

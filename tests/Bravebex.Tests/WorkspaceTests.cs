@@ -40,7 +40,8 @@ public class WorkspaceTests(StandIn coordinator) : IClassFixture<StandIn>
     public async Task SubscribedFolderGetsAFileTheOwnerPublishesAndStatisticsCountTheTransfers()
     {
         await using var owner = await coordinator.UserAsync();
-        await using var other = await coordinator.UserAsync();
+        var data = Temp();
+        var other = await coordinator.UserAsync(data);
         var (project, box) = await PublishedAsync(owner, "a.txt");
         var share = (await other.BrowseAsync()).Single(s => s.Id == project.Id);
         TrackedProject Row() => Assert.Single(other.Snapshot().TrackedProjects);
@@ -66,10 +67,19 @@ public class WorkspaceTests(StandIn coordinator) : IClassFixture<StandIn>
         var received = await other.GetAccountProfileAsync();
         Assert.Equal((15L, 0L, 3), (received.BytesReceived, received.BytesSent, received.RecentSuccessfulTransfers));
 
+        // What is published while the subscriber is away arrives when it connects again.
+        await other.DisposeAsync();
+        File.WriteAllText(Path.Combine(box, "c.txt"), "charlie");
+        await owner.ResolveProjectAdditionsAsync(Assert.Single(owner.PendingProjectAdditions()).Id, ["box/c.txt"]);
+        other = StandIn.Engine(data);
+        await other.RestoreSessionAsync();
+        await Until(() => Task.FromResult(File.Exists(Path.Combine(target, "Box", "box", "c.txt"))));
+
         await owner.UnpublishAsync(project.Id);
-        await Until(() => Task.FromResult(Row().Deleted));
+        await Until(() => Task.FromResult(Row() is { Deleted: true, ErrorCode: "ProjectNotFound" }));
         await other.CloseTrackedProjectAsync(project.Id);
         Assert.True(Row().Closed);
+        await other.DisposeAsync();
     }
 
     [Fact]

@@ -99,7 +99,7 @@ public sealed partial class ClientEngine
         try
         {
             var share = (await BrowseAsync()).FirstOrDefault(s => s.Id == id);
-            lock (store) { t.Deleted = share is null; t.Project = share ?? t.Project; }
+            lock (store) { t.Deleted = share is null; t.Project = share ?? t.Project; t.ErrorCode = t.Deleted ? "ProjectNotFound" : t.ErrorCode is "ProjectNotFound" ? null : t.ErrorCode; }
             if (share is not null && t.IsSubscribed)
             {
                 var entries = await EntriesAsync(id, t.Password);

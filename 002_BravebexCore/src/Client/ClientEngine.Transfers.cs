@@ -135,7 +135,11 @@ public sealed partial class ClientEngine
     public async Task DeleteAsync(ShareSummary project, string relativePath, string? password)
     {
         var answer = await PostAsync<TransferResponse>("/api/transfers", new TransferRequest(project.Id, TransferOperation.Delete, relativePath, null, password));
-        if (project.IsOnline) await FollowAsync(answer.Id, _ => false, default);
+        for (var online = project.IsOnline; online; online = (await BrowseAsync()).Any(s => s.Id == project.Id && s.IsOnline))
+        {
+            var until = DateTime.UtcNow.AddSeconds(5);
+            if ((await FollowAsync(answer.Id, _ => DateTime.UtcNow > until, default)).State == TransferState.Succeeded) return;
+        }
     }
 
     public Task PauseJobAsync(Guid id) => StopAsync(id, "Paused", t => PostAsync($"/api/transfers/{t}/pause", null));
@@ -350,7 +354,8 @@ public sealed partial class ClientEngine
                         case FileNameConflictAction.KeepBoth: path = Unique(path); break;
                     }
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                var part = path + ".part";
+                // Written outside the project, so a half-written file is never one of its new files.
+                var part = Path.Combine(DataDirectory, $"{c.TransferId:N}.part");
                 await using (var file = File.Create(part))
                     while (file.Length < c.Size)
                     {

@@ -52,7 +52,11 @@ public sealed partial class ClientEngine : IAsyncDisposable
         ClientException c => c.Code,
         TaskCanceledException { InnerException: TimeoutException } => "CoordinatorUnavailable",
         OperationCanceledException => "Cancelled",
-        HttpRequestException or IOException or System.Net.Sockets.SocketException => "CoordinatorUnavailable",
+        HttpRequestException or HttpIOException or System.Net.Sockets.SocketException => "CoordinatorUnavailable",
+        EndOfStreamException or IOException { InnerException: System.Net.Sockets.SocketException } => "NearbyPeerUnavailable",
+        FileNotFoundException or DirectoryNotFoundException => "FileNotFound",
+        UnauthorizedAccessException => "PermissionDenied",
+        IOException => "FileAccessFailed",
         _ => "UnexpectedError",
     };
 
@@ -67,12 +71,14 @@ public sealed partial class ClientEngine : IAsyncDisposable
     {
         var server = Server(url);
         var next = await SendAsync<ClusterDirectory>(HttpMethod.Get, server, "/api/cluster", null, null, default);
-        var sameCluster = cluster?.ClusterId == next.ClusterId;
+        var known = cluster is not null; var sameCluster = cluster?.ClusterId == next.ClusterId;
         await DisconnectAsync();
         State.ServerUrl = server; cluster = next;
-        if (!sameCluster) { State.Token = null; authenticated = false; }
+        if (known && !sameCluster) { State.Token = null; authenticated = false; }
         SaveState();
-        if (IsAuthenticated) await ConnectAsync();
+        // While no cluster is known, the saved session is checked at the new address; a refusal forgets it.
+        if (!known) try { authenticated = false; await RestoreSessionAsync(); } catch (ClientException e) when (e.Status == 401) { }
+        else if (IsAuthenticated) await ConnectAsync();
         OnChanged();
     }
 
@@ -198,11 +204,13 @@ public sealed partial class ClientEngine : IAsyncDisposable
         finally { connecting.Release(); OnChanged(); }
     }
 
-    /// <summary>What changed on the coordinator while this device was away: the settings of its own projects.</summary>
+    /// <summary>What changed on the coordinator while this device was away: the settings of its own projects, and the projects it tracks.</summary>
     async Task CatchUpAsync()
     {
         try { foreach (var s in await OwnedBrowserProjectsAsync()) Absorb(s); }
         catch (Exception e) when (e is HttpRequestException or ClientException) { }
+        List<Guid> tracked; lock (store) tracked = [.. State.Tracked.Select(t => t.Id)];
+        foreach (var id in tracked) await FetchChangesAsync(id);
     }
 
     async Task DisconnectAsync()
