@@ -108,7 +108,7 @@ public class WorkspaceTests(StandIn coordinator) : IClassFixture<StandIn>
         await using var again = StandIn.Engine(folder);
         await again.RestoreSessionAsync();
         await Until(() => Task.FromResult(!File.Exists(Path.Combine(box, "a.txt"))));
-        await Until(async () => (await second.GetAccountWorkspaceAsync(1)).Commands.Count == 0);
+        await Until(async () => (await second.GetAccountWorkspaceAsync(1)) is { Commands.Count: 0, TotalPages: 2 });
         page = await second.GetAccountWorkspaceAsync(99);
         Assert.Equal((2, 2), (page.Page, page.TotalPages));
         Assert.Equal("none0", Assert.Single(page.History).FileName);
