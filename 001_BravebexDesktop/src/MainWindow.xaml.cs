@@ -27,6 +27,7 @@ public sealed partial class MainWindow : Window
         engine.ResolveFileNameConflict = ResolveConflictAsync;
         ThemeManager.Initialize(engine);
         Style = (Style)Application.Current.FindResource(typeof(Window)); Title = "QuickShare";
+        SetResourceReference(BackgroundProperty, "WindowBrush"); SetResourceReference(ForegroundProperty, "TextBrush");
         // Clamp each size to the work area so the window and its minimum never exceed a small
         // screen. For example, on a 1280-wide work area the width is 1280 and MinWidth stays 1000.
         Width = Math.Min(1360, SystemParameters.WorkArea.Width);
