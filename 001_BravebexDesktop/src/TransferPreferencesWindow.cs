@@ -21,8 +21,7 @@ sealed class TransferPreferencesWindow : Window
         SharingUi.Field(panel, ui, "DownloadFolder", folder);
         panel.Children.Add(ui.Button("ChooseFolder", () => { var picker = new OpenFolderDialog { InitialDirectory = folder.Text }; if (picker.ShowDialog(this) == true) folder.Text = picker.FolderName; return Task.CompletedTask; }));
         SharingUi.Field(panel, ui, "ParallelTransfers", parallel);
-        var metered = ui.Check("WaitOnMeteredNetwork", current.WaitOnMeteredNetwork); panel.Children.Add(metered);
-        panel.Children.Add(Ui.Flow(ui.Button("Save", () => { engine.SetTransferPreferences(new(folder.Text, (int)parallel.SelectedItem) { WaitOnMeteredNetwork = metered.IsChecked == true }); Close(); return Task.CompletedTask; }), ui.Button("Close", () => { Close(); return Task.CompletedTask; })));
+        panel.Children.Add(Ui.Flow(ui.Button("Save", () => { engine.SetTransferPreferences(new(folder.Text, (int)parallel.SelectedItem)); Close(); return Task.CompletedTask; }), ui.Button("Close", () => { Close(); return Task.CompletedTask; })));
         // The waiting reason follows the engine while the window is open; Changed may come from any thread.
         void Show() => waiting.Text = ui.T(engine.TransferWaitingReason ?? "TransfersNotWaiting");
         Action changed = () => Dispatcher.BeginInvoke(Show);

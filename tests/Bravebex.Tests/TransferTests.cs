@@ -71,7 +71,7 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
     }
 
     [Fact]
-    public async Task UploadWaitsForAnUnmeteredNetworkAndIsRefusedWhereNotAllowed()
+    public async Task UploadWaitsForTheNetworkAndIsRefusedWhereNotAllowed()
     {
         await using var owner = await coordinator.UserAsync();
         await using var other = StandIn.Engine();
@@ -91,8 +91,8 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
         owner.Changed += () => { if (owner.ActivitySnapshot().Any(a => a.State == TransferState.Running)) lock (seen) seen.AddRange(owner.PendingProjectAdditions().SelectMany(b => b.Entries).Select(e => e.RelativePath).Append("running")); };
         var job = await other.QueueUploadAsync(share, source, "box/sub/up.txt", null);
         await Task.Delay(300);
-        Assert.Equal(("Queued", "WaitingForUnmeteredNetwork"), (other.Snapshot().Jobs.Single().Status, other.TransferWaitingReason));
-        network.IsMetered = false;
+        Assert.Equal(("Queued", "WaitingForNetwork"), (other.Snapshot().Jobs.Single().Status, other.TransferWaitingReason));
+        network.IsAvailable = true;
         Assert.Equal("Succeeded", (await DoneAsync(other, job.Id)).Status);
         Assert.Equal("uploaded", File.ReadAllText(Path.Combine(box, "sub", "up.txt")));
         Assert.Equal(["running"], seen.Distinct());
@@ -184,9 +184,8 @@ public class TransferTests(StandIn coordinator) : IClassFixture<StandIn>
 
     sealed class Network : INetworkStatus
     {
-        bool metered = true;
-        public bool IsAvailable => true;
-        public bool IsMetered { get => metered; set { metered = value; Changed?.Invoke(this, EventArgs.Empty); } }
+        bool available;
+        public bool IsAvailable { get => available; set { available = value; Changed?.Invoke(this, EventArgs.Empty); } }
         public event EventHandler? Changed;
     }
 }

@@ -37,11 +37,8 @@ public sealed class TransferJob
     public bool Finished => Status is "Succeeded" or "Failed" or "Cancelled";
 }
 
-/// <summary>What the transfer queue reads: where downloads go, how many run at once, and whether a metered network makes them wait.</summary>
-public sealed record TransferPreferences(string DownloadDirectory, int MaxParallelTransfers)
-{
-    public bool WaitOnMeteredNetwork { get; init; } = true;
-}
+/// <summary>What the transfer queue reads: where downloads go and how many run at once.</summary>
+public sealed record TransferPreferences(string DownloadDirectory, int MaxParallelTransfers);
 
 /// <summary>A transfer of this account on the Current activity tab, as requester or as owner.</summary>
 public sealed record TransferActivity(Guid Id, string OwnerId, string RequesterId, string UserName, bool Incoming, string FileName,
@@ -77,8 +74,7 @@ public sealed partial class ClientEngine
     public void SetTransferPreferences(TransferPreferences value) { State.Transfers = value; SaveState(); OnChanged(); }
 
     /// <summary>The text key of why queued transfers wait, or null while they may run.</summary>
-    public string? TransferWaitingReason => network is null ? null : !network.IsAvailable ? "WaitingForNetwork"
-        : network.IsMetered && TransferPreferences.WaitOnMeteredNetwork ? "WaitingForUnmeteredNetwork" : null;
+    public string? TransferWaitingReason => network is null || network.IsAvailable ? null : "WaitingForNetwork";
 
     /// <summary>Other users' published projects that this account may see.</summary>
     public Task<List<ShareSummary>> BrowseAsync(CancellationToken ct = default) => GetAsync<List<ShareSummary>>("/api/shares", ct);

@@ -5,8 +5,8 @@ namespace Qs.Client;
 /// <summary>Protects the saved state at rest; the desktop hands in the user's own key.</summary>
 public interface IStateProtector { byte[] Protect(byte[] data); byte[] Unprotect(byte[] data); }
 
-/// <summary>Whether the machine has a network, whether it is metered, and when that changes.</summary>
-public interface INetworkStatus { bool IsAvailable { get; } bool IsMetered => false; event EventHandler? Changed; }
+/// <summary>Whether the machine has a network, and when that changes.</summary>
+public interface INetworkStatus { bool IsAvailable { get; } event EventHandler? Changed; }
 
 public sealed record SessionToken(string AccessToken, string UserId);
 
