@@ -1,3 +1,4 @@
+// Part of the coordinator stand-in (see Program.cs): chat messages and blocked users.
 using Bravebex.Contracts;
 
 namespace Bravebex.Coordinator;

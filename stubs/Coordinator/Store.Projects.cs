@@ -1,3 +1,4 @@
+// Part of the coordinator stand-in (see Program.cs): projects with their settings, passwords and entries, access links and access groups.
 using System.Security.Cryptography;
 using Bravebex.Contracts;
 using Microsoft.AspNetCore.SignalR;

@@ -1,3 +1,4 @@
+// Part of the coordinator stand-in (see Program.cs): relayed transfers with the bytes of their current attempt, and their delivery to the owner's device.
 using Bravebex.Contracts;
 using Microsoft.AspNetCore.SignalR;
 

@@ -1,3 +1,4 @@
+// Part of the coordinator stand-in (see Program.cs): search matching, the profile's figures and the account workspace, counted from what the other parts keep.
 using System.Text.RegularExpressions;
 using Bravebex.Contracts;
 

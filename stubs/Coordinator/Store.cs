@@ -1,3 +1,4 @@
+// Part of the coordinator stand-in (see Program.cs): accounts, sessions, devices and hub connections, and the hub itself.
 using System.Security.Cryptography;
 using Bravebex.Contracts;
 using Microsoft.AspNetCore.SignalR;
