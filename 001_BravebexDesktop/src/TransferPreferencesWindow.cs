@@ -5,7 +5,7 @@ using Qs.Client;
 
 namespace Bravebex.Desktop;
 
-/// <summary>Where downloads go, how many transfers run at once and whether they wait for an unmetered network, with what they wait for now.</summary>
+/// <summary>Where downloads go and how many transfers run at once, with what they wait for now.</summary>
 sealed class TransferPreferencesWindow : Window
 {
     internal TransferPreferencesWindow(Window owner, ClientEngine engine)
