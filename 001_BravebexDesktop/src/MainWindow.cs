@@ -166,9 +166,9 @@ public sealed partial class MainWindow : Window
                     if(string.IsNullOrWhiteSpace(user.Text)&&string.IsNullOrWhiteSpace(file.Text))
                         throw new ClientException("SearchUserOrFileRequired",0);
                     // The engine reference and a new generation are captured before the await, so
-                    // a result that comes back after the engine was swapped is dropped instead of
-                    // shown.
-                    var current=engine;generation++;
+                    // a result that comes back after the engine was swapped, the search was reset
+                    // or a newer search began is dropped instead of shown.
+                    var current=engine;var mine=++generation;
                     var result=await RunUserActionAsync(async ct=>
                     {
                         var found=await current.SearchPublicFilesAsync(user.Text,file.Text,ct);
@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
                     });
                     // A null result means the action failed or was cancelled; either way the old
                     // hits and page stay as they were.
-                    if(result==null||current!=engine) return;
+                    if(result==null||current!=engine||mine!=generation) return;
                     hits=result;page=1;Apply(result);
                 })),ui.Label("PublicSearchHint"),ui.Label("SearchFieldsHint"),emptyResults,
                 Ui.Flow(ui.Button("Previous",async()=>{if(hits is { Count:>0 } && page>1){page--;Apply(hits);}}),pageLabel,ui.Button("Next",async()=>{if(hits is { Count:>0 } && (page*100)<total){page++;Apply(hits);}}),ui.Button("OpenProject",async()=>{if(results.SelectedItem is SearchRow row)await OpenSearchResultAsync();}))

@@ -219,10 +219,10 @@ internal sealed class ProjectSelectionWindow : Window
         IReadOnlyList<Bravebex.Contracts.ShareEntryRequest> entries,
         IReadOnlyList<string>? initiallySelected=null)
     {
-        // Sorting by depth, then folders first, then name, adds each parent's box before its
-        // children's boxes.
+        // Sorting folder by folder, folders first and then by name at each level, puts each
+        // folder's box right above its children's boxes.
         var ordered=entries
-            .OrderBy(e=>e.RelativePath.Count(c=>c=='/'))
+            .OrderBy(e=>string.Join('\u0001', e.RelativePath.Split('/').Select((part,i)=>(i<e.RelativePath.Count(c=>c=='/')||e.IsDirectory ? "0" : "1")+part)), StringComparer.OrdinalIgnoreCase)
             .ThenByDescending(e=>e.IsDirectory)
             .ThenBy(e=>e.RelativePath, StringComparer.OrdinalIgnoreCase)
             .ToArray();
