@@ -27,7 +27,7 @@ public class LocaleTests
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Bravebex.slnx"))) root = root.Parent!;
         var used = new SortedSet<string>(Built(), StringComparer.Ordinal);
-        foreach (var file in new[] { "001_BravebexDesktop/src", "002_BravebexCore/src", "stubs/Coordinator" }.SelectMany(d => Directory.EnumerateFiles(Path.Combine(root.FullName, d), "*.cs", SearchOption.AllDirectories)))
+        foreach (var file in new[] { "Bravebex.Desktop/src", "Bravebex.Core/src", "stubs/Coordinator" }.SelectMany(d => Directory.EnumerateFiles(Path.Combine(root.FullName, d), "*.cs", SearchOption.AllDirectories)))
             if (!Regex.IsMatch(file, @"[\\/](bin|obj)[\\/]")) used.UnionWith(Keys(File.ReadAllText(file)));
         var missing = used.Where(k => !Catalog.Keys.Contains(k)).ToList();
         Assert.True(missing.Count == 0, "Missing in en.json:\n" + string.Join("\n", missing));
