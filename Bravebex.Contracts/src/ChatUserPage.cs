@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Text.Json;
-using static System.Text.Json.JsonSerializer;
 
 namespace Bravebex.Contracts;
 

@@ -9,7 +9,7 @@ public static class FederationProtocol
     // Membership cap.
     public const int MaxMembers = 16;
     // Frame body cap: 32 MiB.
-    public const int MaxBodyBytes = 33554432;
+    public const int MaxBodyBytes = 32 * 1024 * 1024;
     // Channel path.
     public const string Path = "/federation";
 }

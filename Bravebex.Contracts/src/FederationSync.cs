@@ -20,7 +20,7 @@ public record FederationSyncRequest(
     /// 4 applies only when a request is built in code.
     /// </summary>
     [JsonRequired]
-    public int ProtocolVersion { get; init; } = 4;
+    public int ProtocolVersion { get; init; } = FederationProtocol.Version;
 }
 
 public record FederationSyncResponse(
@@ -40,5 +40,5 @@ public record FederationSyncResponse(
     /// passes as version 4.
     /// </summary>
     [JsonRequired]
-    public int ProtocolVersion { get; init; } = 4;
+    public int ProtocolVersion { get; init; } = FederationProtocol.Version;
 }

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Bravebex.Contracts;
 
 /// <summary>Request to set user presence status.</summary>

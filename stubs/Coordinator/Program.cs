@@ -26,7 +26,7 @@ public static class CoordinatorApp
         app.MapHub<CoordinatorHub>(Protocol.HubPath);
         var api = app.MapGroup("/api");
 
-        // == issue 3: accounts, sessions, presence, cluster
+        // Accounts, sessions, presence, cluster
         api.MapGet("/cluster", (HttpContext c) => new ClusterDirectory(store.ClusterId, store.NodeId, 1, 30, 90,
             [new(store.NodeId, app.Configuration["Name"] ?? "Coordinator", $"{c.Request.Scheme}://{c.Request.Host}", "local", true, false)]));
         api.MapPost("/auth/register", (RegisterAccountRequest r) =>
@@ -39,7 +39,7 @@ public static class CoordinatorApp
             lock (store.Gate) { if (store.ByName(user.Name) is not null) throw new ApiFailure("UserNameTaken", 409); store.Users[user.Id] = user; }
             return new AuthResponse(store.Issue(user), user.Id, user.Name);
         });
-        api.MapPost("/auth/login", (LoginRequest r) => store.ByName(r.AccountName) is { } user && user.Checks(r.Password)
+        api.MapPost("/auth/login", (LoginRequest r) => store.ByName(r.AccountName) is { } user && user.PasswordMatches(r.Password)
             ? new AuthResponse(store.Issue(user), user.Id, user.Name) : throw new ApiFailure("InvalidCredentials", 401));
         api.MapPost("/auth/logout", (HttpContext c) => { lock (store.Gate) store.Sessions.Remove(c.Request.Headers.Authorization.ToString().Replace("Bearer ", "")); });
         api.MapGet("/account/profile", (HttpContext c) =>
@@ -65,7 +65,7 @@ public static class CoordinatorApp
         api.MapPost("/account/password", (HttpContext c, ChangeAccountPasswordRequest r) =>
         {
             var me = store.Me(c);
-            if (!me.Checks(r.CurrentPassword)) throw new ApiFailure("WrongPassword", 403);
+            if (!me.PasswordMatches(r.CurrentPassword)) throw new ApiFailure("WrongPassword", 403);
             if (r.NewPassword != r.ConfirmPassword) throw new ApiFailure("PasswordMismatch");
             if (r.NewPassword.Length < 8) throw new ApiFailure("PasswordTooShort");
             lock (store.Gate) { me.SetPassword(r.NewPassword); foreach (var t in store.Sessions.Where(s => s.Value == me.Id).Select(s => s.Key).ToList()) store.Sessions.Remove(t); }
@@ -75,7 +75,7 @@ public static class CoordinatorApp
         {
             var me = store.Me(c);
             if (!r.Confirm) throw new ApiFailure("ConfirmationRequired");
-            if (!me.Checks(r.Password)) throw new ApiFailure("WrongPassword", 403);
+            if (!me.PasswordMatches(r.Password)) throw new ApiFailure("WrongPassword", 403);
             lock (store.Gate)
             {
                 store.Users.Remove(me.Id); foreach (var t in store.Sessions.Where(s => s.Value == me.Id).Select(s => s.Key).ToList()) store.Sessions.Remove(t);
@@ -85,9 +85,8 @@ public static class CoordinatorApp
         });
         api.MapPut("/presence", (HttpContext c, PresenceRequest r) => { var me = store.Me(c); me.Presence = r.Presence; return new PresenceResponse(r.Presence) { Stamp = store.Stamp() }; });
         api.MapGet("/users/{id}", (HttpContext c, string id) => { store.Me(c); return store.ById(id) is { } u ? new ChatUser(u.Id, u.Name, store.PresenceOf(u)) : throw new ApiFailure("UserNotFound", 404); });
-        // == end issue 3
 
-        // == issue 4: own projects, publishing, browser and access links, groups
+        // Own projects, publishing, browser and access links, groups
         api.MapPost("/projects/{id:guid}", (HttpContext c, Guid id, PublishShareRequest r) =>
         {
             var me = store.Me(c);
@@ -100,8 +99,8 @@ public static class CoordinatorApp
                 if (r.Password is { Length: > 0 } || !r.PreservePassword) store.SetPassword(p, r.Password);
                 var excluded = r.ExcludedPaths ?? [];
                 p.Entries = [.. (r.Entries ?? []).Where(e => !Store.Excluded(e.RelativePath, excluded))];
-                var s = store.Changed(p, s => s with { DeviceId = r.DeviceId, Name = r.Name.Trim(), Audience = r.Audience, PublicPermissions = r.PublicPermissions, IsEnabled = true, Grants = grants, ExcludedPaths = excluded });
-                return new PublishResult(id, Guid.NewGuid(), s.Version) { Stamp = s.Stamp };
+                var settings = store.Changed(p, s => s with { DeviceId = r.DeviceId, Name = r.Name.Trim(), Audience = r.Audience, PublicPermissions = r.PublicPermissions, IsEnabled = true, Grants = grants, ExcludedPaths = excluded });
+                return new PublishResult(id, Guid.NewGuid(), settings.Version) { Stamp = settings.Stamp };
             }
         });
         api.MapPost("/projects/{id:guid}/unpublish", (HttpContext c, Guid id) => store.Changed(store.Owned(store.Me(c), id), s => s with { IsEnabled = false }));
@@ -178,9 +177,8 @@ public static class CoordinatorApp
         });
         api.MapDelete("/groups/{id:guid}/members/{user}", (HttpContext c, Guid id, string user) => { var group = store.OwnedGroup(store.Me(c), id); lock (store.Gate) group.Members.Remove(user); });
         api.MapDelete("/groups/{id:guid}", (HttpContext c, Guid id) => { lock (store.Gate) store.Groups.Remove(store.OwnedGroup(store.Me(c), id).Id); });
-        // == end issue 4
 
-        // == issue 5: others' projects, transfers through the relay
+        // Others' projects, transfers through the relay
         api.MapGet("/shares", (HttpContext c) =>
         {
             var me = store.Me(c);
@@ -265,9 +263,8 @@ public static class CoordinatorApp
             if (r.Success && t.Operation == TransferOperation.Delete) store.ProjectChanged(t.ShareId);
             store.Notify(t);
         });
-        // == end issue 5
 
-        // == issue 6: search, subscriptions, chat, account workspace
+        // Search, blocked users, chat, account workspace
         api.MapGet("/users/by-name", (HttpContext c, string? name) => { store.Me(c); return store.ByName(name) is { } u ? new ResolvedUser(u.Id, u.Name) : throw new ApiFailure("UserNotFound", 404); });
         api.MapGet("/blacklist", (HttpContext c) =>
         {
@@ -359,9 +356,8 @@ public static class CoordinatorApp
                 return new AccountFiles(p.Entries.Skip((page - 1) * 100).Take(100).ToList(), page, pages);
             }
         });
-        // == end issue 6
 
-        // == issue 8: release feed
+        // Release feed
         // The website's feed for one platform and architecture: the folder named by --Releases holds
         // release.json ({"version","revision"}) and one file per build, "<platform>-<architecture>.exe".
         var releases = app.Configuration["Releases"];
@@ -380,7 +376,6 @@ public static class CoordinatorApp
             app.MapGet("/releases/files/{name}", (string name) => Path.Combine(releases, Path.GetFileName(name)) is var path && File.Exists(path)
                 ? Results.File(path, "application/octet-stream") : Results.NotFound());
         }
-        // == end issue 8
         return app;
     }
 }

@@ -38,7 +38,7 @@ public sealed partial class Store
         {
             var allowed = Allowed(p, me); var owner = ById(p.OwnerId);
             return new(p.Id, p.Settings.Name, true, p.OwnerId, p.Settings.DeviceId, IsOnline(p.Settings.DeviceId), p.PasswordHash is not null,
-                allowed | ((allowed & (SharePermission.Download | SharePermission.Delete)) != 0 ? SharePermission.List : 0))
+                allowed | ((allowed & (SharePermission.Download | SharePermission.Delete)) != 0 ? SharePermission.List : SharePermission.None))
             { OwnerName = owner?.Name ?? "", Presence = owner is null ? UserPresence.Offline : PresenceOf(owner) };
         }
     }

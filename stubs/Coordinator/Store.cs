@@ -13,12 +13,12 @@ public sealed class Device { public Guid Id; public string Name = ""; public Dat
 public sealed class User
 {
     public string Id = Guid.NewGuid().ToString("N"), Name = "";
-    public byte[] Salt = RandomNumberGenerator.GetBytes(16), Hash = [];
+    public byte[] Salt = RandomNumberGenerator.GetBytes(16), PasswordHash = [];
     public DateTime CreatedAtUtc = DateTime.UtcNow;
     public UserPresence Presence;
     public readonly Dictionary<Guid, Device> Devices = [];
-    public void SetPassword(string password) => Hash = Rfc2898DeriveBytes.Pbkdf2(password, Salt, 10000, HashAlgorithmName.SHA256, 32);
-    public bool Checks(string password) => CryptographicOperations.FixedTimeEquals(Hash, Rfc2898DeriveBytes.Pbkdf2(password, Salt, 10000, HashAlgorithmName.SHA256, 32));
+    public void SetPassword(string password) => PasswordHash = Rfc2898DeriveBytes.Pbkdf2(password, Salt, 10000, HashAlgorithmName.SHA256, 32);
+    public bool PasswordMatches(string password) => CryptographicOperations.FixedTimeEquals(PasswordHash, Rfc2898DeriveBytes.Pbkdf2(password, Salt, 10000, HashAlgorithmName.SHA256, 32));
 }
 
 /// <summary>Everything the stand-in knows, in memory; every change happens under <see cref="Gate"/>.</summary>

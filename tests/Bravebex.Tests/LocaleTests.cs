@@ -16,7 +16,7 @@ public class LocaleTests
         {
             using var s = typeof(TextCatalog).Assembly.GetManifestResourceStream($"Bravebex.Core.Localization.{c}.json")!;
             var texts = JsonSerializer.Deserialize<Dictionary<string, string>>(s)!;
-            return Catalog.Keys.Where(k => !texts.TryGetValue(k, out var t) || t.Trim().Length == 0 || Holes(t) != Holes(Catalog.Get(k, "en"))).Select(k => $"{c}: {k}");
+            return Catalog.Keys.Where(k => !texts.TryGetValue(k, out var t) || t.Trim().Length == 0 || Placeholders(t) != Placeholders(Catalog.Get(k, "en"))).Select(k => $"{c}: {k}");
         }).ToList();
         Assert.True(missing.Count == 0, "Missing, empty or with other placeholders:\n" + string.Join("\n", missing));
     }
@@ -42,7 +42,7 @@ public class LocaleTests
         b.SetResourceReference(BackgroundProperty, "AccentBrush"); b.SetResourceReference(ToolTipProperty, "Tip");
         """).Order(StringComparer.Ordinal).ToArray());
 
-    static string Holes(string text) => string.Join(",", Regex.Matches(text, @"\{\d+\}").Select(m => m.Value).Order());
+    static string Placeholders(string text) => string.Join(",", Regex.Matches(text, @"\{\d+\}").Select(m => m.Value).Order());
 
     /// <summary>Keys the desktop builds from a prefix and an enum member's name.</summary>
     static IEnumerable<string> Built()
@@ -55,7 +55,7 @@ public class LocaleTests
     }
 
     const string Key = @"""([A-Z][a-z]\w*)""";
-    static readonly Regex Code = new(@"@""(?:[^""]|"""")*""|""(?:[^""\\\n]|\\.)*""|//[^\n]*|/\*[\s\S]*?\*/"), Literal = new(Key + @"(?!\s*\+)"),
+    static readonly Regex LiteralOrComment = new(@"@""(?:[^""]|"""")*""|""(?:[^""\\\n]|\\.)*""|//[^\n]*|/\*[\s\S]*?\*/"), Literal = new(Key + @"(?!\s*\+)"),
         FirstArgument = new(@"\b(?:Label|Button|Text|Check|AddTab|StatusCard|Stat|ProgressColumn|Report\(new)\("),
         AllArguments = new(@"\b(?:T|Translate|ClientException|ApiFailure|ApiError|TextCatalog\(\)\.Get)\("),
         // A status, error, reason or hint that the code hands on to be shown through T.
@@ -65,7 +65,7 @@ public class LocaleTests
 
     static IEnumerable<string> Keys(string code)
     {
-        var s = Code.Replace(code, m => m.Value[0] == '/' ? "" : m.Value);
+        var s = LiteralOrComment.Replace(code, m => m.Value[0] == '/' ? "" : m.Value);
         IEnumerable<string> In(string text) => Literal.Matches(text).Select(m => m.Groups[1].Value);
         return Single.SelectMany(r => r.Matches(s).Select(m => m.Groups[1].Value)).Concat(Handed.Matches(s).SelectMany(m => In(m.Value)))
             .Concat(FirstArgument.Matches(s).SelectMany(m => In(Arguments(s, m.Index + m.Length, true))))
