@@ -107,7 +107,7 @@ internal sealed partial class BrowserLinksPanel : UserControl
             string? account = engine.State.Token?.UserId;
             try
             {
-                ProjectSettings[] projects = (await engine.OwnedBrowserProjectsAsync())
+                ProjectSettings[] projects = (await engine.OwnedProjectsAsync())
                     .Where(HasBrowserLink).OrderBy(p => p.Name).ToArray();
                 // The result is discarded if the user signed out or switched account while the
                 // request was in flight.

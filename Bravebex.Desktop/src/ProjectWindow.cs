@@ -88,7 +88,7 @@ internal sealed class ProjectWindow : Window
             // Open cell edits are committed so a just-clicked box reaches its grant. With SelectedUsers
             // the common permissions are None; Delete adds Download.
             grid.CommitEdit(DataGridEditingUnit.Cell, true); grid.CommitEdit(DataGridEditingUnit.Row, true);
-            var permissions = audience.SelectedIndex == 1 ? SharePermission.None : (download.IsChecked == true ? SharePermission.Download : 0) | (upload.IsChecked == true ? SharePermission.Upload : 0) | (delete.IsChecked == true ? SharePermission.Download | SharePermission.Delete : 0);
+            var permissions = audience.SelectedIndex == 1 ? SharePermission.None : (download.IsChecked == true ? SharePermission.Download : SharePermission.None) | (upload.IsChecked == true ? SharePermission.Upload : SharePermission.None) | (delete.IsChecked == true ? SharePermission.Download | SharePermission.Delete : SharePermission.None);
             var settings = new LocalProjectSettings(project.Id, name.Text.Trim(), roots.ToList(), (ShareAudience)audience.SelectedIndex, permissions, passwordOptions[passwordAction.SelectedIndex].Action, password.Password,
                 grants.Select(g => new ProjectGrant(g.UserId, "", g.Permissions) { UserName = g.UserName }).ToList(), Lines(exclusions.Text));
             if (await ProjectProgressWindow.RunAsync(this, ui, (progress, ct) => engine.SaveProjectAsync(settings, progress, ct))) Close();

@@ -35,7 +35,7 @@ internal sealed class SharingWindow : Window
             // The current selection wins over InitialProjectId, so a reload keeps the user's
             // choice; the initial id only matters before anything is selected.
             Guid? id = (projects.SelectedItem as ProjectSettings)?.Id ?? InitialProjectId;
-            List<ProjectSettings> list = await engine.OwnedBrowserProjectsAsync();
+            List<ProjectSettings> list = await engine.OwnedProjectsAsync();
             projects.ItemsSource = list;
             // Falls back to the first owned project when the remembered id is gone, and to no
             // selection when the list is empty.
@@ -94,7 +94,7 @@ internal sealed class SharingWindow : Window
             else groupRows.Children.Add(ui.Button("SaveGroupAccess", async () =>
             {
                 List<GroupPermissionRequest> requests = choices.Select(c => new GroupPermissionRequest(c.Id,
-                        (c.Download.IsChecked == true ? SharePermission.Download : 0) | (c.Upload.IsChecked == true ? SharePermission.Upload : 0) | (c.Delete.IsChecked == true ? SharePermission.Delete | SharePermission.Download : 0)))
+                        (c.Download.IsChecked == true ? SharePermission.Download : SharePermission.None) | (c.Upload.IsChecked == true ? SharePermission.Upload : SharePermission.None) | (c.Delete.IsChecked == true ? SharePermission.Delete | SharePermission.Download : SharePermission.None)))
                     .Where(g => g.Permissions != SharePermission.None).ToList();
                 // The project's version travels with the request, so saving is tied to the
                 // settings this view was built from.

@@ -58,7 +58,7 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         Assert.Equal(("Edited", true), (owner.Snapshot().Projects.Single().Name, owner.Snapshot().Projects.Single().RequiresPassword));
         await owner.DeleteProjectsAsync([project.Id]);
         Assert.Empty(owner.Snapshot().Projects);
-        Assert.Empty(await owner.OwnedBrowserProjectsAsync());
+        Assert.Empty(await owner.OwnedProjectsAsync());
     }
 
     [Fact]
@@ -97,7 +97,7 @@ public class ProjectTests(StandIn coordinator) : IClassFixture<StandIn>
         await using var back = StandIn.Engine(data);
         await back.RestoreSessionAsync();
         await back.PublishAsync(back.Snapshot().Projects.Single());
-        var published = Assert.Single(await second.OwnedBrowserProjectsAsync());
+        var published = Assert.Single(await second.OwnedProjectsAsync());
         Assert.Equal(("Private", ShareAudience.SelectedUsers, true), (published.Name, published.Audience, published.RequiresPassword));
     }
 

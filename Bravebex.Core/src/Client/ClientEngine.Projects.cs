@@ -160,7 +160,7 @@ public sealed partial class ClientEngine
     /// <summary>A project changed on the coordinator: a local one takes its settings (another device may have edited it).</summary>
     partial void OnHubProjects(HubConnection hub) => hub.On<Guid>(Protocol.ProjectsChanged, async id =>
     {
-        try { if (LocalCopies().Any(p => p.Id == id)) foreach (var s in await OwnedBrowserProjectsAsync()) if (s.Id == id) Absorb(s); }
+        try { if (LocalCopies().Any(p => p.Id == id)) foreach (var s in await OwnedProjectsAsync()) if (s.Id == id) Absorb(s); }
         catch (Exception e) when (e is HttpRequestException or ClientException) { }
         OnProjectsChanged();
     });

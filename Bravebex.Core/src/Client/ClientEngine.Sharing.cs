@@ -6,7 +6,7 @@ namespace Qs.Client;
 public sealed partial class ClientEngine
 {
     /// <summary>This account's projects as the coordinator has them, from every device.</summary>
-    public Task<List<ProjectSettings>> OwnedBrowserProjectsAsync() => GetAsync<List<ProjectSettings>>("/api/projects/mine");
+    public Task<List<ProjectSettings>> OwnedProjectsAsync() => GetAsync<List<ProjectSettings>>("/api/projects/mine");
     public async Task<ProjectSettings> UpdateAccountProjectAsync(Guid id, UpdateProjectSettings settings) => Absorb(await PostAsync<ProjectSettings>($"/api/projects/{id}/settings", settings));
     public async Task<ProjectSettings> SetBrowserLinkAsync(Guid id, long version, bool enabled) => Absorb(await PostAsync<ProjectSettings>($"/api/projects/{id}/browser-link", new BrowserLinkRequest(version, enabled)));
     public async Task<ProjectSettings> SetProjectGroupsAsync(Guid id, ProjectGroupsRequest request) => Absorb(await PostAsync<ProjectSettings>($"/api/projects/{id}/groups", request));

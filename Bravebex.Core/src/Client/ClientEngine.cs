@@ -207,7 +207,7 @@ public sealed partial class ClientEngine : IAsyncDisposable
     /// <summary>What changed on the coordinator while this device was away: the settings of its own projects, and the projects it tracks.</summary>
     async Task CatchUpAsync()
     {
-        try { foreach (var s in await OwnedBrowserProjectsAsync()) Absorb(s); }
+        try { foreach (var s in await OwnedProjectsAsync()) Absorb(s); }
         catch (Exception e) when (e is HttpRequestException or ClientException) { }
         List<Guid> tracked; lock (store) tracked = [.. State.Tracked.Select(t => t.Id)];
         foreach (var id in tracked) await FetchChangesAsync(id);

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Bravebex.Contracts;
 
 namespace Qs.Client;
 
@@ -20,21 +21,21 @@ public sealed partial class ClientState
     public string UserName { get; set; } = "";
     public SessionToken? Token { get; set; }
     public Guid DeviceId { get; set; } = Guid.NewGuid();
-    public Bravebex.Contracts.UserPresence Presence { get; set; }
+    public UserPresence Presence { get; set; }
 }
 
 /// <summary>Saves the state, protected, as one file in its folder, and reads it back.</summary>
 public sealed class StateStore(string directory, IStateProtector protector)
 {
     public string Directory => directory;
-    string File => Path.Combine(directory, "state.bin");
+    string StatePath => Path.Combine(directory, "state.bin");
     /// <summary>A missing file gives a new state; one that can't be read or unprotected throws.</summary>
-    public ClientState Load() => System.IO.File.Exists(File) ? JsonSerializer.Deserialize<ClientState>(protector.Unprotect(System.IO.File.ReadAllBytes(File)))! : new();
+    public ClientState Load() => File.Exists(StatePath) ? JsonSerializer.Deserialize<ClientState>(protector.Unprotect(File.ReadAllBytes(StatePath)))! : new();
     public void Save(ClientState state)
     {
         System.IO.Directory.CreateDirectory(directory);
-        System.IO.File.WriteAllBytes(File + ".tmp", protector.Protect(JsonSerializer.SerializeToUtf8Bytes(state)));
-        System.IO.File.Move(File + ".tmp", File, true);
+        File.WriteAllBytes(StatePath + ".tmp", protector.Protect(JsonSerializer.SerializeToUtf8Bytes(state)));
+        File.Move(StatePath + ".tmp", StatePath, true);
     }
 }
 

@@ -142,7 +142,7 @@ public sealed class NearbyService
 
     async Task ServeAsync(TcpClient client)
     {
-        using var _ = client; var stream = client.GetStream(); var ct = stop.Token; NearbyTransfer? transfer = null; string? saved = null;
+        using var _ = client; var stream = client.GetStream(); var ct = stop.Token; NearbyTransfer? transfer = null; string? partialFile = null;
         try
         {
             var request = await ReadAsync(stream, ct);
@@ -166,15 +166,15 @@ public sealed class NearbyService
                 if (fileName.Length == 0 || AcceptFile is not { } accept || !await accept(new(peer.Name, fileName, request.Size), ct)) throw new ClientException("NearbyRejected");
                 var directory = Settings.ReceiveDirectory; Directory.CreateDirectory(directory); var target = Path.Combine(directory, fileName);
                 for (var i = 1; File.Exists(target); i++) target = Path.Combine(directory, $"{Path.GetFileNameWithoutExtension(fileName)} ({i}){Path.GetExtension(fileName)}");
-                await using (var file = new FileStream(saved = target, FileMode.CreateNew)) { await WriteAsync(stream, new("ok"), ct); await CopyAsync(stream, file, request.Size, transfer, ct); }
-                saved = null; transfer.Status = "NearbyCompleted";
+                await using (var file = new FileStream(partialFile = target, FileMode.CreateNew)) { await WriteAsync(stream, new("ok"), ct); await CopyAsync(stream, file, request.Size, transfer, ct); }
+                partialFile = null; transfer.Status = "NearbyCompleted";
             }
             await WriteAsync(stream, new("ok"), ct);
         }
         catch (Exception e)
         {
             // A partly written file is removed; the sender learns the reason when the connection still stands.
-            if (saved is not null) File.Delete(saved);
+            if (partialFile is not null) File.Delete(partialFile);
             if (transfer is not null) { transfer.Status = "NearbyFailed"; transfer.ErrorCode = ClientEngine.Code(e); }
             try { await WriteAsync(stream, new("error", Error: ClientEngine.Code(e)), ct); } catch { }
         }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Bravebex.Contracts;
@@ -46,7 +47,7 @@ public sealed class LocalGrant
     public bool Upload { get; set; }
     public bool Delete { get; set; }
     /// <summary>Delete implies Download.</summary>
-    public SharePermission Permissions => (Download || Delete ? SharePermission.Download : 0) | (Upload ? SharePermission.Upload : 0) | (Delete ? SharePermission.Delete : 0);
+    public SharePermission Permissions => (Download || Delete ? SharePermission.Download : SharePermission.None) | (Upload ? SharePermission.Upload : SharePermission.None) | (Delete ? SharePermission.Delete : SharePermission.None);
 }
 
 /// <summary>Files found under a published root after it was published, waiting for the owner's choice.</summary>
@@ -177,8 +178,8 @@ public static class LocalFiles
 public static class BrowserDownloadProtocol
 {
     /// <summary>The website named in the program's metadata, else the local stand-in's.</summary>
-    public static string Website { get; set; } = System.Reflection.Assembly.GetEntryAssembly()?
-        .GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false).Cast<System.Reflection.AssemblyMetadataAttribute>()
+    public static string Website { get; set; } = Assembly.GetEntryAssembly()?
+        .GetCustomAttributes<AssemblyMetadataAttribute>()
         .FirstOrDefault(a => a.Key == "QuickShareWebsiteUrl")?.Value ?? "http://127.0.0.1:5080";
     public static string Link(Guid id) => $"{Website.TrimEnd('/')}/d/{id:N}";
 }
@@ -193,7 +194,7 @@ public static class SharingForms
         if (!download && !upload) throw new ClientException("ChooseLinkPermission");
         folder = folder.Trim().Trim('/');
         if (upload && folder.Length > 0 && !LocalFiles.SafeWirePath(folder)) throw new ClientException("InvalidPath");
-        return new(name.Trim(), (download ? SharePermission.Download : 0) | (upload ? SharePermission.Upload : 0),
+        return new(name.Trim(), (download ? SharePermission.Download : SharePermission.None) | (upload ? SharePermission.Upload : SharePermission.None),
             Number(days, "InvalidLinkDays"), Number(limit, "InvalidDownloadLimit"), upload && folder.Length > 0 ? folder : null);
     }
 }
