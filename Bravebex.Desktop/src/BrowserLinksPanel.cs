@@ -145,3 +145,8 @@ internal sealed partial class BrowserLinksPanel : UserControl
         }
     }
 }
+
+internal sealed partial class BrowserLinksPanel
+{
+    static bool HasBrowserLink(ProjectSettings project) => project.BrowserLinkId is not null;
+}

@@ -13,8 +13,8 @@ namespace Bravebex.Desktop;
 /// <summary>The project, browse and transfers tabs, the session restore and the helpers the other parts name.</summary>
 public sealed partial class MainWindow
 {
-    // The paged search of MainWindow.3 (results is the search tab's grid), the window menu of
-    // MainWindow.4 and the parts of the project and browse pages that MainWindow.5 joins.
+    // The paged search (results is the search tab's grid), the window menu, and the parts of the
+    // project and browse pages that the project actions join.
     DataGrid results = null!; TextBox user = new(), file = new(); List<FileSearchHit> hits = []; int page = 1, total, searchGeneration; TextBlock pageLabel = new(), emptyResults = new(); MenuItem check = new();
     ContextMenu windowMenu = null!; MenuItem nearbyMenu = null!, transferPreferences = null!, coordinatorMenu = null!, help = null!, languageMenu = null!, themes = null!, guide = null!, switchUser = null!, signOut = null!, mode = null!, hide = null!, exit = null!; Button windowButton = null!; ComboBox languages = null!;
     readonly DockPanel projectPage = new(); readonly StackPanel toolbar = new(); readonly Border content = new() { MinHeight = 240 };
@@ -307,9 +307,4 @@ internal static class MaterialSymbols
     internal static string PublicOffGlyph() => "\uE7E8";
     internal static string QueueGlyph() => "\uE8FD";
     internal static string RefreshGlyph() => "\uE72C";
-}
-
-internal sealed partial class BrowserLinksPanel
-{
-    static bool HasBrowserLink(ProjectSettings project) => project.BrowserLinkId is not null;
 }
