@@ -27,14 +27,14 @@ sealed class AccountFilesWindow : Window
             loading = true;
             try
             {
-                var folder = await engine.GetAccountFilesAsync(project, page, cancellation.Token);
+                var listing = await engine.GetAccountFilesAsync(project, page, cancellation.Token);
                 // The window may have closed during the await; touching the grid after that is
                 // skipped.
                 if (cancellation.IsCancellationRequested) return;
                 // The server's page and total replace the requested ones, so a page past the end
                 // after a delete is corrected by the reply.
-                page = folder.Page; pages = folder.TotalPages; error.Text = "";
-                grid.ItemsSource = folder.Items.Select(e => new FileRow(e, e.RelativePath, ui.T(e.IsDirectory ? "Folder" : "File"), e.IsDirectory ? "" : ProfilePanel.Size(e.Size))).ToList();
+                page = listing.Page; pages = listing.TotalPages; error.Text = "";
+                grid.ItemsSource = listing.Items.Select(e => new FileRow(e, e.RelativePath, ui.T(e.IsDirectory ? "Folder" : "File"), e.IsDirectory ? "" : ProfilePanel.Size(e.Size))).ToList();
                 position.Text = $"{page} / {pages}";
             }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }

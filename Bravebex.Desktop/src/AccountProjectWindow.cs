@@ -36,10 +36,10 @@ internal sealed class AccountProjectWindow : Window
         // Delete.
         delete.Checked += (_, _) => download.IsChecked = true;
         download.Unchecked += (_, _) => delete.IsChecked = false;
-        // The common permissions can be edited only when the audience is Everyone (index 0). The
+        // The common permissions can be edited only when the audience is Everyone. The
         // first call sets the initial state.
-        void sync() => upload.IsEnabled = delete.IsEnabled = download.IsEnabled = audience.SelectedIndex == 0;
-        audience.SelectionChanged += (_, _) => sync(); sync();
+        void Sync() => upload.IsEnabled = delete.IsEnabled = download.IsEnabled = audience.SelectedIndex == (int)ShareAudience.Everyone;
+        audience.SelectionChanged += (_, _) => Sync(); Sync();
         body.Children.Add(ui.Label("CommonPermissions")); body.Children.Add(Ui.Flow(download, upload, delete));
         var passwordOptions = ProjectPasswordOption.For(project.RequiresPassword);
         var passwordAction = new ComboBox { ItemsSource = passwordOptions.Select(option => ui.T(option.LabelKey)).ToArray(), SelectedIndex = 0 };
@@ -57,15 +57,15 @@ internal sealed class AccountProjectWindow : Window
         ui.Column(grid, "UserName", "UserName", 3); grid.Columns[0].IsReadOnly = true;
         foreach (var permission in new[] { "Download", "Upload", "Delete" }) grid.Columns.Add(new DataGridCheckBoxColumn { Header = ui.T(permission), Binding = new System.Windows.Data.Binding(permission) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = new DataGridLength(1, DataGridLengthUnitType.Star), MinWidth = 100 });
         body.Children.Add(ui.Label("IndividualPermissions")); body.Children.Add(grid);
-        var email = new TextBox { Name = "AccountGrantUserName", Width = 300, MaxLength = 256 };
-        body.Children.Add(Ui.Flow(ui.Field("UserName", email),
+        var userName = new TextBox { Name = "AccountGrantUserName", Width = 300, MaxLength = 256 };
+        body.Children.Add(Ui.Flow(ui.Field("UserName", userName),
                                   ui.Button("AddUser", async () =>
                                   {
-                                      var user = await engine.ResolveAccountUserAsync(email.Text);
+                                      var user = await engine.ResolveAccountUserAsync(userName.Text);
                                       // A user who is already listed is not added twice. A new
                                       // user starts with Download only.
                                       if (grants.All(g => g.UserId != user.Id)) grants.Add(new LocalGrant { UserId = user.Id, UserName = user.UserName, Download = true });
-                                      email.Clear();
+                                      userName.Clear();
                                   }),
                                   ui.Button("Remove", () => { if (grid.SelectedItem is LocalGrant g) grants.Remove(g); return Task.CompletedTask; })));
         var exclusions = new TextBox { Text = string.Join(Environment.NewLine, project.ExcludedPaths), AcceptsReturn = true, Height = 110, TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -83,7 +83,7 @@ internal sealed class AccountProjectWindow : Window
             // With SelectedUsers the common permissions are sent as None, whatever the boxes show.
             // Delete always adds Download as well. The audience index is cast straight to
             // ShareAudience, so the combo order must match the enum order.
-            try { var permissions = audience.SelectedIndex == 1 ? SharePermission.None : (download.IsChecked == true ? SharePermission.Download : SharePermission.None) | (upload.IsChecked == true ? SharePermission.Upload : SharePermission.None) | (delete.IsChecked == true ? SharePermission.Download | SharePermission.Delete : SharePermission.None); await engine.UpdateAccountProjectAsync(project.Id, new UpdateProjectSettings(project.Version, name.Text.Trim(), (ShareAudience)audience.SelectedIndex, permissions, published.IsChecked == true, passwordOptions[passwordAction.SelectedIndex].Action, password.Password, grants.Select(g => new UserPermissionRequest(g.UserId, g.Permissions)).ToList(), exclusions.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList())); completed = true; Close(); }
+            try { var permissions = audience.SelectedIndex == (int)ShareAudience.SelectedUsers ? SharePermission.None : (download.IsChecked == true ? SharePermission.Download : SharePermission.None) | (upload.IsChecked == true ? SharePermission.Upload : SharePermission.None) | (delete.IsChecked == true ? SharePermission.Download | SharePermission.Delete : SharePermission.None); await engine.UpdateAccountProjectAsync(project.Id, new UpdateProjectSettings(project.Version, name.Text.Trim(), (ShareAudience)audience.SelectedIndex, permissions, published.IsChecked == true, passwordOptions[passwordAction.SelectedIndex].Action, password.Password, grants.Select(g => new UserPermissionRequest(g.UserId, g.Permissions)).ToList(), exclusions.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList())); completed = true; Close(); }
             catch (Exception ex) { error.Text = ui.T(ClientEngine.Code(ex)); }
             finally { pending = false; body.IsEnabled = true; }
         }),

@@ -36,8 +36,7 @@ internal sealed class BrowserLinkWindow : Window
         };
         content.Children.Add(link);
         TextBlock status = new() { Margin = new Thickness(8), TextWrapping = TextWrapping.Wrap };
-        content.Children.Add(Ui.Flow(new UIElement[]
-        {
+        content.Children.Add(Ui.Flow(
             ui.Button("Copy", () =>
             {
                 Clipboard.SetText(link.Text);
@@ -49,7 +48,7 @@ internal sealed class BrowserLinkWindow : Window
                 Close();
                 return Task.CompletedTask;
             })
-        }));
+        ));
         content.Children.Add(status);
         Content = content;
         // Focusing and selecting the link after load lets the user copy it straight away with the

@@ -23,7 +23,7 @@ internal sealed partial class BrowserLinksPanel : UserControl
         ui.Column(grid, "Name", "ProjectName", 2);
         ui.Column(grid, "Link", "BrowserFullLink", 4);
         ui.Column(grid, "Status", "Status", 1);
-        TextBlock error = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8), Foreground = (Brush)ThemeManager.Get("ErrorBrush") };
+        TextBlock error = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8), Foreground = ThemeManager.Get("ErrorBrush") };
         TextBlock empty = ui.Label("BrowserLinksEmpty");
         bool loading = false;
         // Empty signature forces the first loaded result to rebuild the grid.
@@ -67,7 +67,7 @@ internal sealed partial class BrowserLinksPanel : UserControl
             new SharingWindow(Window.GetWindow(this), engine).ShowDialog();
             return Refresh();
         }));
-        top.Children.Add(Ui.Flow(new UIElement[] { copy, show, revoke, ui.Button("Refresh", Refresh) }));
+        top.Children.Add(Ui.Flow(copy, show, revoke, ui.Button("Refresh", Refresh)));
         top.Children.Add(copied);
         top.Children.Add(error);
         top.Children.Add(empty);

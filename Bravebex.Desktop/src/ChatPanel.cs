@@ -17,7 +17,7 @@ sealed class ChatPanel : UserControl, IDisposable
     readonly StackPanel messages = new();
     readonly ScrollViewer scroll;
     readonly TextBlock title = new() { FontSize = 20, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap }, pageText = new() { Margin = new(8, 12, 8, 0) };
-    readonly TextBlock error = new() { TextWrapping = TextWrapping.Wrap, Foreground = (System.Windows.Media.Brush)ThemeManager.Get("ErrorBrush") };
+    readonly TextBlock error = new() { TextWrapping = TextWrapping.Wrap, Foreground = ThemeManager.Get("ErrorBrush") };
     readonly TextBox text = new() { Name = "ChatMessageInput", MaxLength = ChatProtocol.MaxTextLength, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, MaxHeight = 160, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     readonly TextBox query = new() { Name = "ChatUserQuery", Width = 200, MaxLength = 12 };
     readonly Button older;

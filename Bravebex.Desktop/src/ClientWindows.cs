@@ -10,36 +10,36 @@ sealed class RegistrationWindow : Window
 {
     internal bool Completed { get; private set; }
 
-    public RegistrationWindow(ClientEngine engine, string serviceUrl, string initialEmail)
+    public RegistrationWindow(ClientEngine engine, string serviceUrl, string initialUserName)
     {
         Style = (Style)Application.Current.FindResource(typeof(Window));
         var ui = new Ui(() => engine.State.Culture);
         Title = ui.T("Register"); Width = 560; Height = 610; MinWidth = 460; MinHeight = 520; WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var panel = new StackPanel { Margin = new(24) };
         var server = new TextBox { Name = "RegistrationServerInput", Text = serviceUrl };
-        var email = new TextBox { Name = "RegistrationUserNameInput", Text = UserNameRules.IsValid(initialEmail) ? initialEmail : "", MaxLength = 12 };
+        var userName = new TextBox { Name = "RegistrationUserNameInput", Text = UserNameRules.IsValid(initialUserName) ? initialUserName : "", MaxLength = 12 };
         var password = new PasswordBox { Name = "RegistrationPasswordInput", MaxLength = 256 };
         var confirm = new PasswordBox { Name = "RegistrationConfirmInput", MaxLength = 256 };
         panel.Children.Add(ui.Label("CoordinatorUrl")); panel.Children.Add(server);
-        panel.Children.Add(ui.Label("UserName")); panel.Children.Add(email); panel.Children.Add(ui.Label("UserNameRules"));
+        panel.Children.Add(ui.Label("UserName")); panel.Children.Add(userName); panel.Children.Add(ui.Label("UserNameRules"));
         panel.Children.Add(ui.Label("Password")); panel.Children.Add(password);
         panel.Children.Add(ui.Label("ConfirmPassword")); panel.Children.Add(confirm); panel.Children.Add(ui.Label("PasswordRules")); panel.Children.Add(ui.Label("RegistrationNoConfirmation"));
-        var error = new TextBlock { Name = "RegistrationError", TextWrapping = TextWrapping.Wrap, Foreground = (Brush)ThemeManager.Get("ErrorBrush"), Margin = new(0, 10, 0, 0) }; panel.Children.Add(error);
+        var error = new TextBlock { Name = "RegistrationError", TextWrapping = TextWrapping.Wrap, Foreground = ThemeManager.Get("ErrorBrush"), Margin = new(0, 10, 0, 0) }; panel.Children.Add(error);
         var pending = false; var cancellation = new CancellationTokenSource();
         // Inputs stay disabled while the request runs so the submitted values cannot change
         // mid-registration.
         var register = ui.Button("Register", async () => {
-            pending = true; error.Text = ""; server.IsEnabled = email.IsEnabled = password.IsEnabled = confirm.IsEnabled = false;
+            pending = true; error.Text = ""; server.IsEnabled = userName.IsEnabled = password.IsEnabled = confirm.IsEnabled = false;
             // Completed is set before Close so the owner reading it after the dialog ends sees
             // success.
-            try { await engine.RegisterAsync(server.Text, email.Text, password.Password, confirm.Password, cancellation.Token); Completed = true; Close(); }
+            try { await engine.RegisterAsync(server.Text, userName.Text, password.Password, confirm.Password, cancellation.Token); Completed = true; Close(); }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
             catch when (engine.HasSavedSession) { Completed = true; Close(); }
             catch (Exception exception) { error.Text = ui.T(ClientEngine.Code(exception)); }
-            finally { pending = false; server.IsEnabled = email.IsEnabled = password.IsEnabled = confirm.IsEnabled = true; }
+            finally { pending = false; server.IsEnabled = userName.IsEnabled = password.IsEnabled = confirm.IsEnabled = true; }
         });
         register.IsDefault = true; var close = ui.Button("Close", () => { Close(); return Task.CompletedTask; }); close.IsCancel = true;
-        panel.Children.Add(Ui.Flow(register, close)); var scroll = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }; Content = scroll;
+        panel.Children.Add(Ui.Flow(register, close)); Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         // Cancellation is requested only when a registration is still pending; the password boxes
         // are cleared on every close so the entered secrets do not outlive the window.
         Closed += (_, _) => { if (pending) cancellation.Cancel(); password.Clear(); confirm.Clear(); cancellation.Dispose(); };
@@ -64,7 +64,7 @@ sealed class UserNameWindow : Window
         panel.Children.Add(ui.Label("LegacyUserNameHint"));
         var name = new TextBox { Name = "NewUserNameInput", MaxLength = 12 };
         panel.Children.Add(ui.Field("UserName", name)); panel.Children.Add(ui.Label("UserNameRules"));
-        var error = new TextBlock { Foreground = (Brush)ThemeManager.Get("ErrorBrush"), TextWrapping = TextWrapping.Wrap };
+        var error = new TextBlock { Foreground = ThemeManager.Get("ErrorBrush"), TextWrapping = TextWrapping.Wrap };
         panel.Children.Add(error);
         // Surrounding whitespace is trimmed before sending; any failure stays in the window as a
         // translated error message.
@@ -72,6 +72,6 @@ sealed class UserNameWindow : Window
         // Closing is refused until a name is saved, except while the application itself is
         // shutting down, so the dialog cannot block exit.
         Closing += (_, e) => { if (!Completed && !Dispatcher.HasShutdownStarted) e.Cancel = true; };
-        var content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }; Content = content;
+        Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 }

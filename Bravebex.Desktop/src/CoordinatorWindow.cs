@@ -31,7 +31,7 @@ internal sealed class CoordinatorWindow : Window
         {
             Name = "CoordinatorError",
             TextWrapping = TextWrapping.Wrap,
-            Foreground = (Brush)ThemeManager.Get("ErrorBrush"),
+            Foreground = ThemeManager.Get("ErrorBrush"),
             Margin = new Thickness(0, 8, 0, 0)
         };
         panel.Children.Add(error);

@@ -32,18 +32,18 @@ internal static class DesktopUpdateRunner
         if (args.Length == 0 || args[0] != "--apply-update") return false;
 
         DesktopUpdatePlan? plan = null;
-        var failedUpdateRestart = false;
+        var mustRestart = false;
         var updated = false;
-        var resultPath = "";
+        var planPath = "";
         try
         {
-            resultPath = args.Length == 2 ? Path.GetFullPath(args[1]) : "";
+            planPath = args.Length == 2 ? Path.GetFullPath(args[1]) : "";
             var executable = Environment.ProcessPath ?? throw new IOException("No executable path.");
             // The plan must sit at exactly this executable's path plus ".json" and stay under 16
             // KiB, so an argument cannot point the updater at an arbitrary file.
-            if (resultPath != executable + ".json" || new FileInfo(resultPath).Length > 16 * 1024)
+            if (planPath != executable + ".json" || new FileInfo(planPath).Length > 16 * 1024)
                 throw new InvalidDataException("Invalid update plan.");
-            plan = JsonSerializer.Deserialize<DesktopUpdatePlan>(File.ReadAllText(resultPath)) ??
+            plan = JsonSerializer.Deserialize<DesktopUpdatePlan>(File.ReadAllText(planPath)) ??
                 throw new InvalidDataException("Invalid update plan.");
             // A plan naming this process as its parent would make the exit wait below wait on
             // itself, and the package must match this process's architecture.
@@ -59,16 +59,16 @@ internal static class DesktopUpdateRunner
                 !string.Equals(parent.MainModule?.FileName, Path.GetFullPath(plan.Target), StringComparison.OrdinalIgnoreCase))
                 throw new IOException("The original application has changed.");
             var directory = Path.GetDirectoryName(plan.Target)!;
-            var locks = Path.Combine(directory, ".quickshare-update-" + Guid.NewGuid().ToString("N"));
+            var probe = Path.Combine(directory, ".quickshare-update-" + Guid.NewGuid().ToString("N"));
             // Creating and deleting a uniquely named file proves the target directory is writable
             // before the client is told to exit.
-            using (new FileStream(locks, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose)) { }
+            using (new FileStream(probe, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose)) { }
             // The ".ready" file is the signal the client waits for before it shuts down.
-            File.WriteAllText(resultPath + ".ready", "ready");
+            File.WriteAllText(planPath + ".ready", "ready");
             if (!parent.WaitForExit(120000)) throw new IOException("Application did not exit in time.");
             // From here the client is gone, so any outcome must relaunch it; failures before this
             // point leave it running.
-            failedUpdateRestart = true;
+            mustRestart = true;
             ClientReplacement.Apply(plan.Target, executable, plan.Package,
                 new UpdateRegistration(plan.Target, plan.Package.Version));
             updated = true;
@@ -81,10 +81,10 @@ internal static class DesktopUpdateRunner
         {
             // The ".result" file is written on every path once the plan path is known, and a
             // failure to write it is ignored so the restart still happens.
-            if (resultPath.Length > 0)
-                try { File.WriteAllText(resultPath + ".result", updated ? "updated" : "failed"); }
+            if (planPath.Length > 0)
+                try { File.WriteAllText(planPath + ".result", updated ? "updated" : "failed"); }
                 catch (Exception) { }
-            if (failedUpdateRestart && plan is not null)
+            if (mustRestart && plan is not null)
             {
                 try
                 {
@@ -109,7 +109,7 @@ internal static class DesktopUpdateRunner
     {
         private string target;
         private string version;
-        private readonly System.Collections.Generic.List<(RegistryView View, object? Value)> previous;
+        private readonly List<(RegistryView View, object? Value)> previous;
         public UpdateRegistration(string target, string version) { this.target = target; this.version = version; previous = []; }
         public void Apply()
         {

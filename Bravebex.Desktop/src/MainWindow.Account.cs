@@ -13,7 +13,7 @@ using Bravebex.Core;
 namespace Bravebex.Desktop;
 public sealed partial class MainWindow:Window
 {
-    private async void LanguageChanged(object a,SelectionChangedEventArgs b)
+    private async void LanguageChanged(object sender,SelectionChangedEventArgs e)
     {
         // SelectedIndex is -1 when nothing is selected, and that case is skipped. An index of 0 or
         // more indexes TextCatalog.Cultures directly.
@@ -69,7 +69,7 @@ public sealed partial class MainWindow:Window
         Refresh();
         // The password box is cleared as soon as the login call returns, before the rest of
         // sign-in runs, so the typed password is not kept if a later step throws.
-        try{await engine.LoginAsync(server.Text,email.Text,password.Password);password.Clear();await CompleteSignInAsync();Refresh();if(engine.IsAuthenticated)await Browse();
+        try{await engine.LoginAsync(server.Text,userName.Text,password.Password);password.Clear();await CompleteSignInAsync();Refresh();if(engine.IsAuthenticated)await Browse();
         }finally{if(engine.HasSavedSession)password.Clear();
         accountActionPending=false;Refresh();}
     }
@@ -77,13 +77,13 @@ public sealed partial class MainWindow:Window
     {
         accountActionPending=true;
         Refresh();
-        try{var registration=new RegistrationWindow(engine,server.Text,email.Text){Owner=this};registration.ShowDialog();if(registration.Completed)
+        try{var registration=new RegistrationWindow(engine,server.Text,userName.Text){Owner=this};registration.ShowDialog();if(registration.Completed)
         {
-            server.Text=engine.State.ServerUrl;email.Text=engine.State.UserName;password.Clear();Refresh();if(engine.IsAuthenticated)await Browse();}
+            server.Text=engine.State.ServerUrl;userName.Text=engine.State.UserName;password.Clear();Refresh();if(engine.IsAuthenticated)await Browse();}
         }
         finally{accountActionPending=false;Refresh();}
     }
-    private async void ProfileChanged(object a,SelectionChangedEventArgs b)
+    private async void PresenceChanged(object sender,SelectionChangedEventArgs e)
     {
         // The updatingPresence flag stops this handler from sending the server a value the code
         // set itself. A change made while signed out, or with no PresenceChoice selected, is
@@ -105,7 +105,7 @@ public sealed partial class MainWindow:Window
             presenceSelector.IsEnabled=true;accountActionPending=false;Refresh();
         }
     }
-    private async void OnLoaded(object a,RoutedEventArgs b)
+    private async void OnLoaded(object sender,RoutedEventArgs e)
     {
         if(!smokeTest&&updates!=null)StartUpdateChecks();
         if(smokeTest)

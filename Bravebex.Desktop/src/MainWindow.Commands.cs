@@ -226,7 +226,7 @@ public sealed partial class MainWindow
 
     private Task SignOutAsync() => SignOutAsync(false);
 
-    private Task ShellNearbyAsync()
+    private Task OpenNearbyAsync()
     {
         new NearbyWindow(this, engine).ShowDialog();
         return Task.CompletedTask;

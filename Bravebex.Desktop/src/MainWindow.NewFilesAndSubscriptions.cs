@@ -113,9 +113,9 @@ public sealed partial class MainWindow : Window
         var row = (subscriptions.SelectedItem as SubscriptionRow)?.Value;
         // Subscribe and unsubscribe also need the row to be neither closed nor deleted. Close
         // needs only a selected row.
-        var authenticated = engine.IsAuthenticated && Ui.PendingActions == 0 && row is { Closed: false, Deleted: false };
-        if (subscribeProject is not null) subscribeProject.IsEnabled = authenticated && row!.CanSubscribe && !row.IsSubscribed;
-        if (unsubscribeProject is not null) unsubscribeProject.IsEnabled = authenticated && row!.IsSubscribed;
+        var canChange = engine.IsAuthenticated && Ui.PendingActions == 0 && row is { Closed: false, Deleted: false };
+        if (subscribeProject is not null) subscribeProject.IsEnabled = canChange && row!.CanSubscribe && !row.IsSubscribed;
+        if (unsubscribeProject is not null) unsubscribeProject.IsEnabled = canChange && row!.IsSubscribed;
         if (closeTrackedProject is not null) closeTrackedProject.IsEnabled = engine.IsAuthenticated && Ui.PendingActions == 0 && row is not null;
     }
 

@@ -15,10 +15,10 @@ public sealed partial class MainWindow : Window
 {
     Grid LocalSelectionActions()
     {
-        var row = new Grid();
+        var bar = new Grid();
         var unpublish = ActionButton("Unpublish", MaterialSymbols.PublicOffGlyph(), Secondary);
         unpublish.SetResourceReference(ToolTipProperty, "Unpublish");
-        unpublish.Click += AfterSocket(async () =>
+        unpublish.Click += WhenConnected(async () =>
         {
             if (local.SelectedItem is ProjectRow row) await engine.UnpublishAsync(row.Value.Id);
         });
@@ -39,13 +39,13 @@ public sealed partial class MainWindow : Window
 
         var enableLink = ActionButton("Link", MaterialSymbols.LinkGlyph(), Secondary);
         enableLink.SetResourceReference(ToolTipProperty, "EnableBrowserLink");
-        enableLink.Click += AfterSocket(() => ToggleBrowserLinkAsync(true));
+        enableLink.Click += WhenConnected(() => ToggleBrowserLinkAsync(true));
         var disableLink = ActionButton("LinkOff", MaterialSymbols.LinkOffGlyph(), Secondary);
         disableLink.SetResourceReference(ToolTipProperty, "DisableBrowserLink");
-        disableLink.Click += AfterSocket(() => ToggleBrowserLinkAsync(false));
+        disableLink.Click += WhenConnected(() => ToggleBrowserLinkAsync(false));
         var copyLink = ActionButton("Copy", MaterialSymbols.CopyGlyph(), Secondary);
         copyLink.SetResourceReference(ToolTipProperty, "CopyBrowserLink");
-        copyLink.Click += AfterSocket(() =>
+        copyLink.Click += WhenConnected(() =>
         {
             // Copy works only for a single selected project that has a link; otherwise the click
             // does nothing.
@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
         });
         var remove = ActionButton("Close", MaterialSymbols.DeleteGlyph(), Secondary);
         remove.SetResourceReference(ToolTipProperty, "Delete");
-        remove.Click += AfterSocket(async () =>
+        remove.Click += WhenConnected(async () =>
         {
             // Nothing happens with no selection or unless the user answers Yes; the default button
             // is No so Enter does not delete.
@@ -79,19 +79,19 @@ public sealed partial class MainWindow : Window
         };
         var settings = ActionButton("Tune", MaterialSymbols.BuildGlyph(), Secondary);
         settings.SetResourceReference(ToolTipProperty, "EditProject");
-        settings.Click += AfterSocket(() => Edit(null));
+        settings.Click += WhenConnected(() => Edit(null));
         var publishAll = ActionButton("UntitledRound", MaterialSymbols.PublicGlyph(), Primary);
         publishAll.SetResourceReference(ToolTipProperty, "PublishAll");
-        publishAll.Click += AfterSocket(async () => await engine.PublishAllAsync());
+        publishAll.Click += WhenConnected(async () => await engine.PublishAllAsync());
         var addFiles = ActionButton("Add", MaterialSymbols.AddGlyph(), Secondary);
         addFiles.SetResourceReference(ToolTipProperty, "AddFiles");
-        addFiles.Click += AfterSocket(() => AddProjectPathsAsync(false));
+        addFiles.Click += WhenConnected(() => AddProjectPathsAsync(false));
         var addFolder = ActionButton("Folder", MaterialSymbols.CreateNewFolderGlyph(), Secondary);
         addFolder.SetResourceReference(ToolTipProperty, "AddFolder");
-        addFolder.Click += AfterSocket(() => AddProjectPathsAsync(true));
+        addFolder.Click += WhenConnected(() => AddProjectPathsAsync(true));
         var review = ActionButton("Review", MaterialSymbols.QueueGlyph(), Secondary);
         review.SetResourceReference(ToolTipProperty, "ReviewNewFiles");
-        review.Click += AfterSocket(() => ReviewNewFilesAsync(true));
+        review.Click += WhenConnected(() => ReviewNewFilesAsync(true));
         // Keeps the page tall enough for the toolbar plus the content's minimum height.
         projectPage.SizeChanged += (_, _) => projectPage.MinHeight = toolbar.ActualHeight + content.MinHeight;
 
@@ -99,25 +99,25 @@ public sealed partial class MainWindow : Window
         var cells = new[] { unpublish, enableLink, disableLink, copyLink, remove, settings, publishAll, addFiles, addFolder, review };
         for (var i = 0; i < cells.Length; i++)
         {
-            row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+            bar.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
             Grid.SetColumn(cells[i], i);
-            row.Children.Add(cells[i]);
+            bar.Children.Add(cells[i]);
         }
-        return row;
+        return bar;
     }
 
     Control ActionContent()
     {
         // A cached page is reused so handlers are not attached twice; only idle pickers are
         // collapsed again.
-        if (this.CachedPage(ActiveTabName) is { } cached)
+        if (this.CachedPage(NextTabName) is { } cached)
         {
             CollapseIdlePickers(cached);
             return cached;
         }
         var area = new Grid();
-        var actions = new WrapPanel { Margin = St(Gap) };
-        var upload = new StackPanel { Margin = St(Gap, Gap, Gap * 2, Gap * 2) };
+        var actions = new WrapPanel { Margin = new Thickness(Gap) };
+        var upload = new StackPanel { Margin = new Thickness(Gap, Gap, Gap * 2, Gap * 2) };
         void syncSize()
         {
             // Leaves at least 200 units for the file area above the action and upload panels.
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
 
         var refresh = ActionButton("Symbol", MaterialSymbols.RefreshGlyph(), Secondary);
         refresh.SetResourceReference(ToolTipProperty, "Refresh");
-        refresh.Click += AfterSocket(async () =>
+        refresh.Click += WhenConnected(async () =>
         {
             if (remote.SelectedItem is not RemoteRow row) return;
             // Bumping the shared generation makes any older in-flight refresh or delete see a
@@ -152,13 +152,13 @@ public sealed partial class MainWindow : Window
         });
         var download = ActionButton("Download", MaterialSymbols.DownloadGlyph(), Primary);
         download.SetResourceReference(ToolTipProperty, "Download");
-        download.Click += AfterSocket(() => Download(false));
+        download.Click += WhenConnected(() => Download(false));
         var downloadTo = ActionButton("DownloadTo", MaterialSymbols.DownloadGlyph(), Secondary);
         downloadTo.SetResourceReference(ToolTipProperty, "DownloadTo");
-        downloadTo.Click += AfterSocket(() => Download(true));
+        downloadTo.Click += WhenConnected(() => Download(true));
         var remove = ActionButton("Close", MaterialSymbols.DeleteGlyph(), Secondary, ActionJelly.CloseSpring);
         remove.ToolTip = ui.T("Delete");
-        remove.Click += AfterSocket(async () =>
+        remove.Click += WhenConnected(async () =>
         {
             if (SelectedProject() is not { } project || files.SelectedItem is not FileRow file ||
                 MessageBox.Show(ui.T("DeleteRemoteConfirm") + "\n" + file.RelativePath, "QuickShare", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
             RenderFiles();
         });
 
-        browse.Click += AfterSocket(async () =>
+        browse.Click += WhenConnected(async () =>
         {
             if (remote.SelectedItem is not RemoteRow parent) throw new ClientException(nameof(Qs.Localization.UiResources.ChooseUploadProject));
             var folders = await engine.UploadFoldersAsync(parent.Value.Id, Secret);
@@ -187,7 +187,7 @@ public sealed partial class MainWindow : Window
             // A trailing slash marks the chosen value as a folder for the upload destination.
             if (dialog.ShowDialog() == true) uploadPath.Text = dialog.SelectedPath + "/";
         });
-        pick.Click += AfterSocket(async () =>
+        pick.Click += WhenConnected(async () =>
         {
             if (remote.SelectedItem is not RemoteRow project) throw new ClientException(nameof(Qs.Localization.UiResources.ChooseUploadProject));
             // An upload needs a destination; a blank or whitespace path raises a localized error
@@ -196,8 +196,8 @@ public sealed partial class MainWindow : Window
             var dialog = new OpenFileDialog();
             if (dialog.ShowDialog(this) != true) return;
             await engine.QueueUploadAsync(project.Value, dialog.FileName, ProjectPaths.UploadDestination(uploadPath.Text, dialog.FileName), Secret);
-            // Switches to the third tab once the upload is queued.
-            tabs.SelectedIndex = 2;
+            // Switches to the transfers tab once the upload is queued.
+            tabs.SelectedIndex = (int)MainTab.Transfers;
         });
         remote.SelectionChanged += (_, _) => RemoteSelectionChanged();
         files.SelectionChanged += (_, _) => RefreshActions();
@@ -208,7 +208,7 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(cells[i], i);
             actions.Children.Add(cells[i]);
         }
-        uploadPath.Margin = St(0, 0, 0, 6);
+        uploadPath.Margin = new Thickness(0, 0, 0, 6);
         upload.Children.Add(uploadPath);
         upload.Children.Add(browse);
         upload.Children.Add(pick);
@@ -220,7 +220,7 @@ public sealed partial class MainWindow : Window
         layout.Children.Add(upload);
         layout.Children.Add(actions);
         layout.Children.Add(area);
-        return this.CachePage(ActiveTabName, new LongScrollViewer { Focusable = false, Content = layout });
+        return this.CachePage(NextTabName, new LongScrollViewer { Focusable = false, Content = layout });
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ public sealed partial class MainWindow
     private readonly ClientEngine engine;
     private readonly Ui ui;
     private readonly TextBox server;
-    private readonly TextBox email;
+    private readonly TextBox userName;
     private readonly PasswordBox password;
     private readonly PasswordBox projectPassword;
     private readonly TextBox uploadPath;
@@ -84,7 +84,7 @@ public sealed partial class MainWindow
     private bool windowSizeInitialized;
     private Rect signedInBounds;
     private WindowState signedInState;
-    private DesktopShell shell = null!;
+    private DesktopShell? shell;
     private readonly ChatPanel chat;
     private readonly ProfilePanel profilePage;
     private ProjectWindow? projectEditor;

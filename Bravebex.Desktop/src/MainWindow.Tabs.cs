@@ -22,12 +22,10 @@ public sealed partial class MainWindow
     readonly Grid areaHost = new(); readonly Button browse = new() { Margin = new(0, 4, 8, 4) }, pick = new() { Margin = new(0, 4, 8, 4) };
     readonly Dictionary<string, Control> pages = [];
     const double Gap = 8; const bool Primary = true, Secondary = false;
-    string ActiveTabName => ((MainTab)tabs.Items.Count).ToString();
+    string NextTabName => ((MainTab)tabs.Items.Count).ToString();
     string? Secret => projectPassword.Password.Length == 0 ? null : projectPassword.Password;
 
     static DataGrid Table(DataGridSelectionMode selection = DataGridSelectionMode.Single) => new() { IsReadOnly = true, AutoGenerateColumns = false, SelectionMode = selection, MinHeight = 160 };
-    static Thickness St(double all) => new(all);
-    static Thickness St(double left, double top, double right, double bottom) => new(left, top, right, bottom);
     Control? CachedPage(string name) => pages.GetValueOrDefault(name);
     Control CachePage(string name, Control page) => pages[name] = page;
 
@@ -42,7 +40,7 @@ public sealed partial class MainWindow
         toolbar.Children.Add(Ui.Flow(ui.Button("CreateProject", () => Edit(new LocalProject())), publishButton));
         toolbar.Children.Add(LocalSelectionActions()); toolbar.Children.Add(copied);
         content.Child = local;
-        DockPanel.SetDock(toolbar, Dock.Top); projectPage.Children.Add(toolbar); projectPage.Children.Add(content); projectPage.Margin = St(16, 8, 16, 16);
+        DockPanel.SetDock(toolbar, Dock.Top); projectPage.Children.Add(toolbar); projectPage.Children.Add(content); projectPage.Margin = new Thickness(16, 8, 16, 16);
         AddTab("MyProjects", projectPage);
     }
 
@@ -176,7 +174,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>The hits less the current user's own files, which the projects tab already lists.</summary>
-    IEnumerable<FileSearchHit> FilesOwnedByCurrentUser(IEnumerable<FileSearchHit> found) => found.Where(h => h.Project.OwnerId != engine.State.Token?.UserId);
+    IEnumerable<FileSearchHit> FilesOwnedByOthers(IEnumerable<FileSearchHit> found) => found.Where(h => h.Project.OwnerId != engine.State.Token?.UserId);
 
     /// <summary>Bytes come to this user on a download it asked for, and on an upload or delete asked of its project.</summary>
     static bool IsIncoming(TransferActivity activity, string? userId) => (activity.Operation == TransferOperation.Download) == (activity.RequesterId == userId);
@@ -242,7 +240,7 @@ public sealed partial class MainWindow
     Button ActionButton(string name, string glyph, bool primary, IEasingFunction? jelly = null)
     {
         var scale = new ScaleTransform();
-        var button = new Button { Name = name, Content = new TextBlock { Text = glyph, FontFamily = new("Segoe MDL2 Assets"), FontSize = 18 }, Margin = St(0, 0, Gap, Gap), Padding = St(12, 8, 12, 8), RenderTransform = scale, RenderTransformOrigin = new(0.5, 0.5) };
+        var button = new Button { Name = name, Content = new TextBlock { Text = glyph, FontFamily = new("Segoe MDL2 Assets"), FontSize = 18 }, Margin = new Thickness(0, 0, Gap, Gap), Padding = new Thickness(12, 8, 12, 8), RenderTransform = scale, RenderTransformOrigin = new(0.5, 0.5) };
         if (primary) { button.SetResourceReference(BackgroundProperty, "AccentTextBrush"); button.SetResourceReference(ForegroundProperty, "SurfaceBrush"); }
         button.Click += (_, _) =>
         {
@@ -256,7 +254,7 @@ public sealed partial class MainWindow
     /// A click handler for an action on the coordinator: without the connection it says why; otherwise it
     /// runs as a pending action and a failure shows its text.
     /// </summary>
-    RoutedEventHandler AfterSocket(Func<Task> action) => async (sender, _) =>
+    RoutedEventHandler WhenConnected(Func<Task> action) => async (sender, _) =>
     {
         if (!engine.IsConnected) { connection.Text = ui.T(coordinatorMonitor.StatusKey); return; }
         var button = (UIElement)sender; button.IsEnabled = false;

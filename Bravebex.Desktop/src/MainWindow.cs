@@ -165,18 +165,17 @@ public sealed partial class MainWindow : Window
                 {
                     if(string.IsNullOrWhiteSpace(user.Text)&&string.IsNullOrWhiteSpace(file.Text))
                         throw new ClientException("SearchUserOrFileRequired",0);
-                    // The engine reference and a new generation are captured before the await, so
-                    // a result that comes back after the engine was swapped, the search was reset
-                    // or a newer search began is dropped instead of shown.
-                    var current=engine;var mine=++generation;
+                    // A new generation is captured before the await, so a result that comes back
+                    // after the search was reset or a newer search began is dropped instead of shown.
+                    var mine=++generation;
                     var result=await RunUserActionAsync(async ct=>
                     {
-                        var found=await current.SearchPublicFilesAsync(user.Text,file.Text,ct);
-                        return FilesOwnedByCurrentUser(found).ToList();
+                        var found=await engine.SearchPublicFilesAsync(user.Text,file.Text,ct);
+                        return FilesOwnedByOthers(found).ToList();
                     });
                     // A null result means the action failed or was cancelled; either way the old
                     // hits and page stay as they were.
-                    if(result==null||current!=engine||mine!=generation) return;
+                    if(result==null||mine!=generation) return;
                     hits=result;page=1;Apply(result);
                 })),ui.Label("PublicSearchHint"),ui.Label("SearchFieldsHint"),emptyResults,
                 Ui.Flow(ui.Button("Previous",async()=>{if(hits is { Count:>0 } && page>1){page--;Apply(hits);}}),pageLabel,ui.Button("Next",async()=>{if(hits is { Count:>0 } && (page*100)<total){page++;Apply(hits);}}),ui.Button("OpenProject",async()=>{if(results.SelectedItem is SearchRow row)await OpenSearchResultAsync();}))
@@ -240,8 +239,7 @@ public sealed partial class MainWindow : Window
         async Task OpenChatAsync(string? id)
         {
             if(string.IsNullOrEmpty(id) || id==engine.State.Token?.UserId) return;
-            // Index 5 is assumed to be the chat tab, which depends on the order tabs are added.
-            var user = await engine.ChatUserAsync(id);tabs.SelectedIndex=5;await chat.OpenAsync(user);
+            var user = await engine.ChatUserAsync(id);tabs.SelectedIndex=(int)MainTab.Chat;await chat.OpenAsync(user);
         }
         void UserColumn(DataGrid grid, string property, Func<object,(string id,string name)?> user)
         {
@@ -276,7 +274,7 @@ public sealed partial class MainWindow : Window
                 // Bumping remoteGeneration makes any remote listing still in flight for the old
                 // server get discarded.
                 remoteGeneration++;manifest=[];manifestProject=null;remote.ItemsSource=null;files.ItemsSource=null;projectPassword.Clear();
-                uploadPath.Clear();uploadProject=null;password.Clear();server.Text=engine.State.ServerUrl;email.Text=engine.State.UserName;
+                uploadPath.Clear();uploadProject=null;password.Clear();server.Text=engine.State.ServerUrl;userName.Text=engine.State.UserName;
                 if(engine.IsAuthenticated)await Browse();
             }
             finally{accountActionPending=false;Refresh();}
@@ -291,7 +289,7 @@ public sealed partial class MainWindow : Window
                 // cannot be used without one.
                 if(!dialog.Completed) await SignOutAsync(false);
             }
-            email.Text=engine.State.UserName;
+            userName.Text=engine.State.UserName;
         }
         async Task SignOutAsync(bool switching)
         {
@@ -303,11 +301,11 @@ public sealed partial class MainWindow : Window
             {
                 foreach(var editor in projectEditors.Values.ToArray()) editor.Close();
                 await engine.LogoutAsync();
-                password.Clear();projectPassword.Clear();manifest=[];manifestProject=null;remote.ItemsSource=null;files.ItemsSource=null;uploadPath.Clear();uploadProject=null;email.Clear();
-                tabs.SelectedIndex=0;
+                password.Clear();projectPassword.Clear();manifest=[];manifestProject=null;remote.ItemsSource=null;files.ItemsSource=null;uploadPath.Clear();uploadProject=null;userName.Clear();
+                tabs.SelectedIndex=(int)MainTab.Projects;
             }
             catch(Exception ex){connection.Text=ui.T(ClientEngine.Code(ex));}
-            finally{accountActionPending=false;Refresh();if(switching)email.Focus();}
+            finally{accountActionPending=false;Refresh();if(switching)userName.Focus();}
         }
         void ChatMenu(DataGrid grid,Func<object,(string id,string name)?> user)
         {

@@ -13,7 +13,7 @@ public sealed partial class MainWindow : Window
     public MainWindow(ClientEngine engine, bool smokeTest = false)
     {
         this.engine = engine;
-        server = new() { MinWidth = 260 }; email = new(); password = new(); projectPassword = new() { Width = 200 }; uploadPath = new(); connection = new() { TextWrapping = TextWrapping.Wrap, Margin = new(0, 8, 0, 0) };
+        server = new() { MinWidth = 260 }; userName = new(); password = new(); projectPassword = new() { Width = 200 }; uploadPath = new(); connection = new() { TextWrapping = TextWrapping.Wrap, Margin = new(0, 8, 0, 0) };
         operationProgress = new() { IsIndeterminate = true, Height = 4, Visibility = Visibility.Collapsed }; tabs = new(); overview = new() { Margin = new(0, 8, 0, 0) };
         projectRows = []; local = Table(DataGridSelectionMode.Extended); remote = Table(); files = Table(); jobs = Table(); activityGrid = Table(); subscriptions = Table();
         loginPanel = new(); restorePanel = new(); restoreStatus = new() { TextWrapping = TextWrapping.Wrap }; accountPanel = new(); presenceSelector = new() { Name = "PresenceSelector", Width = 180 };
@@ -36,8 +36,8 @@ public sealed partial class MainWindow : Window
         MinHeight = Math.Min(680, SystemParameters.WorkArea.Height);
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Icon = new BitmapImage(new Uri("pack://application:,,,/QuickShare;component/Assets/QuickShare.png"));
-        server.Text = engine.State.ServerUrl; email.Text = engine.State.UserName;
-        var d = new DockPanel { Margin = new(16) };
+        server.Text = engine.State.ServerUrl; userName.Text = engine.State.UserName;
+        var root = new DockPanel { Margin = new(16) };
         var top = new StackPanel();
         var heading = new TextBlock
         {
@@ -187,7 +187,7 @@ public sealed partial class MainWindow : Window
         top.Children.Add(operationProgress);
         var serverField = Field("CoordinatorUrl", server);
         server.Name = "CoordinatorUrlInput";
-        email.Name = "UserNameInput";
+        userName.Name = "UserNameInput";
         password.Name = "PasswordInput";
         loginButton = ui.Button("Login", async () => {
             // The password is cleared only after LoginAsync completes. If the call throws, the
@@ -202,15 +202,15 @@ public sealed partial class MainWindow : Window
             await RegisterAsync();
             password.Clear();
         });
-        loginPanel.Children.Add(Ui.Flow(serverField, Field("UserName", email), Field("Password", password), loginButton, registerButton));
+        loginPanel.Children.Add(Ui.Flow(serverField, Field("UserName", userName), Field("Password", password), loginButton, registerButton));
         loginPanel.Children.Add(ui.Label("ClientAccountHint"));
-        loginPanel.Children.Add(ui.Button("Nearby", ShellNearbyAsync));
+        loginPanel.Children.Add(ui.Button("Nearby", OpenNearbyAsync));
         languages.Margin = new(0, 4, 8, 4);
         accountPanel.Children.Add(Ui.Flow(Field("UserPresence", presenceSelector), Field("Language", languages),
             ui.Button("ChangeCoordinator", ChangeCoordinatorAsync),
             ui.Button("SwitchUser", async () => await SwitchUserAsync()), logoutButton));
         ui.OnRefresh(() => { LoadProfile(); Refresh(); });
-        presenceSelector.SelectionChanged += ProfileChanged;
+        presenceSelector.SelectionChanged += PresenceChanged;
         for (int i = 0; i < 3; i++) overview.ColumnDefinitions.Add(new());
         overview.Children.Add(StatusCard("CoordinatorConnection", coordinatorStatus,
             coordinatorLamp));
@@ -232,10 +232,10 @@ public sealed partial class MainWindow : Window
             ui.Button("AndroidReconnect", async () => await RestoreConnectionAsync()),
             restoreChangeCoordinator, restoreSwitchUser));
         top.Children.Add(restorePanel);
-        DockPanel.SetDock(top, Dock.Top); d.Children.Add(top);
-        DockPanel.SetDock(connection, Dock.Bottom); d.Children.Add(connection);
-        DockPanel.SetDock(overview, Dock.Bottom); d.Children.Add(overview);
-        d.Children.Add(tabs); Content = d;
+        DockPanel.SetDock(top, Dock.Top); root.Children.Add(top);
+        DockPanel.SetDock(connection, Dock.Bottom); root.Children.Add(connection);
+        DockPanel.SetDock(overview, Dock.Bottom); root.Children.Add(overview);
+        root.Children.Add(tabs); Content = root;
         BuildLocal(); BuildRemote(); BuildJobs(); BuildSearch(); BuildActivity();
         chat = new(engine, ui);
         AddTab("Chat", chat);
@@ -259,10 +259,7 @@ public sealed partial class MainWindow : Window
         Refresh();
     }
 
-    /// <summary>
-    /// The cast throws if the element is not a FrameworkElement.
-    /// </summary>
-    private StackPanel Field(string key, UIElement field) => ui.Field(key, (FrameworkElement)field);
+    private StackPanel Field(string key, FrameworkElement field) => ui.Field(key, field);
     private void AddTab(string key, UIElement body)
     {
         // Keys must match those passed to AddTab. Any other key, such as a tab added without a

@@ -31,11 +31,11 @@ internal sealed class AccountSecurityWindow : Window
         var confirmation=new PasswordBox { Name="ConfirmPasswordInput", MaxLength=256 };
         body.Children.Add(ui.Field("CurrentPassword", current));
         if(!delete){ body.Children.Add(ui.Field("NewPassword", password)); body.Children.Add(ui.Field("ConfirmPassword", confirmation)); body.Children.Add(ui.Label("PasswordRules")); }
-        var confirm=ui.Check("ConfirmDeletion", false);
-        confirm.Name="ConfirmAccountDeletion";
-        confirm.MinHeight=48;
-        if(delete) body.Children.Add(confirm);
-        var error=new TextBlock { Name="AccountActionError", TextWrapping=TextWrapping.Wrap, Foreground=(System.Windows.Media.Brush)ThemeManager.Get("ErrorBrush") };
+        var confirmDeletion=ui.Check("ConfirmDeletion", false);
+        confirmDeletion.Name="ConfirmAccountDeletion";
+        confirmDeletion.MinHeight=48;
+        if(delete) body.Children.Add(confirmDeletion);
+        var error=new TextBlock { Name="AccountActionError", TextWrapping=TextWrapping.Wrap, Foreground=ThemeManager.Get("ErrorBrush") };
         body.Children.Add(error);
         bool pending=false;
         var submit=ui.Button(delete ? "DeleteAccount" : "ChangePassword", async()=>{
@@ -43,7 +43,7 @@ internal sealed class AccountSecurityWindow : Window
             // request runs. The finally block re-enables it on failure.
             pending=true; body.IsEnabled=false; error.Text="";
             try {
-                if(delete) await engine.DeleteAccountAsync(current.Password, confirm.IsChecked==true);
+                if(delete) await engine.DeleteAccountAsync(current.Password, confirmDeletion.IsChecked==true);
                 else await engine.ChangeAccountPasswordAsync(current.Password, password.Password, confirmation.Password);
                 Completed=true; Close();
             }
@@ -52,9 +52,8 @@ internal sealed class AccountSecurityWindow : Window
         });
         // Only the delete variant gets the warning colour on its submit button.
         if(delete) submit.Background=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xA9,0x31,0x36));
-        body.Children.Add(Ui.Flow(submit, ui.Button("Cancel", ()=>{ Close(); return System.Threading.Tasks.Task.CompletedTask; })));
-        var scroll=new ScrollViewer { Content=body, VerticalScrollBarVisibility=ScrollBarVisibility.Auto };
-        Content = scroll;
+        body.Children.Add(Ui.Flow(submit, ui.Button("Cancel", ()=>{ Close(); return Task.CompletedTask; })));
+        Content = new ScrollViewer { Content=body, VerticalScrollBarVisibility=ScrollBarVisibility.Auto };
         // While a request is pending the window refuses to close, so the async handler never
         // touches a closed window. On success, Completed is set before Close so that close goes
         // through.
@@ -79,8 +78,8 @@ internal static class ProjectPaths
             LocalFiles.RejectLinks(full);
             var aliases=new List<string>();
             bool matched=false;
-            foreach(var metadata in catalogRoots){
-                var rootPath=Path.TrimEndingDirectorySeparator(Path.GetFullPath(metadata.Path));
+            foreach(var root in catalogRoots){
+                var rootPath=Path.TrimEndingDirectorySeparator(Path.GetFullPath(root.Path));
                 string alias;
                 // There are three cases. If the selection equals a root, it maps to that root's
                 // alias. If it lies inside a directory root, it maps to the alias plus a
@@ -88,16 +87,16 @@ internal static class ProjectPaths
                 // and selection "C:\a\docs\x\y.txt" give "docs/x/y.txt". If the selection contains
                 // a root, the whole root is excluded, but that alone does not count as a match.
                 if(full.Equals(rootPath, StringComparison.OrdinalIgnoreCase)){
-                    alias=metadata.Alias; matched=true;
-                } else if(metadata.IsDirectory && LocalFiles.Within(full, rootPath)){
-                    alias=metadata.Alias+"/"+Path.GetRelativePath(rootPath, full).Replace(Path.DirectorySeparatorChar,'/').Normalize(System.Text.NormalizationForm.FormC);
+                    alias=root.Alias; matched=true;
+                } else if(root.IsDirectory && LocalFiles.Within(full, rootPath)){
+                    alias=root.Alias+"/"+Path.GetRelativePath(rootPath, full).Replace(Path.DirectorySeparatorChar,'/').Normalize(System.Text.NormalizationForm.FormC);
                     matched=true;
                 } else if(LocalFiles.Within(rootPath, full)){
-                    alias=metadata.Alias;
+                    alias=root.Alias;
                 } else continue;
                 // A root alias must be a single segment, and every produced alias must pass the
                 // wire-path check. Any failure rejects the whole call.
-                if(!LocalFiles.SafeWirePath(metadata.Alias) || metadata.Alias.Contains('/') || !LocalFiles.SafeWirePath(alias))
+                if(!LocalFiles.SafeWirePath(root.Alias) || root.Alias.Contains('/') || !LocalFiles.SafeWirePath(alias))
                     throw new ClientException("InvalidPath");
                 aliases.Add(alias);
             }
@@ -273,7 +272,7 @@ internal sealed class ProjectSelectionWindow : Window
         var ui=new Ui(()=>"en");
         var select=ui.Button("SelectAll", ()=>{ setAll(true); return Task.CompletedTask; });
         var clear=ui.Button("ClearAll", ()=>{ setAll(false); return Task.CompletedTask; });
-        var create=ui.Button("Publish", ()=>{
+        var publish=ui.Button("Publish", ()=>{
             // Only fully checked boxes count, which includes fully checked folders. Indeterminate
             // folders are left out.
             SelectedPaths=boxes.Where(p=>p.Value.IsChecked==true).Select(p=>p.Key).ToArray();
@@ -283,7 +282,7 @@ internal sealed class ProjectSelectionWindow : Window
             return Task.CompletedTask;
         });
         var cancel=ui.Button("Cancel", ()=>{ DialogResult=false; return Task.CompletedTask; });
-        body.Children.Add(Ui.Flow(select, clear, create, cancel));
+        body.Children.Add(Ui.Flow(select, clear, publish, cancel));
         Title=ui.T(selected is null ? "ProjectChooseFiles" : "ProjectUpdateFiles");
         Width=620; Height=720; MinWidth=500; MinHeight=500; WindowStartupLocation=WindowStartupLocation.CenterOwner;
         Style=(Style)Application.Current.FindResource(typeof(Window));

@@ -41,8 +41,8 @@ internal sealed class ProjectWindow : Window
         // Delete implies Download; the common permissions apply only to the audience Everyone.
         delete.Checked += (_, _) => download.IsChecked = true;
         download.Unchecked += (_, _) => delete.IsChecked = false;
-        void sync() => upload.IsEnabled = delete.IsEnabled = download.IsEnabled = audience.SelectedIndex == 0;
-        audience.SelectionChanged += (_, _) => sync(); sync();
+        void Sync() => upload.IsEnabled = delete.IsEnabled = download.IsEnabled = audience.SelectedIndex == (int)ShareAudience.Everyone;
+        audience.SelectionChanged += (_, _) => Sync(); Sync();
         body.Children.Add(ui.Label("CommonPermissions")); body.Children.Add(Ui.Flow(download, upload, delete));
         var passwordOptions = ProjectPasswordOption.For(project.RequiresPassword);
         var passwordAction = new ComboBox { ItemsSource = passwordOptions.Select(option => ui.T(option.LabelKey)).ToArray(), SelectedIndex = 0 };
@@ -73,7 +73,7 @@ internal sealed class ProjectWindow : Window
             ui.Button("ChooseFiles", async () =>
             {
                 // Everything under the roots is offered, with what is not excluded now checked.
-                var list = new LocalProject { Roots = roots.ToList() }; var entries = await Task.Run(() => LocalFiles.List(list)); var excluded = Lines(exclusions.Text);
+                var entries = await Task.Run(() => LocalFiles.List(new LocalProject { Roots = roots.ToList() })); var excluded = Lines(exclusions.Text);
                 var selection = new ProjectSelectionWindow(entries, entries.Select(e => e.RelativePath).Where(p => !LocalFiles.Excluded(p, excluded)).ToList()) { Owner = this };
                 if (selection.ShowDialog() != true) return;
                 // A path is kept when it or anything under it was chosen; of the rest only the outermost are written.
@@ -88,7 +88,7 @@ internal sealed class ProjectWindow : Window
             // Open cell edits are committed so a just-clicked box reaches its grant. With SelectedUsers
             // the common permissions are None; Delete adds Download.
             grid.CommitEdit(DataGridEditingUnit.Cell, true); grid.CommitEdit(DataGridEditingUnit.Row, true);
-            var permissions = audience.SelectedIndex == 1 ? SharePermission.None : (download.IsChecked == true ? SharePermission.Download : SharePermission.None) | (upload.IsChecked == true ? SharePermission.Upload : SharePermission.None) | (delete.IsChecked == true ? SharePermission.Download | SharePermission.Delete : SharePermission.None);
+            var permissions = audience.SelectedIndex == (int)ShareAudience.SelectedUsers ? SharePermission.None : (download.IsChecked == true ? SharePermission.Download : SharePermission.None) | (upload.IsChecked == true ? SharePermission.Upload : SharePermission.None) | (delete.IsChecked == true ? SharePermission.Download | SharePermission.Delete : SharePermission.None);
             var settings = new LocalProjectSettings(project.Id, name.Text.Trim(), roots.ToList(), (ShareAudience)audience.SelectedIndex, permissions, passwordOptions[passwordAction.SelectedIndex].Action, password.Password,
                 grants.Select(g => new ProjectGrant(g.UserId, "", g.Permissions) { UserName = g.UserName }).ToList(), Lines(exclusions.Text));
             if (await ProjectProgressWindow.RunAsync(this, ui, (progress, ct) => engine.SaveProjectAsync(settings, progress, ct))) Close();

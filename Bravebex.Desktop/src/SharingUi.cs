@@ -13,10 +13,10 @@ internal static class SharingUi
 {
     internal static Image Qr(string value)
     {
-        using var s=new MemoryStream(QrCodes.Png(value));
+        using var stream=new MemoryStream(QrCodes.Png(value));
         // OnLoad reads the whole stream at EndInit, so disposing the stream afterwards is fine.
-        var b=new BitmapImage();b.BeginInit();b.CacheOption=BitmapCacheOption.OnLoad;b.StreamSource=s;b.EndInit();b.Freeze();
-        return new Image{Source=b,Width=240,Height=240,Margin=new Thickness(12),ToolTip="QR"};
+        var bitmap=new BitmapImage();bitmap.BeginInit();bitmap.CacheOption=BitmapCacheOption.OnLoad;bitmap.StreamSource=stream;bitmap.EndInit();bitmap.Freeze();
+        return new Image{Source=bitmap,Width=240,Height=240,Margin=new Thickness(12),ToolTip="QR"};
     }
     internal static Window Dialog(Window owner,Ui ui,string title,UIElement content,double width=720)=>new Window{Owner=owner,Title=ui.T(title),Width=width,Height=700,MinWidth=420,MinHeight=360,MaxHeight=SystemParameters.WorkArea.Height,MaxWidth=SystemParameters.WorkArea.Width,WindowStartupLocation=WindowStartupLocation.CenterOwner,Content=new ScrollViewer{Content=content,VerticalScrollBarVisibility=ScrollBarVisibility.Auto}};
     internal static TextBox Input(string text="",int limit=100)=>new TextBox{Text=text,MaxLength=limit,MinHeight=36,Margin=new Thickness(0,4,0,8)};

@@ -84,11 +84,11 @@ internal sealed class SharingWindow : Window
             {
                 // A group with no entry on the project starts with every box unchecked.
                 SharePermission current = project.Groups.FirstOrDefault(g => g.GroupId == group.Id)?.Permissions ?? SharePermission.None;
-                CheckBox cdownload = ui.Check("Download", current.HasFlag(SharePermission.Download)), cupload = ui.Check("Upload", current.HasFlag(SharePermission.Upload)),
-                    cdelete = ui.Check("Delete", current.HasFlag(SharePermission.Delete));
+                CheckBox download = ui.Check("Download", current.HasFlag(SharePermission.Download)), upload = ui.Check("Upload", current.HasFlag(SharePermission.Upload)),
+                    delete = ui.Check("Delete", current.HasFlag(SharePermission.Delete));
                 groupRows.Children.Add(new TextBlock { Text = group.Name, FontWeight = System.Windows.FontWeights.SemiBold, Margin = new(0, 12, 0, 0) });
-                groupRows.Children.Add(Ui.Flow(cdownload, cupload, cdelete));
-                choices.Add((group.Id, cdownload, cupload, cdelete));
+                groupRows.Children.Add(Ui.Flow(download, upload, delete));
+                choices.Add((group.Id, download, upload, delete));
             }
             if (groups.Count == 0) groupRows.Children.Add(ui.Label("AccessGroupsEmpty"));
             else groupRows.Children.Add(ui.Button("SaveGroupAccess", async () =>

@@ -23,12 +23,11 @@ internal sealed class UpdatePromptWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Style = (Style)Application.Current.FindResource(typeof(Window));
         var panel = new StackPanel { Margin = new Thickness(24) };
-        var scroll = new ScrollViewer
+        Content = new ScrollViewer
         {
             Content = panel,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
-        Content = scroll;
         panel.Children.Add(ProfilePanel.Text(string.Format(ui.T("UpdateConfirm"), update.Version), 20, true, "#182838"));
         panel.Children.Add(ui.Label("UpdateInstallHintWindows"));
         var status = new TextBlock { Name = "UpdateStatus", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 8) };
