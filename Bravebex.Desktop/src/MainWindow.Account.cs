@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -113,9 +114,9 @@ public sealed partial class MainWindow:Window
             Directory.CreateDirectory(App.SmokeDirectory);
             // Single throws if the metadata key is missing or repeated, which makes the test run
             // fail instead of writing empty links.
-            var guideWebsite=typeof(MainWindow).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute),false).Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a=>a.Key=="QuickShareWebsiteUrl").Value;
+            var guideWebsite=AssemblyMetadata("QuickShareWebsiteUrl");
             await File.WriteAllLinesAsync(Path.Combine(App.SmokeDirectory,"guide-links.txt"),TextCatalog.Cultures.Select(c=>Bravebex.Core.UserGuideLink.Create(guideWebsite,c,"windows").AbsoluteUri));
-            var release=typeof(MainWindow).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute),false).Cast<System.Reflection.AssemblyMetadataAttribute>().ToDictionary(a=>a.Key,a=>a.Value);
+            var release=typeof(MainWindow).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().ToDictionary(a=>a.Key,a=>a.Value);
             // A missing key throws KeyNotFoundException, and a revision that is not numeric makes
             // long.Parse throw; either ends the test run.
             await File.WriteAllTextAsync(Path.Combine(App.SmokeDirectory,"release-info.json"),JsonSerializer.Serialize(new{version=release["QuickShareClientVersion"],revision=long.Parse(release["QuickShareReleaseRevision"]),website=release["QuickShareWebsiteUrl"],service=release["QuickShareServiceUrl"]}));

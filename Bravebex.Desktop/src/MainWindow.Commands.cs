@@ -187,9 +187,7 @@ public sealed partial class MainWindow
     {
         try
         {
-            Process.Start(new ProcessStartInfo(Bravebex.Core.UserGuideLink.Create(typeof(MainWindow).Assembly
-                .GetCustomAttributes(typeof(AssemblyMetadataAttribute), false).Cast<AssemblyMetadataAttribute>()
-                .Single(c => c.Key == "QuickShareWebsiteUrl").Value, engine.State.Culture, "windows").AbsoluteUri)
+            Process.Start(new ProcessStartInfo(Bravebex.Core.UserGuideLink.Create(AssemblyMetadata("QuickShareWebsiteUrl"), engine.State.Culture, "windows").AbsoluteUri)
             { UseShellExecute = true });
         }
         catch (Exception)
